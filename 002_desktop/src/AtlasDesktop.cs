@@ -214,7 +214,7 @@ public partial class ControlWindow : Form
         return nonce;
     }
 
-    private async System.Threading.Tasks.Task<Dictionary<string, object>> CompanionQr(string link)
+    private async System.Threading.Tasks.Task<Dictionary<string, object>> CompanionQrSvg(string link)
     {
         var response = await HttpPostAsync(new Uri("http://127.0.0.1:51820/qr-svg"), "{\"link\":\"" + JsonEscape(link) + "\"}");
         var parsed = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(response) as Dictionary<string, object>;
@@ -223,7 +223,102 @@ public partial class ControlWindow : Form
     }
 
     private System.Threading.Tasks.Task RepairCompanionLan(int port) =>
-        RunElevatedAsync("__repair-lan-helper", new[] { "-Port", port.ToString(System.Globalization.CultureInfo.InvariantCulture) });
+        RepairLan(port);
+
+    private const string PublicMapOrigin = "https://maps.example";
+
+    private static async System.Threading.Tasks.Task<string> HttpPostAsync(Uri address, string json)
+    {
+        using var client = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        using var response = await client.PostAsync(address, new System.Net.Http.StringContent(json, Encoding.UTF8, "application/json"));
+        string text = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode) throw new Exception("The request was refused (" + (int)response.StatusCode + "). " + text);
+        return text;
+    }
+
+    private static string JsonEscape(string value)
+    {
+        string quoted = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(value ?? "");
+        return quoted.Substring(1, quoted.Length - 2);
+    }
+
+    private System.Threading.Tasks.Task<string> JsonAsync(string path, object body) =>
+        HttpPostAsync(new Uri("http://127.0.0.1:51820" + path), new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(body));
+
+    // The remote map host setup (Setup-Remote-Map.ps1) with its own settings window.
+    private async System.Threading.Tasks.Task LaunchControllerAsync(string[] arguments)
+    {
+        string powershell = Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe");
+        using var process = Process.Start(new ProcessStartInfo(powershell, "-NoProfile -ExecutionPolicy Bypass -File " + Quote(Path.Combine(root, "Setup-Remote-Map.ps1")) + " -DataRoot " + Quote(baseDataRoot) + " " + string.Join(" ", arguments)) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = root });
+        await System.Threading.Tasks.Task.Run(() => process.WaitForExit());
+    }
+
+    private static int SuggestedMapPort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        try { return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port; }
+        finally { listener.Stop(); }
+    }
+
+    private static bool PublicMapHost(string host) =>
+        Uri.CheckHostName(host) == UriHostNameType.Dns && host.Contains(".") && !host.Equals("localhost", StringComparison.OrdinalIgnoreCase) && !host.EndsWith(".local", StringComparison.OrdinalIgnoreCase);
+
+    // The credentials the map viewer at a public origin accepts: origin, token and server id.
+    private Dictionary<string, object>? ReadMapViewer(bool quick)
+    {
+        string path = Path.Combine(dataRoot, "runtime", "state", quick ? "map-viewer-quick.json" : "map-viewer.json");
+        if (!File.Exists(path)) return null;
+        var viewer = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
+        return viewer != null && viewer.ContainsKey("origin") && viewer.ContainsKey("token") && viewer.ContainsKey("server_id") ? viewer : null;
+    }
+
+    private Dictionary<string, object> EnsureMapViewer(string origin, bool quick, bool renew)
+    {
+        var viewer = ReadMapViewer(quick);
+        if (viewer != null && !renew && Convert.ToString(viewer["origin"]) == origin) return viewer;
+        var secret = new byte[48];
+        using (var random = RandomNumberGenerator.Create()) random.GetBytes(secret);
+        string hex = BitConverter.ToString(secret).Replace("-", "").ToLowerInvariant();
+        viewer = new Dictionary<string, object> { ["origin"] = origin, ["token"] = hex.Substring(0, 64), ["server_id"] = hex.Substring(64) };
+        IntegratedUpdate.Atomic(Path.Combine(dataRoot, "runtime", "state", quick ? "map-viewer-quick.json" : "map-viewer.json"), new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(viewer));
+        return viewer;
+    }
+
+    // Licence steps go through atlas-launch.py --license (LicenseCommand); the tester key calls go to the licence service.
+    private async System.Threading.Tasks.Task<(bool, string)> ActivatePatreonAsync(bool nevada)
+    {
+        try { return (true, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(await LicenseCommand(new LicenseArgument<string>("start"), nevada))); }
+        catch (Exception error) { return (false, error.Message); }
+    }
+
+    private async System.Threading.Tasks.Task<(bool, string)> CompletePatreonAsync(string deviceCode)
+    {
+        try { var result = await LicenseCommand(new { command = "poll", device_code = deviceCode }, false); return (true, result.ContainsKey("pending") ? "" : "activated"); }
+        catch (Exception error) { return (false, error.Message); }
+    }
+
+    private async System.Threading.Tasks.Task<(bool, string)> VerifyLicenseAsync()
+    {
+        try
+        {
+            var result = await LicenseCommand(new LicenseArgument<string>("status"), false);
+            return (true, "License active. Offline access until " + new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(Convert.ToDouble(result["expires"])).ToLocalTime());
+        }
+        catch (Exception error) { return (false, error.Message); }
+    }
+
+    private static async System.Threading.Tasks.Task<(bool, string)> PostAsync(string path, object body)
+    {
+        try { return (true, await HttpPostAsync(new Uri(new Uri("https://license-portal.example"), path), new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(body))); }
+        catch (Exception error) { return (false, error.Message); }
+    }
+
+    private static string Data(string json, string key)
+    {
+        var values = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
+        return values != null && values.TryGetValue(key, out var value) ? Convert.ToString(value) ?? "" : "";
+    }
 
     private void ConfigureRemoteMap()
     {

@@ -268,11 +268,21 @@ namespace AtlasDesktop
                 if (!newRoutes.Contains("selftest-red") || !newRoutes.Contains("selftest-blue")) throw new Exception("Coalition fanout lost a session");
             }
         }
+        private void SavePreview(string path)
+        {
+            using (Bitmap bitmap = new Bitmap(Width, Height)) { DrawToBitmap(bitmap, new Rectangle(0, 0, Width, Height)); bitmap.Save(path, ImageFormat.Png); }
+        }
+        // Carrier radio channels and ships come from the mission: the dialog must not offer text or number fields for them.
+        private static bool HasManualCarrierField(Control parent)
+        {
+            foreach (Control child in parent.Controls) if (child is TextBox || child is NumericUpDown || HasManualCarrierField(child)) return true;
+            return false;
+        }
         internal void RefreshSavedSettings() { LoadSettings(); }
         internal Task StartSide(bool auto)
         {
             workspacePortAutoStart = auto;
-            return RunSide();
+            return StartWorkspacePort();
         }
         internal void CheckSidePassword() { RequiredEamPassword(); }
         internal bool SameEamPassword(ControlWindow other)

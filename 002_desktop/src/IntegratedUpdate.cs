@@ -46,6 +46,7 @@ internal sealed class IntegratedUpdate {
         if (checkFiles) PlainDirectory(full);
         return full;
     }
+    internal static int Compare(string left, string right) { var a = Regex.Matches(left ?? "", @"\d+").Cast<Match>().Select(m => long.Parse(m.Value)).ToArray(); var b = Regex.Matches(right ?? "", @"\d+").Cast<Match>().Select(m => long.Parse(m.Value)).ToArray(); for (int i = 0; i < Math.Max(a.Length, b.Length); i++) { long x = i < a.Length ? a[i] : 0, y = i < b.Length ? b[i] : 0; if (x != y) return x.CompareTo(y); } return 0; }
     internal static void Atomic(string file, string content) {
         PlainDirectory(file); Directory.CreateDirectory(Path.GetDirectoryName(file));
         var temporary = file + "." + Guid.NewGuid().ToString("N") + ".tmp";

@@ -61,7 +61,7 @@ namespace AtlasDesktop {
     }
    }
    try { PrivateIfrBootstrap.Enable(root); } catch (Exception ex) { Log(ex.Message); return; }
-   if (voice.Checked && !WithVoice<bool>(VoiceAvailable)) return;
+   if (voice.Checked && !WithVoice<bool>(Ensure)) return;
    try {
     try {
      if (runtimeUpdateLease == null) runtimeUpdateLease = embeddedUpdate.SessionLease();
@@ -166,6 +166,35 @@ namespace AtlasDesktop {
   async Task StartWorkspacePort() {
    try { await StartServices(); }
    finally { workspacePortAutoStart = false; }
+  }
+
+  void StopServices(string status) {
+   stopping = true;
+   try {
+    foreach (Process process in new[] { controller, listener, atisListener, trainingListener, helper }) {
+     try { if (process != null && !process.HasExited) process.Kill(); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
+    }
+    controller = listener = atisListener = trainingListener = null;
+    if (runLock != null) { runLock.Dispose(); runLock = null; }
+    if (runtimeUpdateLease != null) { runtimeUpdateLease.Dispose(); runtimeUpdateLease = null; }
+    flySolo = false;
+    service.Text = status;
+    ControlsFor(false, false);
+   } finally { stopping = false; }
+   PublishShellState();
+  }
+
+  // Speech settings are one static choice; each instance applies its own before using them.
+  T WithVoice<T>(Func<T> action) {
+   CloudVoiceSettings.Provider = voiceProvider;
+   return action();
+  }
+
+  static bool TcpAnswers(int port, int timeout = 500) {
+   using (TcpClient client = new TcpClient()) {
+    try { return client.ConnectAsync(IPAddress.Loopback, port).Wait(timeout) && client.Connected; }
+    catch (AggregateException) { return false; }
+   }
   }
  }
 }

@@ -112,6 +112,13 @@ public partial class ControlWindow : Form
         return false;
     }
     internal void SoloPreferences() { ConfigureSpeechOutput(); }
+    void ConfigureSpeechOutput() {
+        CloudVoiceSettings.Provider = voiceProvider;
+        if (!CloudVoiceSettings.Show(DialogOwner)) return;
+        voiceProvider = CloudVoiceSettings.Provider;
+        SaveSettings();
+        PublishShellState();
+    }
     internal string SoloVoiceLabel { get { return CloudVoiceSettings.Provider == "ATLAS_PREMIUM"
         ? "Premium recognition · " + (Environment.GetEnvironmentVariable("ATLAS_PREMIUM_VOICE") == "local" ? "Local voices" : "Premium voices")
         : voiceProvider == "GEMINI_LIVE_GUARDED" ? "Local recognition · Gemini voice"
@@ -126,7 +133,7 @@ public partial class ControlWindow : Form
     }
     internal async void FlySoloPanel() {
         while (carrierSetup == null || carrierSetup.FindForm() == null) await Task.Delay(100);
-        FlySolo();
+        Solo();
     }
     internal void SoloCarrier() { OpenCarrierSetup(); }
     internal void SoloJtac() { OpenJtac(); }
@@ -143,13 +150,9 @@ public partial class ControlWindow : Form
         foreach (string directory in Directory.GetDirectories(from))
             CopySoloInputs(directory, Path.Combine(to, Path.GetFileName(directory)));
     }
-    internal Task SoloPrepare(Dictionary<string, object> config) { return InstanceStore.PrepareControl(root, config); }
+    internal Task SoloPrepareControl(Dictionary<string, object> config) { return SoloPrepare(config); }
     internal async Task SoloStart(Dictionary<string, object> config) {
-        InstanceStore.WorkspaceRoot(root, config);
-        await Task.Run(() => InstanceStore.EnsureRuntime(root, config));
-        server.Text = SrsSettings.ServerUrl(config);
-        coalition.Text = new[] { "BLUE", "RED", "BOTH" }.Contains(Convert.ToString(config["coalition"])) ? Convert.ToString(config["coalition"]) : "BLUE";
-        await StartServices();
+        await LaunchSolo(config);
     }
     void WaitForSetupLog() {
         helper.WaitForExit();
@@ -263,7 +266,7 @@ public partial class ControlWindow : Form
         updateTotal = p.total;
         SetUpdateState(p.stage, p.detail);
     }
-    void RequireUpdateIdle() {
+    void RequireUpdateIdleOffThread() {
         if (workspace != null) workspace.RequireIdle();
         if (controller != null || listener != null || atisListener != null)
             throw new InvalidOperationException("An ATLAS session started. Update deferred.");

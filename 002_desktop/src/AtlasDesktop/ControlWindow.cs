@@ -16,12 +16,9 @@ namespace AtlasDesktop
 {
     public partial class ControlWindow : Form
     {
-        string root;
-        string dataRoot;
-        readonly string baseDataRoot;
-        readonly int radioPort = 9098;
-        readonly int mapPort = 8765;
-        readonly string voiceProvider = "POCKET_TTS";
+        int radioPort = 9098;
+        int mapPort = 8765;
+        string voiceProvider = "POCKET_TTS";
         string boundProfile = "";
         TextBox andersenSfoUnits = new TextBox { Multiline = true, Height = 64, MaxLength = 4096, ScrollBars = ScrollBars.Vertical };
         ComboBox airspaceMode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
@@ -48,7 +45,7 @@ namespace AtlasDesktop
         Button updateButton = new Button();
         string srsServerExecutable = "";
         string srsServerState = "";
-        readonly IntegratedUpdate embeddedUpdate;
+        IntegratedUpdate embeddedUpdate;
         TextBox output = new TextBox();
         Label service = new Label(), telemetry = new Label(), aircraft = new Label();
         Button start = new Button(), stop = new Button(), check = new Button();
@@ -174,7 +171,7 @@ namespace AtlasDesktop
                         dcsProfile.Text = folderPicker.SelectedPath;
                     }
             }; dcsPathRow.Controls.Add(profileBrowse, 1, 0); generalCard.Controls.Add(dcsPathRow);
-            StyleButton(openSessionButton, "Open server session"); openSessionButton.Click += StartAsync; generalCard.Controls.Add(openSessionButton); generalCard.Controls.Remove(openSessionButton);
+            StyleButton(openSessionButton, "Open server session"); openSessionButton.Click += StartSessionClicked; generalCard.Controls.Add(openSessionButton); generalCard.Controls.Remove(openSessionButton);
             generalCard.AutoScroll = true;
             AddSetting(generalCard, "DCS map & chart files (program folder)", dcsInstallFolder); dcsInstallFolder.TextChanged += delegate { dcsInstallRevision++; };
             var dcsInstallButtons = new TableLayoutPanel { Height = 42, ColumnCount = 3, RowCount = 1, Margin = new Padding(0, 0, 0, 6) };
@@ -214,7 +211,7 @@ namespace AtlasDesktop
             quickPanel.Controls.Add(Copy("Quick Start\nSave settings, then start ATLAS.", 12F, Color.White, 70), 0, 0);
             setup.Controls.Add(quickPanel, 0, 2); setup.SetColumnSpan(quickPanel, 2);
             var save = MakeButton("    Save Settings"); save.Width = 180; save.Height = 48; save.Location = new Point(666, 40); save.Anchor = AnchorStyles.Top | AnchorStyles.Right; save.BackColor = Color.FromArgb(35, 104, 211); save.Paint += delegate(object sender, PaintEventArgs e){ AtlasIcons.Draw(e.Graphics, 5, 1, new Rectangle(12, 8, 30, 30)); }; save.Click += delegate { SaveSessionSettings(); }; pageHeader.Controls.Add(save); pageHeader.Resize += delegate { save.Location = new Point(pageHeader.ClientSize.Width - save.Width - 24, (pageHeader.ClientSize.Height - save.Height) / 2); };
-            setupStart.Size = new Size(220, 52); setupStart.Anchor = AnchorStyles.Right; setupStart.Margin = new Padding(8, 5, 0, 5); setupStart.AccessibleName = "Start ATLAS"; setupStart.Click += StartAsync; quickPanel.Controls.Add(setupStart, 1, 0);
+            setupStart.Size = new Size(220, 52); setupStart.Anchor = AnchorStyles.Right; setupStart.Margin = new Padding(8, 5, 0, 5); setupStart.AccessibleName = "Start ATLAS"; setupStart.Click += ToggleSession; quickPanel.Controls.Add(setupStart, 1, 0);
             output.Dock = DockStyle.Fill; output.Multiline = true; output.ReadOnly = true; output.ScrollBars = ScrollBars.Vertical; output.WordWrap = false; output.BackColor = Color.FromArgb(15, 20, 28); output.ForeColor = Color.FromArgb(197, 211, 230); output.Font = new Font("Consolas", 10F); output.BorderStyle = BorderStyle.None; sections[2].Controls.Add(output);
 
             var right = Column(); sections[3].Controls.Add(right);
@@ -224,7 +221,7 @@ namespace AtlasDesktop
             var guideButton = MakeButton("Open setup guide"); guideButton.Width = 210; guideButton.Click += delegate { Process.Start("notepad.exe", Quote(Path.Combine(root, "README.txt"))); }; right.Controls.Add(guideButton);
             var bundleButton = MakeButton("Export support bundle"); bundleButton.Width = 270; bundleButton.Click += async delegate
             {
-                try { await CreateSupportBundle(); }
+                try { await ExportSupport(); }
                 catch (Exception error) { Log(error.Message); MessageBox.Show(error.Message, "ATLAS support bundle", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             }; right.Controls.Add(bundleButton);
             var radioOnboardingButton = MakeButton("Copy player radio onboarding code"); radioOnboardingButton.Width = 310; radioOnboardingButton.Click += delegate { ShowRadioOnboarding(); }; right.Controls.Add(radioOnboardingButton);
@@ -256,8 +253,8 @@ namespace AtlasDesktop
             var startArea = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 96, Padding = new Padding(100, 12, 12, 12) };
             start.Dock = stop.Dock = DockStyle.None; start.Width = stop.Width = 180; startArea.Controls.Add(start); startArea.Controls.Add(stop); fallbackHome.Controls.Add(startArea); startArea.BringToFront();
             logs.Click += delegate { string logPath = Path.Combine(dataRoot, "runtime", "logs"); Directory.CreateDirectory(logPath); Process.Start("explorer.exe", Quote(logPath)); };
-            check.Click += async delegate { await ValidateInstallationAsync(); };
-            start.Click += StartAsync; stop.Click += StopAsync;
+            check.Click += async delegate { await CheckInstallation(); };
+            start.Click += StartSessionClicked; stop.Click += StopSessionClicked;
             timer.Interval = 1000; timer.Tick += delegate {
                 if (flySolo && controller != null && controller.HasExited) { StopServices("Fly Solo stopped â€” see System logs"); return; }
                 if (!stopping && controller != null && listener != null && atisListener != null && (controller.HasExited || listener.HasExited || atisListener.HasExited || (trainingListener != null && trainingListener.HasExited && trainingListener.ExitCode != 0)))
@@ -298,8 +295,8 @@ namespace AtlasDesktop
             sections[3].Controls.Add(updateFallback);
             updateFallback.Dock = DockStyle.Bottom;
             sections[3].Controls.Add(embeddedProgress);
-            updateButton.Click += async delegate { await ApplyApprovedUpdate(); };
-            Shown += delegate { CheckForUpdate(); };
+            updateButton.Click += async delegate { if (updateStage == "downloading" && updateCancel != null) updateCancel.Cancel(); else if (updateStage == "available") await UpdateAction(); else await CheckUpdates(true); };
+            Shown += delegate { CheckUpdates(false); };
             Log("Setup and server settings are remembered. Start ATLAS saves changes and can start your local SRS server.");
         }
     }

@@ -10,6 +10,21 @@ using System.Windows.Forms;
 
 namespace AtlasDesktop {
     public partial class ControlWindow : Form {
+        string assets { get { return Path.Combine(root, "assets"); } }
+        string app { get { return Path.Combine(root, "app"); } }
+        string JsonPath(string name) { return Path.Combine(dataRoot, name); }
+        string DcsProfilePath() {
+            return dcsProfile.Text.Trim().Length > 0 ? dcsProfile.Text.Trim() : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Saved Games", "DCS");
+        }
+        Control Tile(string title, string detail, string image, EventHandler click) {
+            var tile = new System.Windows.Forms.Button { Text = title + Environment.NewLine + detail, TextAlign = ContentAlignment.MiddleLeft, TextImageRelation = TextImageRelation.ImageBeforeText, ImageAlign = ContentAlignment.MiddleLeft, Height = 64, FlatStyle = FlatStyle.Flat };
+            if (File.Exists(image)) using (var source = Image.FromFile(image)) tile.Image = new Bitmap(source, new Size(40, 40));
+            tile.Click += click;
+            return tile;
+        }
+        void Launch(string program, string arguments) {
+            Process.Start(new ProcessStartInfo(Path.Combine(root, program), arguments) { UseShellExecute = true, WorkingDirectory = root });
+        }
         async Task PrepareSoloTelemetry(string profile) {
             if (SoloTelemetryCurrent(profile)) return;
             if (Process.GetProcessesByName("DCS").Length > 0) throw new Exception("Close DCS once and press Start Fly Solo to install the ATLAS telemetry hook.");

@@ -95,9 +95,16 @@ public partial class ControlWindow : Form {
  async Task CheckUpdates(bool manual){
   IsWorking=true;LockUpdateControls(true);
   if(string.IsNullOrEmpty(updateStage)||updateStage=="idle"||updateStage=="current"||updateStage=="failed"){SetUpdateState("checking","Checking for updates.");}
-  try{var found=await embeddedUpdate.CheckAsync(CancellationToken.None);if(found==null){SetUpdateState("current","ATLAS is current.");}else if(found.delivery!="atlas4-v2"||found.full==null){SetUpdateState("failed","This release cannot be applied yet.");updateRelease=null;}else{updateRelease=found;SetUpdateState("available",found.version+" is available.");if(IntegratedUpdate.Compare(found.version,shellVersion)<0)ShowSection(3);}}
+  try{var found=await embeddedUpdate.Check(CancellationToken.None);if(found==null){SetUpdateState("current","ATLAS is current.");}else{updateRelease=found;SetUpdateState("available",found.version+" is available.");if(IntegratedUpdate.Compare(found.version,shellVersion)<0)ShowSection(3);}}
   catch(Exception e){SetUpdateState("failed","Update check failed. ATLAS is unchanged.");}
   finally{IsWorking=false;LockUpdateControls(false);}
+ }
+ bool IsWorking;string checkResult="",streamMemory="",shellHost,from,to;bool streamMonitorActive;Action lc;
+ void LockUpdateControls(bool locked){updateButton.Enabled=!locked&&updateStage!="checking"&&updateStage!="applying"&&updateStage!="verifying";}
+ static Tuple<string,int> RunCheckStatic(string root,string dataRoot){
+  var info=new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,"WindowsPowerShell","v1.0","powershell.exe"),"-NoProfile -ExecutionPolicy Bypass -File "+Quote(Path.Combine(root,"Test-ATLAS.ps1"))){WorkingDirectory=root,UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};
+  info.EnvironmentVariables["ATLAS_DATA_DIR"]=dataRoot;
+  using(var process=Process.Start(info)){var error=process.StandardError.ReadToEndAsync();var text=process.StandardOutput.ReadToEnd()+error.Result;process.WaitForExit();return Tuple.Create(text,process.ExitCode);}
  }
  void SetUpdateState(string stage,string detail){updateStage=stage;updateDetail=detail;updateFallback.Text=detail;updateButton.Text=stage=="available"?"Update ATLAS":stage=="downloading"?"Cancel download":"Check for updates";updateButton.Enabled=stage!="checking"&&stage!="applying"&&stage!="verifying";embeddedProgress.Visible=stage=="downloading"||stage=="applying"||stage=="verifying";embeddedProgress.Value=Math.Max(0,Math.Min(100,updatePercent));PublishShellState();}
  void RequireUpdateIdle(){if(workspace!=null)workspace.RequireIdle();
@@ -126,13 +133,13 @@ public partial class ControlWindow : Form {
  }
  async Task UpdateAction(){
   if(updateRelease!=null&&IntegratedUpdate.Compare(updateRelease.version,shellVersion)<0){ShowSection(3);return;}
-  IsWorking=true;LockUpdateControls(true);var release=updateRelease;string staging=null;
-  try{RequireUpdateIdle();if(release==null)throw new InvalidOperationException("Select Check for updates first.");if(release.delivery!="atlas4-v2"||release.full==null)throw new InvalidDataException("This release cannot be applied yet.");if(IntegratedUpdate.Compare(release.version,shellVersion)<=0)throw new InvalidOperationException("ATLAS is already current.");
+  IsWorking=true;LockUpdateControls(true);var release=updateRelease;
+  try{RequireUpdateIdle();if(release==null)throw new InvalidOperationException("Select Check for updates first.");if(IntegratedUpdate.Compare(release.version,shellVersion)<=0)throw new InvalidOperationException("ATLAS is already current.");
    updateApplying=true;updatePercent=2;SetUpdateState("downloading","Downloading the verified package.");
-   updateCancel=new CancellationTokenSource();staging=await embeddedUpdate.StageAsync(release,Delta.VerifyUpdateStream,updateCancel.Token,delegate(string stage){BeginInvoke(new Action(delegate{SetUpdateState("downloading",stage);embeddedProgress.Style=ProgressBarStyle.Marquee;embeddedProgress.MarqueeAnimationSpeed=30;}));},delegate(long received,long total){BeginInvoke(new Action(delegate(){embeddedProgress.Style=ProgressBarStyle.Continuous;updateReceived=received;updateTotal=total;updatePercent=total>0?Math.Max(1,Math.Min(99,(int)Math.Round(95.0*received/total))):0;SetUpdateState("downloading","Downloading and verifying release package.");}));});
-   SetUpdateState("applying","Preparing the update.");var prepared=UpdateDcsIntegration(staging);managedUpdate=TrustedUpdateRunner.RelaunchStopped(delegate{RequireUpdateIdle();TrustedUpdateRunner.ApplyContainerOfflineThenVerify(root,release.full.sha256,staging,true);prepared();});Close();Application.Exit();
+   updateCancel=new CancellationTokenSource();await embeddedUpdate.Apply(release,delegate(IntegratedUpdate.Progress p){BeginInvoke(new Action(delegate{ReportUpdateProgress(p);}));},RequireUpdateIdleOffThread,UpdateDcsIntegration,updateCancel.Token);
+   root=embeddedUpdate.ActiveRoot;shellVersion=null;updateRelease=null;
   }catch(OperationCanceledException){SetUpdateState("failed","The update was cancelled. ATLAS is unchanged.");}catch(Exception e){SetUpdateState("failed","The update did not finish and was rolled back. "+e.Message);}
-  updateApplying=false;updateCancel=null;if(staging!=null)embeddedUpdate.Cleanup(staging);IsWorking=false;if(!IsDisposed)LockUpdateControls(false);
+  updateApplying=false;updateCancel=null;IsWorking=false;if(!IsDisposed)LockUpdateControls(false);
  }
  void LayoutShell(){content.Bounds=new Rectangle(270,24,Math.Max(400,ClientSize.Width-292),Math.Max(300,ClientSize.Height-64));rail.Height=ClientSize.Height;}
  void PublishShellState(){
@@ -184,7 +191,7 @@ public partial class ControlWindow : Form {
   else if(action=="save-dcs-install")SaveDcsInstallFolder(dcsInstallFolder.Text,true);
   else if(action=="save-settings")SaveSessionSettings();
   else if(action=="launch-srs-server")LaunchSrsServer();
-  else if(action=="check-install"){ShowSection(2);RunChecks();}
+  else if(action=="check-install"){ShowSection(2);CheckInstallation();}
   else if(action=="open-logs"){var path=Path.Combine(dataRoot,"runtime","logs");Directory.CreateDirectory(path);Process.Start("explorer.exe",Quote(path));}
   else if(action=="open-guide")Process.Start("notepad.exe",Quote(Path.Combine(root,"README.txt")));
   else if(action=="open-map")OpenMap();

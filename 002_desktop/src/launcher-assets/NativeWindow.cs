@@ -28,85 +28,30 @@ namespace AtlasDesktop
     readonly InstanceWorkspace workspace;
     internal event Action WorkspaceChanged;
     bool workspaceCompanion;
-    int radioPort;
-    int mapPort;
-    string voiceProvider;
     bool workspacePortAutoStart;
-    string boundProfile;
-    readonly TextBox andersenSfoUnits;
-    readonly ComboBox airspaceMode;
-    readonly ComboBox coalition;
-    readonly ComboBox sessionMode;
-    readonly NumericUpDown telemetryPort;
-    readonly TextBox dcsProfile;
-    readonly TextBox otherInstance;
-    readonly TextBox dcsInstallFolder;
-    readonly Label dcsInstallStatus;
-    string dcsInstallRoot;
-    string dcsInstallMessage;
     bool dcsInstallNeedsAttention;
     int dcsInstallRevision;
-    readonly TextBox server;
-    readonly TextBox password;
-    readonly CheckBox autoSrs;
-    readonly CheckBox rememberEam;
-    string protectedEam;
-    string protectedEamServer;
-    string protectedEamCoalition;
     int protectedEamVersion;
     bool setupMessageError;
-    string setupMessage;
     IntegratedUpdate.Release updateRelease;
     System.Threading.CancellationTokenSource updateCancel;
-    string updateStage;
-    string updateDetail;
-    string updateReadyPath;
     int updatePercent;
     long updateReceived;
     long updateTotal;
     bool updateChecking;
     bool updateApplying;
-    readonly Label updateFallback;
-    readonly Button updateButton;
-    string srsServerExecutable;
-    string srsServerState;
-    readonly TextBox output;
-    readonly Label service;
-    readonly Label telemetry;
-    readonly Label aircraft;
-    readonly Button start;
-    readonly Button stop;
-    readonly Button check;
-    readonly StartPill setupStart;
-    readonly CheckBox voice;
-    readonly CheckBox videoPlayback;
-    WebView2 videoView;
     bool videoInitializing;
     bool loadingSettings;
     bool videoConfigured;
-    readonly Label videoFallback;
-    readonly Timer timer;
     Process listener, atisListener, trainingListener, controller, helper;
     FileStream runLock;
     bool stopping;
     bool busy;
-    readonly object logLock;
-    readonly ChildJob job;
-    readonly NavigationRail rail;
-    readonly Panel pages, content;
-    readonly Panel fallbackHome;
-    readonly Panel loadingCover;
-    readonly Label pageTitle, pageSubtitle, statusBar;
     int selectedSection;
     bool shellReady, shellLoading;
     string shellPageUrl;
     string shellVersion;
-    readonly Panel[] sections;
-    readonly Button carrierSetup;
-    readonly Button openSessionButton;
-    IntegratedUpdate embeddedUpdate;
     IDisposable runtimeUpdateLease;
-    readonly IntegratedProgressBar embeddedProgress;
     bool findingDcsInstall, flySolo, soloStarting;
 
     internal bool WorkspaceUpdating { get { return updateApplying; } }
@@ -124,7 +69,7 @@ namespace AtlasDesktop
     {
         for (int i=0;i<10;i++)
         {
-            int port;
+            int port = 0;
             if (!((server.Text ?? "").Split(':')[0].Trim()=="127.0.0.1" && (server.Text ?? "").Split(':').Length>1 && int.TryParse((server.Text.Split(':')[1] ?? "").Trim(), out port) && port>0 && port<65535 && TcpAnswers(port)))
             {
                 await Task.Delay(1000);
@@ -135,7 +80,7 @@ namespace AtlasDesktop
                 if ((await BruteForceSrs.CheckAsync("127.0.0.1", port, 1200)).State!="Ready") await Task.Delay(1000);
                 else
                 {
-                    if (!File.Exists(Path.Combine(root,"enhanced_tts.py")) || TcpAnswers(port, 2500)) Start();
+                    if (!File.Exists(Path.Combine(root,"enhanced_tts.py")) || TcpAnswers(port, 2500)) await StartServices();
                     return true;
                 }
             }

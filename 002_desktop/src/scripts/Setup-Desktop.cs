@@ -21,6 +21,12 @@ namespace AtlasDesktop
 {
     public partial class ControlWindow : Form
     {
+        // The Companion access dialog these handlers work on.
+        Form dialog; CheckBox enable; Label status, instruction; PictureBox qr; TextBox invitationBox; ComboBox localAddress;
+        Button copy, browserCopy, retry, sameWifi, repairLan;
+        bool initializing, refreshing, saving, useLocal, verified; int choiceVersion; DateTime verifiedAt;
+        string browserLink = "", fingerprint = "", revision = "", saveError = "";
+        Func<string, Task> showLink; Func<Task> refresh;
         async Task RefreshCompanion() {
             if (refreshing || dialog.IsDisposed) return;
             refreshing = true;
@@ -119,7 +125,7 @@ namespace AtlasDesktop
                 }
             } finally { refreshing = false; }
         }
-        async Task LoadSettings() {
+        async Task LoadAccessSettings() {
             initializing = true;
             try {
                 Dictionary<string, object> settings = ReadCompanionSettings();

@@ -32,6 +32,36 @@ namespace AtlasDesktop {
             });
         }
 
+        // atlas-launch.py --<command> [arguments] prints one JSON object.
+        Dictionary<string, object> Json(string command, params string[] arguments) {
+            var psi = Info(Path.Combine(root, "python", "python.exe"), "-u " + Quote(Path.Combine(root, "atlas-launch.py")) + " --" + command + (arguments.Length > 0 ? " " + string.Join(" ", Array.ConvertAll(arguments, Quote)) : ""), root);
+            using (var process = Process.Start(psi)) {
+                var error = process.StandardError.ReadToEndAsync();
+                var text = process.StandardOutput.ReadToEnd().Trim();
+                process.WaitForExit();
+                if (process.ExitCode != 0 || text.Length == 0) throw new Exception(error.Result.Trim().Length > 0 ? error.Result.Trim() : "Companion settings could not be read.");
+                return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text);
+            }
+        }
+        // The same-Wi-Fi state, or null when it cannot be read (strict: the error instead).
+        Dictionary<string, object> Json(bool strict) {
+            try { return Json("companion-lan"); } catch { if (strict) throw; return null; }
+        }
+        // Text safe to show: the state's session secrets are masked.
+        static string Public(Dictionary<string, object> state, string text) {
+            if (state != null) foreach (var key in new[] { "token", "server_id" }) if (state.ContainsKey(key) && Convert.ToString(state[key]).Length > 0) text = text.Replace(Convert.ToString(state[key]), "****");
+            return text;
+        }
+        static void Conceal(Dictionary<string, object> state) { state.Remove("token"); state.Remove("server_id"); }
+        void ProcessRunOrThrow(string file, string arguments, string work = null) {
+            using (var process = Process.Start(Info(file, arguments, work ?? root))) {
+                var error = process.StandardError.ReadToEndAsync();
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0) throw new Exception(error.Result.Trim().Length > 0 ? error.Result.Trim() : "The Companion helper did not finish.");
+            }
+        }
+
         async Task RepairLan(int port) {
             var script = Path.Combine(root, "Setup-CompanionLAN.ps1");
             if (!File.Exists(script)) throw new Exception("This installation needs the Companion connection update before same-Wi-Fi repair is available.");

@@ -90,7 +90,7 @@ namespace AtlasDesktop {
     }
    } catch(Exception error) {MessageBox.Show(DialogOwner,error.Message,"Fly Solo");}
   }
-  async Task SoloPrepare(Dictionary<string,object> config){
+  internal async Task SoloPrepare(Dictionary<string,object> config){
    ControlWindow.SelectSoloProfile(config);
    if(!ControlWindow.SoloProfileFound)throw new IOException("Choose your DCS Saved Games folder first: press Browse next to \"DCS Saved Games folder\".");
    string profile=ControlWindow.SoloProfile;

@@ -100,6 +100,12 @@ namespace AtlasDesktop {
                 }catch{}
             }
         }
+        // The local SRS server needs its files: the managed copy shipped in srs\ or an installed SRS server.
+        Dictionary<string,object> DependencySnapshot(){
+            bool ready=File.Exists(Path.Combine(root,"srs","SRS-Server.exe")) || SrsServerSetup.FindExecutable(srsServerExecutable).Length>0;
+            return new Dictionary<string,object>{{"state",ready?"ready":"missing"},{"message",ready?"":"The local SRS server files are missing. Repair ATLAS, or enter your community's SRS address."}};
+        }
+        static bool IsWindows11ARM(){ return RuntimeInformation.OSArchitecture==Architecture.Arm64 && Environment.OSVersion.Version.Build>=22000; }
         static bool LocalSrsEndpoint(string endpoint){ return System.Text.RegularExpressions.Regex.IsMatch(endpoint.Trim(),@"^(?:127\.0\.0\.1|localhost):\d{1,5}$",System.Text.RegularExpressions.RegexOptions.IgnoreCase); }
         async Task EnsureLocalSrs(){
             if(!autoSrs.Checked || !LocalSrsEndpoint(server.Text))return;
