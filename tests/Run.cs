@@ -1,0 +1,49 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+// Starts the built programs as a user would, under Mono, with the stand-ins from stubs/.
+static class Run
+{
+    internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+    internal static string Repo { get { var dir = new DirectoryInfo(Bin); while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent; return dir.FullName; } }
+
+    internal static Process Program(string exe, string arguments, string browserLog)
+    {
+        var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false, RedirectStandardError = true };
+        info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Repo, "stubs", "browser", "browser.so");
+        info.EnvironmentVariables["ATLAS_BROWSER_LOG"] = browserLog;
+        return Process.Start(info);
+    }
+
+    internal static bool Until(Func<bool> done, int seconds)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; Thread.Sleep(100)) if (done()) return true;
+        return done();
+    }
+
+    // Waits for a window titled so (a program's message box) and presses its button; false when none shows.
+    internal static bool Dismiss(string title, int seconds)
+    {
+        string window = "";
+        if (!Until(() => (window = Tool("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Trim()) != "", seconds)) return false;
+        Tool("xdotool", "windowfocus --sync " + window.Split('\n')[0] + " key Return");
+        return true;
+    }
+
+    internal static bool Ended(int pid, int seconds)
+    {
+        return Until(() => { try { return Process.GetProcessById(pid).HasExited; } catch (ArgumentException) { return true; } }, seconds);
+    }
+
+    internal static string Tool(string name, string arguments)
+    {
+        using (var tool = Process.Start(new ProcessStartInfo(name, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+        {
+            string output = tool.StandardOutput.ReadToEnd();
+            tool.WaitForExit();
+            return output;
+        }
+    }
+}
