@@ -42,7 +42,7 @@ internal sealed class IntegratedUpdate {
         if (string.IsNullOrEmpty(name) || name.Contains("\\") || name.Contains(":") || name.StartsWith("/") || name.IndexOfAny(new[] { (char)0, '*', '?', '<', '>', '|', '"' }) >= 0 || name.Any(c => c < 0x20)) throw new InvalidDataException("Invalid update file path.");
         foreach (var part in name.Split('/')) if (part == "" || part == "." || part == ".." || part.EndsWith(".") || part.EndsWith(" ") || Regex.IsMatch(part, @"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(\.|$)", RegexOptions.IgnoreCase)) throw new InvalidDataException("Invalid update file path.");
         var full = Path.GetFullPath(Path.Combine(root, name.Replace('/', Path.DirectorySeparatorChar)));
-        if (!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Update file escaped its application folder.");
+        if (!full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Update file escaped its application folder.");
         if (checkFiles) PlainDirectory(full);
         return full;
     }
@@ -251,7 +251,7 @@ internal sealed class IntegratedUpdate {
         var saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Saved Games").TrimEnd('\\') + "\\";
         bool dcs = full.StartsWith(saved, StringComparison.OrdinalIgnoreCase) && new[] { "Scripts\\ATLAS\\mission_snapshot.lua", "Scripts\\Hooks\\atlas_server_hook.lua", "Scripts\\ATLAS\\telemetry_targets.lua", "Scripts\\ATLAS\\atlas_export.lua" }.Any(s => full.EndsWith("\\" + s, StringComparison.OrdinalIgnoreCase));
         bool bridge = Product == "radio" && full.Equals(Path.Combine(BaseRoot, "bridge-runtime.txt"), StringComparison.OrdinalIgnoreCase);
-        if (!dcs && !bridge && !(fixture && full.StartsWith(BaseRoot + "\\", StringComparison.OrdinalIgnoreCase))) throw new InvalidDataException("Unrecognized DCS integration destination.");
+        if (!dcs && !bridge && !(fixture && full.StartsWith(BaseRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))) throw new InvalidDataException("Unrecognized DCS integration destination.");
     }
     private void RestoreJournal(Journal entry) {
         foreach (var item in entry.before) { ValidateIntegrationPath(item.Key); PlainDirectory(item.Key); var before = item.Value == null ? null : Convert.FromBase64String(item.Value); if (File.Exists(item.Key)) { var current = Hash(item.Key); if (current != entry.after[item.Key] && (before == null || current != Digest(before))) throw new IOException("An integration file was edited after the interrupted update. Its recovery backup was preserved."); } if (before == null) { if (File.Exists(item.Key)) File.Delete(item.Key); } else Atomic(item.Key, Utf8.GetString(before)); }
