@@ -66,9 +66,10 @@ namespace AtlasDesktop
             var values = new Dictionary<string, string> { { "COALITION_AUDIO_SECURITY", NormalizeMode(mode) == "SINGLE_PLAYER" ? "False" : "True" }, { "SPECTATORS_AUDIO_DISABLED", "False" }, { "EXTERNAL_AWACS_MODE", "True" } };
             foreach (var pair in values)
             {
-                var line = new Regex(@"(?m)^\s*" + pair.Key + @"\s*=.*?(\r?)$");
+                var line = new Regex(@"(?m)^[ \t]*" + pair.Key + @"[ \t]*=.*?(\r?)$");
+                var section = new Regex(@"(?m)^\[General Settings\][ \t]*\r?\n");
                 if (line.IsMatch(text)) text = line.Replace(text, pair.Key + "=" + pair.Value + "$1");
-                else if (text.Contains("[General Settings]")) text = text.Replace("[General Settings]\r\n", "[General Settings]\r\n" + pair.Key + "=" + pair.Value + "\r\n");
+                else if (section.IsMatch(text)) text = section.Replace(text, match => match.Value + pair.Key + "=" + pair.Value + "\r\n", 1);
                 else text = "[General Settings]\r\n" + pair.Key + "=" + pair.Value + "\r\n" + text;
             }
             IntegratedUpdate.Atomic(Path.GetFullPath(config), text);
