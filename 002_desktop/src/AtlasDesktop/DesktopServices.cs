@@ -286,22 +286,4 @@ namespace AtlasDesktop
 
         internal static bool VerifyRemote(string origin, string token, string serverId) { return Verify(origin, token, serverId); }
     }
-
-    // Audio devices for the Fly Solo dialog, through NAudio's winmm wrappers.
-    internal static class WaveIn
-    {
-        internal static int DeviceCount { get { return NAudio.Wave.WaveInEvent.DeviceCount; } }
-        internal static NAudio.Wave.WaveInCapabilities GetCapabilities(int device) { return NAudio.Wave.WaveInEvent.GetCapabilities(device); }
-    }
-
-    internal static class WaveOut
-    {
-        internal static int DeviceCount { get { return NAudio.Wave.WaveInterop.waveOutGetNumDevs(); } }
-        internal static NAudio.Wave.WaveOutCapabilities GetCapabilities(int device)
-        {
-            NAudio.Wave.WaveOutCapabilities capabilities;
-            NAudio.MmException.Try(NAudio.Wave.WaveInterop.waveOutGetDevCaps((IntPtr)device, out capabilities, Marshal.SizeOf(typeof(NAudio.Wave.WaveOutCapabilities))), "waveOutGetDevCaps");
-            return capabilities;
-        }
-    }
 }

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using NAudio.Wave;
 
 namespace AtlasDesktop {
     public partial class ControlWindow : Form {
