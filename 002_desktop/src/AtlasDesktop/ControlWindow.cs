@@ -189,6 +189,7 @@ namespace AtlasDesktop
             AddSetting(airportsCard, "Airspace rules", airspaceMode);
             AddSetting(airportsCard, "Andersen SFO mission slots", andersenSfoUnits);
             airportsCard.Controls.Add(Copy("Realistic: published classes at eight reviewed airports. Other airports retain Class D. Military overhead remains the player default where permitted.", 10F, ForeColor, 76));
+            StyleButton(carrierSetup, "Carrier operations"); carrierSetup.Click += delegate { OpenCarrierSetup(); }; airportsCard.Controls.Add(carrierSetup);
             airspaceMode.SelectedIndexChanged += delegate { if (!loadingSettings) { PublishShellState(); } };
             server.Text = "127.0.0.1:5002"; password.UseSystemPasswordChar = true;
             AddSetting(radioCard, "SRS server address (host:port)", server); AddSetting(radioCard, "EAM password (optional)", password);
@@ -256,7 +257,7 @@ namespace AtlasDesktop
             check.Click += async delegate { await CheckInstallation(); };
             start.Click += StartSessionClicked; stop.Click += StopSessionClicked;
             timer.Interval = 1000; timer.Tick += delegate {
-                if (flySolo && controller != null && controller.HasExited) { StopServices("Fly Solo stopped â€” see System logs"); return; }
+                if (flySolo && controller != null && controller.HasExited) { StopServices("Fly Solo stopped — see System logs"); return; }
                 if (!stopping && controller != null && listener != null && atisListener != null && (controller.HasExited || listener.HasExited || atisListener.HasExited || (trainingListener != null && trainingListener.HasExited && trainingListener.ExitCode != 0)))
                     StopServices("A component exited — see System logs"); }; timer.Start();
             timer.Tick += delegate { PublishShellState(); };

@@ -99,7 +99,7 @@ public partial class ControlWindow : Form {
   catch(Exception e){SetUpdateState("failed","Update check failed. ATLAS is unchanged.");}
   finally{IsWorking=false;LockUpdateControls(false);}
  }
- bool IsWorking;string checkResult="",streamMemory="",shellHost,from,to;bool streamMonitorActive;Action lc;
+ bool IsWorking;string checkResult="",streamMemory="",shellHost,from;bool streamMonitorActive;
  void LockUpdateControls(bool locked){updateButton.Enabled=!locked&&updateStage!="checking"&&updateStage!="applying"&&updateStage!="verifying";}
  static Tuple<string,int> RunCheckStatic(string root,string dataRoot){
   var info=new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,"WindowsPowerShell","v1.0","powershell.exe"),"-NoProfile -ExecutionPolicy Bypass -File "+Quote(Path.Combine(root,"Test-ATLAS.ps1"))){WorkingDirectory=root,UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};
@@ -147,7 +147,7 @@ public partial class ControlWindow : Form {
   var failed=setupMessageError||service.Text=="Start failed"||service.Text.StartsWith("A component exited");
   if(stop.Enabled&&!busy&&!running)failed=true;
   var feedback=LauncherRuntimeFeedback.Evaluate(running,busy&&!updateApplying,failed,service.Text=="Stopped",telemetry.Text=="Telemetry: receiving",failed&&!setupMessageError?service.Text:setupMessage);
-  airspaceMode.Enabled=!WorkspaceActive&&!busy;andersenSfoUnits.Enabled=!WorkspaceActive&&!busy;if(lc!=null)lc();
+  airspaceMode.Enabled=!WorkspaceActive&&!busy;andersenSfoUnits.Enabled=!WorkspaceActive&&!busy;if(WorkspaceChanged!=null)WorkspaceChanged();
   if(!shellReady||videoView.CoreWebView2==null||IsDisposed)return;
   if(shellVersion==null){shellVersion="";try{var b=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(root,"BUILD.json")));shellVersion=Convert.ToString(b["version"]);}catch{}}
   videoView.CoreWebView2.PostWebMessageAsJson(new JavaScriptSerializer().Serialize(new{section=selectedSection,workspace=workspace!=null,video=workspace==null&&videoPlayback.Checked,serverOnline=stop.Enabled,busy=(busy||updateApplying||(workspace!=null&&workspace.Updating)),session=instanceName+" / "+coalition.Text+" · "+service.Text,telemetry=telemetry.Text,aircraft=aircraft.Text,version=shellVersion,
@@ -217,16 +217,17 @@ public partial class ControlWindow : Form {
   using(var hash=SHA256.Create())return "atlas-ui-"+BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(value))).Replace("-","").ToLowerInvariant().Substring(0,16)+".local";
  }
  async void InitializeVideo(){
-  shellHost=UiHost(root);from=Path.Combine(root,"ui");to=Path.Combine(dataRoot,"ui");
+  from=Path.Combine(root,"ui");
   try{if(new[]{"video.html","video.css","video.js","server-setup.css","server-setup.js","companion-maps.js","brand-icons/icons.css"}.Any(name=>!File.Exists(Path.Combine(from,name)))){throw new FileNotFoundException("ATLAS Player interface files are missing.",Path.Combine(from,"video.html"));}
+   shellHost=UiHost(root);shellPageUrl="https://"+shellHost+"/video.html";
    var environment=await CoreWebView2Environment.CreateAsync(null,Path.Combine(dataRoot,"webview2"));
    await videoView.EnsureCoreWebView2Async(environment);
    videoView.DefaultBackgroundColor=Color.FromArgb(7,13,21);
    var settings=videoView.CoreWebView2.Settings;settings.AreDefaultContextMenusEnabled=false;settings.AreBrowserAcceleratorKeysEnabled=false;settings.IsStatusBarEnabled=false;settings.IsZoomControlEnabled=false;settings.AreDevToolsEnabled=false;
-   videoView.CoreWebView2.SetVirtualHostNameToFolderMapping(shellHost,to,CoreWebView2HostResourceAccessKind.Allow);
-   videoView.CoreWebView2.WebMessageReceived+=delegate(object sender,CoreWebView2WebMessageReceivedEventArgs e){try{ShellAction(e.TryGetWebMessageAsString());}catch{ShellAction(e.WebMessageAsJson);}};
-   shellReady=true;videoView.Source=new Uri("https://"+shellHost+"/video.html");
-  }catch(Exception error){Log("Shell interface failed to load: "+error.Message);}
+   videoView.CoreWebView2.SetVirtualHostNameToFolderMapping(shellHost,from,CoreWebView2HostResourceAccessKind.Allow);
+   videoView.CoreWebView2.WebMessageReceived+=ShellMessageReceived;videoView.CoreWebView2.NavigationCompleted+=ShellNavigated;videoView.CoreWebView2.NavigationStarting+=RestrictNavigation;videoView.CoreWebView2.NewWindowRequested+=BlockNewWindow;videoView.CoreWebView2.PermissionRequested+=DenyPermission;
+   shellReady=true;videoView.Source=new Uri(shellPageUrl);
+  }catch(Exception error){Log("Shell interface failed to load: "+error.Message);shellLoading=false;loadingCover.Visible=false;fallbackHome.Visible=true;ShowSection(selectedSection);}
  }
  void SetVideoPlayback(bool enabled){
   PublishShellState();

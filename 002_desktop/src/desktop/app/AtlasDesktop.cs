@@ -27,7 +27,7 @@ namespace AtlasDesktop {
    try {
     var config=File.Exists(cfg)?ser.Deserialize<Dictionary<string,object>>(File.ReadAllText(cfg)):new Dictionary<string,object>();
     string[] binds=config.ContainsKey("bindings")?ser.ConvertToType<string[]>(config["bindings"]):new[]{"Key 163","Key 165"};if(binds.Length==2)binds=binds.Concat(new[]{"Key 161"}).ToArray();
-    using(var dialog=new Form{Text="Fly Solo Â· ATLAS Radio",Size=new Size(780,760),MinimumSize=new Size(650,620),BackColor=Color.FromArgb(247,245,239),ForeColor=Color.FromArgb(38,38,34),StartPosition=FormStartPosition.CenterParent,Font=new Font("Segoe UI",10)}){
+    using(var dialog=new Form{Text="Fly Solo · ATLAS Radio",Size=new Size(780,760),MinimumSize=new Size(650,620),BackColor=Color.FromArgb(247,245,239),ForeColor=Color.FromArgb(38,38,34),StartPosition=FormStartPosition.CenterParent,Font=new Font("Segoe UI",10)}){
     var layout=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,AutoScroll=true,Padding=new Padding(28)};
     layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,32));layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,68));dialog.Controls.Add(layout);
     Action<string,Control> add=(l,c)=>{var label=new Label{Text=l,ForeColor=Color.FromArgb(95,95,85),Font=new Font("Segoe UI",8.5f,FontStyle.Bold),Dock=DockStyle.Top,Height=24};layout.Controls.Add(label,0,layout.RowCount);layout.Controls.Add(c,1,layout.RowCount);layout.SetColumnSpan(c,layout.ColumnCount);layout.RowCount+=1;};
@@ -136,10 +136,14 @@ namespace AtlasDesktop {
     }
     return;
    }
-   var control=new ControlWindow("default",null);
+   var control=args.Length==2&&(args[0]=="--self-test-jtac"||args[0]=="--self-test")?new ControlWindow("default",null):null;
    if(args.Length==2&&args[0]=="--self-test-jtac"){control.JtacSelfTest(args[1]);control.Dispose();return;}
    if(args.Length==2&&args[0]=="--self-test"){control.SelfTest(args[1]);control.Dispose();return;}
-   Application.Run(control);} catch(Exception ex) {
+   string id=InstanceStore.Valid(args[0])?args[0]:"default";
+   using(var center=new Mutex(true,"Local\\ATLAS-ControlCenter-"+WorkspaceActivation.Identity,out bool first)){
+    if(!first&&WorkspaceActivation.Forward(id))return;
+    using(var workspace=new InstanceWorkspace(id)){WorkspaceActivation.Listen(workspace);Application.Run(workspace);}
+   }} catch(Exception ex) {
    if(args.Length==1 && args[0]=="--verify-private-ifr"){Console.Error.WriteLine(ex.Message);Environment.ExitCode=2;return;}
    if(args.Length==2 && (args[0]=="--self-test" || args[0]=="--self-test-cloud-settings" || args[0]=="--self-test-jtac" || args[0]=="--self-test-workspace" || args[0]=="--self-test-workspace-web" || args[0]=="--self-test-airports" || args[0]=="--self-test-radio-advertisement" || args[0]=="--self-test-launcher-polish" || args[0]=="--self-test-server-groups"))File.WriteAllText(args[1]+".error.txt",ex.ToString());
    else MessageBox.Show(ex.Message,"ATLAS",MessageBoxButtons.OK,MessageBoxIcon.Error);Environment.ExitCode=1;

@@ -275,11 +275,11 @@ namespace AtlasDesktop {
                 string targetFile=Path.Combine(scripts,"telemetry-targets.json");
                 if(boundProfile.Length>0 && !String.Equals(boundProfile,profile,StringComparison.OrdinalIgnoreCase)){
                     string oldTargets=Path.Combine(boundProfile,"Scripts","ATLAS","telemetry-targets.json");
-                    if(File.Exists(oldTargets)){var oldValue=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(oldTargets));((Dictionary<string,object>)oldValue["instances"]).Remove("fly-solo");string tmp=oldTargets+".tmp";File.WriteAllText(tmp,new JavaScriptSerializer().Serialize(oldValue));File.Replace(tmp,oldTargets,null);}
+                    if(File.Exists(oldTargets)){var oldValue=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(oldTargets));((Dictionary<string,object>)oldValue["instances"]).Remove(instanceName);string tmp=oldTargets+".tmp";File.WriteAllText(tmp,new JavaScriptSerializer().Serialize(oldValue));File.Replace(tmp,oldTargets,null);}
                 }
                 var targets=File.Exists(targetFile)?new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(targetFile)):new Dictionary<string,object>();
                 var instances=targets.ContainsKey("instances")?(Dictionary<string,object>)targets["instances"]:new Dictionary<string,object>();
-                instances["fly-solo"]=(int)telemetryPort.Value; targets["instances"]=instances;
+                instances[instanceName]=(int)telemetryPort.Value; targets["instances"]=instances;
                 if(instances.Values.Select(Convert.ToInt32).Distinct().Count()>32)throw new System.IO.IOException("This DCS profile already has 32 telemetry destinations.");
                 object oldWorkers;var workers=targets.TryGetValue("coalition_workers",out oldWorkers)?oldWorkers as Dictionary<string,object>:null;if(workers==null)workers=new Dictionary<string,object>();
                 if(new InstanceStore(baseDataRoot).IsPeer(instanceName))workers[instanceName]=coalition.Text=="RED"?1:2;else workers.Remove(instanceName);
