@@ -4,7 +4,7 @@ using System.IO;
 using System.Net;
 using Xunit;
 
-// Job 1: PilotLogbook.exe starts the pilot backend, opens the pilot page in the browser and ends the backend with it.
+// Job 1: PilotLogbook.exe starts the pilot backend, opens the pilot page in the browser, keeps a tray icon and ends the backend when closed.
 public class PilotLogbookTests : IDisposable
 {
     static readonly string Share = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ATLAS-Fly-Solo");
@@ -18,9 +18,10 @@ public class PilotLogbookTests : IDisposable
     }
 
     [Fact]
-    public void OpensThePilotPageAndEndsTheBackendWithIt()
+    public void OpensThePilotPageAndCloseLogbookEndsTheBackend()
     {
         string log = Path.Combine(temp, "browser.log"), state = Path.Combine(Share, "runtime", "state", "companion-connection.json");
+        using (var tray = Run.Tray())
         using (var logbook = Run.Program(Path.Combine(Run.Bin, "PilotLogbook.exe"), "", log))
         {
             int backend = 0;
@@ -33,9 +34,11 @@ public class PilotLogbookTests : IDisposable
                 Assert.Equal(logbook.Id, Convert.ToInt32(connection["parent"]));
                 backend = Convert.ToInt32(connection["pid"]);
                 using (var client = new WebClient()) Assert.Contains("Pilot Logbook", client.DownloadString(url));
-                Assert.False(logbook.HasExited);
+                Run.TrayMenu(2);
+                Assert.True(logbook.WaitForExit(10000), "Close logbook did not close it");
+                Assert.Equal(0, logbook.ExitCode);
             }
-            finally { if (!logbook.HasExited) logbook.Kill(); }
+            finally { if (!logbook.HasExited) logbook.Kill(); tray.Kill(); }
             Assert.True(Run.Ended(backend, 10), "the backend outlived the logbook");
         }
     }

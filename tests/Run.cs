@@ -32,6 +32,22 @@ static class Run
         return true;
     }
 
+    // A system tray along the top left of the display, where tray icons show (Xvfb has none of its own).
+    internal static Process Tray()
+    {
+        var tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align left --widthtype pixel --width 200 --height 32") { UseShellExecute = false, RedirectStandardError = true });
+        Thread.Sleep(1000);
+        return tray;
+    }
+
+    // Right-clicks the first tray icon and clicks the item of its menu at that row.
+    internal static void TrayMenu(int row)
+    {
+        Tool("xdotool", "mousemove 13 13 click 3");
+        Thread.Sleep(1000);
+        Tool("xdotool", "mousemove 100 " + (13 + 22 * row) + " click 1");
+    }
+
     internal static bool Ended(int pid, int seconds)
     {
         return Until(() => { try { return Process.GetProcessById(pid).HasExited; } catch (ArgumentException) { return true; } }, seconds);
