@@ -19,7 +19,7 @@ Inputs (what a test or a try feeds; nothing in the product sends them):
 Data: atlas-data.json beside this file (one theatre: airports, runways, taxiways, fixes, airways, SIDs/STARs, map
 packs). Charts and map tiles are PNGs drawn from it. Notes, filed plans and map choices live in memory.
 """
-import argparse, hashlib, http.server, json, math, os, re, secrets, socket, struct, threading, time, urllib.parse, zlib
+import argparse, hashlib, html, http.server, json, math, os, re, secrets, socket, struct, threading, time, urllib.parse, zlib
 
 args = argparse.ArgumentParser()
 args.add_argument("--mode", default="solo")
@@ -366,7 +366,7 @@ def chart_list():
 
 
 def bounds_of(points, margin):
-    return [[min(p[0] for p in points) - margin, min(p[1] for p in points) - margin], [max(p[0] for p in points) + margin, max(p[1] for p in points) + margin]]
+    return [[round(min(p[i] for p in points) - margin, 4) for i in (0, 1)], [round(max(p[i] for p in points) + margin, 4) for i in (0, 1)]]
 
 
 def surface(a):
@@ -382,7 +382,7 @@ def chart(chart_id):
     south_west, north_east = surface(a)["bounds"] if a else bounds_of([where(x) for x in list(FIXES.values()) + list(AIRPORTS.values())], .08)
     cos = math.cos(math.radians((south_west[0] + north_east[0]) / 2))
     scale = min(460 / ((north_east[1] - south_west[1]) * cos), 460 / (north_east[0] - south_west[0]))
-    def at(p): return (26 + (p[1] - south_west[1]) * cos * scale, 486 - (p[0] - south_west[0]) * scale)
+    def at(p): return (256 + (p[1] - (south_west[1] + north_east[1]) / 2) * cos * scale, 256 - (p[0] - (south_west[0] + north_east[0]) / 2) * scale)
     canvas = Canvas(512, 512, (255, 255, 255))
     if a is None: draw_theatre(canvas, at, scale); return canvas.png()
     for t in a.get("taxiways", []):
@@ -468,7 +468,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         url = urllib.parse.urlsplit(self.path)
         query = urllib.parse.parse_qs(url.query)
         if url.path == "/vr" and query.get("key", [""])[0] == VR_KEY and store["membership"]:
-            return self.send(200, ("<!doctype html><meta charset='utf-8'><meta http-equiv='refresh' content='2'><title>ATLAS VR kneeboard</title><pre>%s</pre>" % json.dumps(companion_state(), indent=1)).encode(), "text/html; charset=utf-8")
+            return self.send(200, ("<!doctype html><meta charset='utf-8'><meta http-equiv='refresh' content='2'><title>ATLAS VR kneeboard</title><pre>%s</pre>" % html.escape(json.dumps(companion_state(), indent=1))).encode(), "text/html; charset=utf-8")
         if not self.authorised(query): return self.send(401, {"error": "Missing or wrong key."})
         if url.path == "/" and method == "GET": return self.send(200, PILOT_PAGE, "text/html; charset=utf-8")
         try:
