@@ -63,9 +63,6 @@ def point(x, kind): return {"id": x["ident"], "ident": x["ident"], "name": x["na
 def runways(a): return [label for r in a["runways"] for label in r["labels"]]
 
 
-def threshold(a, label): return next(r["ends"][r["labels"].index(label)] for r in a["runways"] if label in r["labels"])
-
-
 # The planning catalogue, built once from the data file.
 PROCEDURES = {p["id"]: dict(p, transition="", provenance="ATLAS simulation", source="ATLAS stand-in data", chart_runway=p["runway"],
                             legs=[dict(l, position=list(where(FIXES[l["name"]]))) if l["name"] in FIXES else l for l in p["legs"]])
@@ -145,9 +142,10 @@ def connect_airway(body):
     if not sid or not star or sid["kind"] != "SID" or star["kind"] != "STAR": raise Refused("Choose a SID and a STAR from the catalogue.")
     edges = along(body.get("airway"), fixed(sid)[-1], fixed(star)[0])
     if edges is None: raise Refused("%s does not lead from %s to %s." % (body.get("airway"), fixed(sid)[-1], fixed(star)[0]), 404)
-    fixes = [fixed(sid)[-1]] + [e["to"] for e in edges] if edges else [fixed(sid)[-1], fixed(star)[0]]
+    if not edges: raise Refused("The SID and STAR meet at %s; no airway is needed." % fixed(star)[0])
+    fixes = [fixed(sid)[-1]] + [e["to"] for e in edges]
     return {"waypoints": [point(FIXES[f], FIXES[f]["kind"]) for f in fixes], "edge_ids": [e["id"] for e in edges], "distance_nm": round(sum(e["distance_nm"] for e in edges), 1),
-            "note": "%s from %s to %s, lower limit %s. Planned, not cleared." % (body["airway"], fixes[0], fixes[-1], lower(edges[0]) if edges else "none")}
+            "note": "%s from %s to %s, lower limit %s. Planned, not cleared." % (body["airway"], fixes[0], fixes[-1], lower(edges[0]))}
 
 
 def whole(details, key, label, low, high):
@@ -199,7 +197,7 @@ def file_plan(plan):
         squawk = "%04o" % (0o4000 + store["filings"] % 0o1000)
         message = ("Filed with ATLAS: %s · %.0f NM · squawk %s. Planned, not cleared: request your IFR clearance by radio." % (names, distance, squawk)) if rules == "IFR" else \
             "VFR route noted: %s · %.0f NM. Notify ATC by radio." % (names, distance)
-        store["filed"] = {"rules": rules, "origin": origin["ident"], "destination": destination["ident"], "runways": (sid or {}).get("runway", plan.get("departure_runway")), "arrival": (star or {}).get("runway", plan.get("arrival_runway")),
+        store["filed"] = {"rules": rules, "origin": origin["ident"], "destination": destination["ident"], "runway": (sid or {}).get("runway", plan.get("departure_runway")), "arrival": (star or {}).get("runway", plan.get("arrival_runway")),
                           "altitude": altitude, "squawk": squawk if rules == "IFR" else "", "message": message, "route": [{"name": n, "latitude": p[0], "longitude": p[1]} for n, p in route]}
     return {"status": "FILED", "message": message}
 
@@ -227,7 +225,8 @@ def on_ground(frame, field):
 
 
 def receive(frame, now):
-    if not all(isinstance(frame.get(k), (int, float)) for k in ("latitude", "longitude")) or abs(frame["latitude"]) > 90 or abs(frame["longitude"]) > 180: return
+    if not all(isinstance(frame.get(k, 0), (int, float)) for k in ("latitude", "longitude", "altitude_m", "heading_deg", "ground_speed_mps")) or "latitude" not in frame or "longitude" not in frame: return
+    if abs(frame["latitude"]) > 90 or abs(frame["longitude"]) > 180: return
     frame = dict({"session": "solo", "id": "1", "unit": "", "model": "", "altitude_m": 0, "heading_deg": 0, "ground_speed_mps": 0, "terrain": THEATRE}, **frame)
     frame["t"] = now
     field = nearest(where(frame), 15)
@@ -270,12 +269,12 @@ def companion_state():
     ground, speed = on_ground(frame, field), frame["ground_speed_mps"]
     phase = ("PARKED" if speed < 1 else "TAXIING" if speed < 25 else "ROLLING") if ground else "AIRBORNE"
     callsign = frame.get("callsign") or frame["unit"] or "ATLAS"
-    procedure, taxi, guidance, text = {"state": phase, "airport": "", "comms": [], "surface_route": {}, "taxi_readback_accepted": False}, None, {"cue_ready": False}, ""
+    procedure, guidance, text = {"state": phase, "airport": "", "comms": [], "surface_route": {}, "taxi_readback_accepted": False}, {"cue_ready": False}, ""
     station, frequency, next_facility, next_frequency = CONTROL["name"], CONTROL["frequency_hz"], "", None
     if field:
         wind = frame.get("wind_from_deg")
-        runway = filed["runways"] if filed and filed["origin"] == field["ident"] else filed["arrival"] if filed and filed["destination"] == field["ident"] else \
-            min(runways(field), key=lambda r: abs((int(r[:2]) * 10 - wind + 180) % 360 - 180)) if isinstance(wind, (int, float)) else runways(field)[0]
+        planned = filed and (filed["runway"] if filed["origin"] == field["ident"] else filed["arrival"] if filed["destination"] == field["ident"] else "")
+        runway = planned or (min(runways(field), key=lambda r: abs((int(r[:2]) * 10 - wind + 180) % 360 - 180)) if isinstance(wind, (int, float)) else runways(field)[0])
         station, frequency = comm(field, "Ground" if ground else "Tower")
         next_facility, next_frequency = comm(field, "Tower") if ground and comm(field, "Tower")[0] != station else (CONTROL["name"], CONTROL["frequency_hz"])
         procedure.update(airport=field["ident"], runway=runway, station=station)
@@ -283,8 +282,7 @@ def companion_state():
         if hold and phase in ("PARKED", "TAXIING") and flight and flight["origin"] == field["ident"] and not flight["operations"]:
             p = where(frame)
             start = min(range(len(hold["path"])), key=lambda i: nm(p, hold["path"][i]))
-            taxi = {"points": [list(p)] + hold["path"][start:], "taxiways": hold["taxiways"], "holding_point": hold["name"]}
-            procedure["surface_route"] = taxi
+            procedure["surface_route"] = {"points": [list(p)] + hold["path"][start:], "taxiways": hold["taxiways"], "holding_point": hold["name"]}
             text = "%s, %s, runway %s, taxi to holding point %s via %s, hold short of runway %s." % (callsign, station, runway, hold["name"], ", ".join(hold["taxiways"]), runway)
             guidance = {"cue_ready": True, "suggestion": "Taxi to holding point %s via %s, hold short of runway %s, %s." % (hold["name"], ", ".join(hold["taxiways"]), runway, callsign)}
         elif ground: text = "%s, %s, runway %s in use." % (callsign, station, runway)
