@@ -82,7 +82,7 @@ namespace AtlasCompanion
             actions.Controls.Add(Secondary(Button("Back to map",delegate{planningTabs.SelectedIndex=1;})));
             actions.Controls.Add(Secondary(Button("Save plan…",delegate{SavePlan();})));
             actions.Controls.Add(Secondary(Button("Open plan…",delegate{OpenPlan();RefreshFlightSheet();})));
-            export.Text="Export DTC…"; export.AutoSize=true; export.BackColor=SystemColors.Control;
+            export.Text="Export DTC…"; export.AutoSize=true; export.BackColor=SystemColors.Control; export.Click+=ExportClicked;
             actions.Controls.Add(export);button("",actions);
             planSummary.AutoSize=true; button("",planSummary);
             sheetCount.ValueChanged+=delegate{ClearPlanValidation();};
@@ -263,9 +263,9 @@ namespace AtlasCompanion
                 }
                 ChangePlanMap();
             };
-            planFrom.SelectedIndexChanged+=delegate{if(!planChanging){PlannerEndpointsChanged();RefreshProcedureAirport(true);RenderPlan(-1);RefreshRouteSuggestion();}};
-            planTo.SelectedIndexChanged+=delegate{if(!planChanging){PlannerEndpointsChanged();RefreshProcedureAirport(false);RenderPlan(-1);RefreshRouteSuggestion();}};
-            planAircraft.SelectedIndexChanged+=delegate{RenderPlan(-1);RefreshRouteSuggestion();};
+            planFrom.SelectedIndexChanged+=delegate{if(!planChanging){PlannerEndpointsChanged();RefreshProcedureAirport(true);RenderPlan(-1);SuggestRouteAsync();}};
+            planTo.SelectedIndexChanged+=delegate{if(!planChanging){PlannerEndpointsChanged();RefreshProcedureAirport(false);RenderPlan(-1);SuggestRouteAsync();}};
+            planAircraft.SelectedIndexChanged+=delegate{RenderPlan(-1);SuggestRouteAsync();};
             planGrid.CellDoubleClick+=delegate(object sender,DataGridViewCellEventArgs e){
                 if(e.RowIndex>=0)EditPlanPoint(true);
             };

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace AtlasCompanion {
-  internal sealed partial class Window : Form {
+  internal sealed partial class Window : Form { sealed partial class FormationContext {
     private static async Task<object> ChooseSharedFlightPlan(Form owner, Client client) {
       Dictionary<string, object> options = await client.Json("/api/companion/flight-options", new Dictionary<string, object>());
       using (Form dialog = new Form { Text = "Share route with flight", Size = new Size(470, 230), StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, BackColor = Brand.Paper, Font = Brand.BodyFont(11) }) {
@@ -68,14 +68,14 @@ namespace AtlasCompanion {
       }
     }
 
-    private static async Task<object> Refresh(Window window, object request, bool background) {
+    private static async Task<object> Refresh(FormationContext window, object request, bool background) {
       if (window.busy || window.dialog.IsDisposed) { return null; }
       window.busy = true; window.enabled();
       if (!background) { window.notice.Text = "Contacting the ATLAS host…"; }
       try {
         Dictionary<string, object> rows = await window.client.Json("/api/companion/flights", request);
         if (window.dialog.IsDisposed) { return null; }
-        window.account.Visible = false;
+        window.accountButton.Visible = false;
         if (Data.Get(rows, "plan") != null) { return Data.Get(rows, "plan"); }
         string selectedId = Data.Str(window.selected(), "id");
         window.mine = Data.Get(rows, "mine"); window.online = true;
@@ -109,7 +109,7 @@ namespace AtlasCompanion {
       } catch (FlightSignInException error) {
         if (window.dialog.IsDisposed) { return null; }
         window.online = false; window.mine = null; window.leader = false; window.list.Items.Clear(); window.slots.Items.Clear();
-        window.account.Visible = window.signIn != null; window.notice.Text = error.Message;
+        window.accountButton.Visible = window.signIn != null; window.notice.Text = error.Message;
       } catch (Exception error) {
         if (window.dialog.IsDisposed) { return null; }
         window.online = false; window.notice.Text = error is PlanRequestException || error is AccessException ? error.Message : "Could not reach the multiplayer ATLAS host.";
@@ -130,7 +130,7 @@ namespace AtlasCompanion {
         object plan = currentPlan != null ? currentPlan() : await ChooseSharedFlightPlan(dialog, client);
         if (plan == null || dialog.IsDisposed) { return; }
         await call(new { action = "publish_plan", plan }, false);
-      } catch (ArgumentException error) { notice.Text = error.Message; } catch (FlightSignInException error) { notice.Text = error.Message; account.Visible = signIn != null; } catch (IOException error) { notice.Text = error.Message; } finally { if (!dialog.IsDisposed) { enabled(); } }
+      } catch (ArgumentException error) { notice.Text = error.Message; } catch (FlightSignInException error) { notice.Text = error.Message; accountButton.Visible = signIn != null; } catch (IOException error) { notice.Text = error.Message; } finally { if (!dialog.IsDisposed) { enabled(); } }
     }
     private async void ViewPlan() {
       object sharedPlan = await call(new { action = "brief" }, false);
@@ -169,5 +169,5 @@ namespace AtlasCompanion {
       await call(new { action = "list" }, false);
       if (!dialog.IsDisposed) { refreshTimer.Start(); }
     }
-  }
+  } }
 }

@@ -75,6 +75,8 @@ internal sealed class AirportLayouts : IDisposable {
 internal class MapCanvas : Control {
  Point drag;
  bool dragging;internal View Flight=new View();internal bool Follow=true,TaxiMode,PlanningMode;internal object Diagram;internal object[] Geography=new object[0];double lat=42,lon=42,scale=60;internal OfflineBackground Background;internal AirportLayouts Layouts;string lastAirportFocus="";
+ internal bool HasGeography{get{return Geography.Length>0;}}
+ internal void LoadGeography(string text){Geography=Data.Rows(Data.Get(Data.Parse(text.Substring(text.IndexOf('=')+1).Trim().TrimEnd(';')),"features"));Invalidate();}
  internal MapCanvas(){DoubleBuffered=true;BackColor=Color.FromArgb(233,243,248);Dock=DockStyle.Fill;TabStop=true;AccessibleName="Companion map. Drag to pan; mouse wheel or plus and minus to zoom.";}
  internal void CenterFlight(){Follow=true;if(Flight.Position!=null){lat=Flight.Position.Value.Lat;lon=Flight.Position.Value.Lon;}Invalidate();}
  internal void Zoom(double factor){scale=Math.Max(.1,Math.Min(500000,scale*factor));Invalidate();}

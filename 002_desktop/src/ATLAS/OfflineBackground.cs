@@ -23,6 +23,8 @@ sealed class OfflineBackground : IDisposable {
   readonly HashSet<string> pending = new();
   string source, vectorSource;
   internal bool DcsF10 { get; private set; }
+  internal string SelectedId { get; private set; } = "";
+  internal bool Available => source != null;
   double west, south, east, north;
   int minimum, maximum, detailMaximum, generation;
   bool disposed;
@@ -54,6 +56,7 @@ sealed class OfflineBackground : IDisposable {
     generation++;
     Clear();
     source = src; vectorSource = vector;
+    SelectedId = src == null ? "" : id;
     DcsF10 = src != null && dcsF10;
     repaint();
   }

@@ -51,7 +51,7 @@ namespace AtlasCompanion
     foreach(var seg in p.Segments())
      for(var i=1;i<seg.Count;i++)
      {
-      var a=PointOf(seg[i-1]),b=PointOf(seg[i]);
+      PointF a=PointOf(seg[i-1]),b=PointOf(seg[i]);
       g.DrawLine(pen,a,b);
       lineHits.Add(Tuple.Create(a,b,p));
      }

@@ -53,7 +53,7 @@ namespace AtlasCompanion {
      }
     });
     if(dcsProvider)menu.Items.Add("DCS F10 map · © Eagle Dynamics").Enabled=false;
-    else if(selected!="")menu.Items.Add("OpenStreetMap attribution",null,(sender,eventArgs)=>ShowOpenStreetMapAttribution());
+    else if(selected!="")menu.Items.Add("OpenStreetMap attribution",null,OpenMapAttribution);
     menu.Closed+=delegate{menu.Dispose();};
     menu.Show(button,new Point(0,button.Height));
    }catch{

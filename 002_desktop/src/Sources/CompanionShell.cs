@@ -47,8 +47,10 @@ namespace AtlasCompanion
         internal static readonly FontFamily Mono = LoadFont("AzeretMono");
         internal static readonly Image Logo = LoadLogo();
         internal static Font BodyFont(float size) { return new Font(Body, size, FontStyle.Regular); }
+        internal static Font BodyFont(float size, FontStyle style) { return new Font(Body, size, style); }
         internal static Font DisplayFont(float size) { return new Font(Display, size, FontStyle.Regular); }
         internal static readonly Color Paper = Color.FromArgb(242, 244, 245), Ink = Color.FromArgb(19, 32, 51), Muted = Color.FromArgb(74, 86, 104), Yellow = Color.FromArgb(247, 207, 10), Rule = Color.FromArgb(203, 211, 219);
+        internal static readonly Color Warning = Color.FromArgb(166, 48, 48), Gold = Color.FromArgb(247, 207, 10);
     }
     internal sealed class BrandMark : Control
     {
@@ -76,9 +78,15 @@ namespace AtlasCompanion
     internal static class Data
     {
         internal static Dictionary<string, object> Map(object v){ return v as Dictionary<string, object> ?? new Dictionary<string, object>(); }
-        internal static object Get(object v, string key){ object value; return Map(v).TryGetValue(key, out value) ? value : null; }
+        internal static object Get(this object v, string key){ object value; return Map(v).TryGetValue(key, out value) ? value : null; }
         internal static string Text(object v){ return v as string ?? (v is ValueType ? Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) : ""); }
         internal static string Str(object v, string key){ return Text(Get(v,key)); }
+        internal static string Str(object v, string key, string fallback){ string s=Str(v,key); return s==""?fallback:s; }
+        internal static bool Bool(object v, string key){ return Yes(Get(v,key)); }
+        internal static void Require(bool condition, string message){ if(!condition) throw new ArgumentException(message); }
+        internal static bool Fatal(Exception e){ return e is OutOfMemoryException || e is StackOverflowException || e is AccessViolationException; }
+        internal static object Parse(string text){ return Json().DeserializeObject(text); }
+        internal static PointF Position(object v){ return new PointF((float)(Number(Get(v,"longitude")) ?? 0), (float)(Number(Get(v,"latitude")) ?? 0)); }
         internal static object[] Rows(object v){ var a=v as object[]; if(a!=null)return a; var list=v as System.Collections.ArrayList; return list==null?new object[0]:list.ToArray(); }
         internal static double? Number(object v){ if(v==null||v is bool||v is string)return null; double n; return double.TryParse(Text(v),System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out n)&&!double.IsNaN(n)&&!double.IsInfinity(n)?n:(double?)null; }
         internal static bool Yes(object v){ return v is bool && (bool)v; }

@@ -1,4 +1,3 @@
-using AtlasCompanion.Companion;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -246,7 +245,7 @@ internal sealed partial class Window : Form {
         object[] savedPlans = Data.Rows(Data.Get(saved, "routes"));
         if (savedPlans.Length > 0) {
             object savedPlan = Data.Get(Data.Get(savedPlans[0], "plan"), "dispatch");
-            if (savedPlan != null) SeedFlightDetails(savedPlan);
+            if (savedPlan != null) RestoreFlightDetails(Data.Map(savedPlan));
             using (Form opening = new Form { Text = "Welcome back", Width = 500, Height = 190,
                     StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog,
                     MaximizeBox = false, MinimizeBox = false, BackColor = Brand.Paper, Font = client.Font }) {
@@ -255,7 +254,7 @@ internal sealed partial class Window : Form {
                 prompt.Controls.Add(new Label { Dock=DockStyle.Fill, Text = "Would you like to continue with your upcoming flight?", TextAlign=ContentAlignment.MiddleLeft, Font = Brand.BodyFont(10) });
                 string lastAircraft = Data.Str(savedPlans[0], "aircraft");
                 lastPlanMap = Data.Str(savedPlans[0], "map");
-                if (savedPlan != null) SeedFlightDetails(savedPlan);
+                if (savedPlan != null) RestoreFlightDetails(Data.Map(savedPlan));
                 prompt.Controls.Add(Button("Continue with " + (lastAircraft == "" ? "our last saved plan" : lastAircraft + " · " + lastPlanMap +
                     " · " + Data.Str(savedPlans[0], "departure") + " → " + Data.Str(savedPlans[0], "arrival")), delegate {
                         LoadSavedPlan(savedPlans[0], saved);
@@ -264,6 +263,11 @@ internal sealed partial class Window : Form {
             }
         }
         ChangePlanMap();
+    }
+    private void LoadSavedPlan(object route, object saved) { RestorePlan(Data.Get(route, "plan")); }
+    private Task ApplyPlanToMap(object record) {
+        foreach (object p in Data.Rows(Data.Get(Data.Parse(Data.Json().Serialize(record)), "waypoints"))) { Geo g; if (Geo.Read(p, out g)) view.Route.Add(g); }
+        map.SetFlight(view); map.Fit(); return Task.CompletedTask;
     }
     private object SelectedPlanMap() { return Data.Get(Data.Get(planCatalog, "maps"), Convert.ToString(planMap.SelectedItem)); }
     private void ChangePlanMap() {
@@ -274,7 +278,7 @@ internal sealed partial class Window : Form {
         ResetFlightDetails();
         planSearch.Text = ""; FilterPlanPoints(); planChanging = false; LoadMapProcedures(); RenderPlan();
         planOutcome.Text = planNavigation.Count > 0 ? planNavigation.Count + " navigation points · search by identifier or name" : "No published fix catalog on this map yet. Add custom coordinates.";
-        RefreshRouteSuggestion();
+        SuggestRouteAsync();
     }
     private void FilterPlanPoints() {
         string needle = planSearch.Text.Trim().ToUpperInvariant(); planFix.BeginUpdate(); planFix.Items.Clear();
@@ -459,7 +463,7 @@ internal sealed partial class Window : Form {
         plannedRoutingKind = restoredRouting; plannedDeparture = restoredDeparture; plannedArrival = restoredArrival;
         if (airwayChoice.Items.Contains(selectedAirway)) airwayChoice.SelectedItem = selectedAirway;
         lastPlanEndpoints = origin.Id + "/" + destination.Id;
-        RenderPlan(); RefreshRouteSuggestion();
+        RenderPlan(); SuggestRouteAsync();
     }
 }
 }

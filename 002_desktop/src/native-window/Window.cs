@@ -9,7 +9,7 @@ namespace AtlasCompanion {
   sealed partial class Window : Form {
     void InstallLogbook() {
       FlowLayoutPanel logbookActions=new FlowLayoutPanel{Dock=DockStyle.Top,Height=42};
-      logbookActions.Controls.Add(Button("Refresh",(_,__)=> RefreshLogbook()));
+      logbookActions.Controls.Add(Button("Refresh",(_,__)=> RefreshCareerAsync()));
       logbookActions.Controls.Add(Button("Pilot account",(_,__)=> { if(signIn!=null) signIn(); }));
       TabControl logbookTabs=new TabControl{Dock=DockStyle.Fill};
       TabPage flightsPage=new TabPage("Flights & debriefs");
@@ -32,18 +32,7 @@ namespace AtlasCompanion {
       tabs.TabPages.Add(logbookPage);
       saveNotes.Enabled=false;
       flightsList.SelectedIndexChanged += (_,__)=> ShowCareerFlight();
-      saveNotes.Click += async (_,__)=> {
-        if(careerFlightId.Length==0) return;
-        saveNotes.Enabled=false;
-        try {
-          string response=await atlasApi.UpdateFlightNotesAsync(careerFlightId,flightNotes.Text);
-          object result=ScriptValue.Eval("var row=JSON.parse(c); return {ok:row.ok,notes:row.notes};","c",response);
-          if(ScriptValue.Count(result,"ok")<=0) throw new InvalidOperationException(ScriptValue.Str(result,"notes","Unable to save these notes."));
-          careerStatus.Text="Captain's log saved.";
-        }
-        catch(Exception ex){ careerStatus.Text=ex.Message; }
-        finally { saveNotes.Enabled=careerFlightId.Length>0; }
-      };
+      saveNotes.Click += (_,__)=> SaveNotesAsync();
     }
     void ClearCareer() {
       careerFlights=new object[0];
@@ -136,7 +125,7 @@ namespace AtlasCompanion {
     }
     async void TabChanged(object sender, EventArgs e) {
       if(tabs.SelectedTab==chartPage && charts.Items.Count==0 && allowed) await LoadCharts();
-      if(tabs.SelectedTab==planPage && allowed) await LoadPlanningCatalog();
+      if(tabs.SelectedTab==planPage && allowed) await LoadPlanCatalog();
     }
     async void TelemetryTick(object sender, EventArgs e) {
       if(view.Live && (DateTime.UtcNow-lastFrame).TotalSeconds>4) { Apply(null);taxi.Diagram=null;status.Text="Telemetry expired. Waiting for a fresh pilot session."; }

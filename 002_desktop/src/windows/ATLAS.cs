@@ -28,10 +28,10 @@ namespace AtlasCompanion {
      UpdatePlanAccess();
      Apply(state);
      if(first){
-      await LoadPlanningCatalog();
+      await LoadPlanCatalog();
       if(IsDisposed)return;
-      RefreshRouteSuggestion();
-      await LoadOfflineBackground();
+      SuggestRouteAsync();
+      await RefreshOfflineBackgroundAsync();
       if(IsDisposed)return;
      }
      if(!view.Live)status.Text="Waiting for your cockpit connection";
@@ -74,7 +74,7 @@ namespace AtlasCompanion {
     }
    }finally{
     polling=false;
-    if(!IsDisposed&&tabs.SelectedTab==logbookPage)RefreshLogbook();
+    if(!IsDisposed&&tabs.SelectedTab==logbookPage)RefreshCareerAsync();
    }
   }
   async Task LoadCharts(){
@@ -114,8 +114,12 @@ namespace AtlasCompanion {
     if(!IsDisposed)status.Text="This chart could not be opened.";
    }
   }
+  async Task LoadChart(bool refresh){
+   if(refresh||charts.Items.Count==0)await LoadCharts();
+   await ShowChart();
+  }
   async void FileClicked(object sender,EventArgs e){await FilePlan();}
-  async void ExportClicked(object sender,EventArgs e){await ExportPlan();}
+  async void ExportClicked(object sender,EventArgs e){await ExportDtc();}
   sealed class AccountContext {
    public Client client;public Action signIn;public bool createMode;public Func<object> currentPlan;public Func<Form,object,bool> openPlan;public void SignInClicked(object sender, EventArgs e){if(signIn!=null)signIn();}
   }
@@ -127,6 +131,7 @@ namespace AtlasCompanion {
   }
   sealed partial class FormationContext {
    public TimerContext timer;public DialogContext dialogContext;public AccountContext account;public TextBox name;public ComboBox size;public CheckBox attach;public Button create;public Button accountButton;public ListView list;public ComboBox slots;public Button join;public Button open;public Button share;public Button leave;public Button refresh;public Label notice;public object mine;public bool busy;public bool online;public bool seeded;public bool leader;public Func<object> selected;public Action enabled;public Action updateSlots;public Func<object,bool,Task<object>> call;public object SelectedFormation(){return list.SelectedItems.Count==1?list.SelectedItems[0].Tag:null;}public void UpdateEnabled(){create.Enabled=!busy&&online&&mine==null&&name.Text.Trim().Length>0;join.Enabled=!busy&&online&&mine==null&&selected()!=null&&slots.SelectedItem!=null;open.Enabled=!busy&&online&&Data.Str(mine,"route")!="";share.Enabled=!busy&&online&&leader&&Data.Str(mine,"phase")=="Briefing";leave.Enabled=!busy&&online&&mine!=null;refresh.Enabled=!busy;}public void UpdateSlots(){object previous=slots.SelectedItem;slots.Items.Clear();if(Data.Yes(Data.Get(selected(),"can_join")))for(int slot=2;(double)slot<=Data.Number(Data.Get(selected(),"seats")).GetValueOrDefault()&&Data.Number(Data.Get(selected(),"seats")).HasValue;slot++)if(Data.Get(Data.Get(selected(),"slots"),slot.ToString())==null)slots.Items.Add(slot);if(previous!=null&&slots.Items.Contains(previous))slots.SelectedItem=previous;else if(slots.Items.Count>0)slots.SelectedIndex=0;enabled();}
+   Form dialog{get{return dialogContext.dialog;}}Client client{get{return account.client;}}Action signIn{get{return account.signIn;}}bool createMode{get{return account.createMode;}}Func<object> currentPlan{get{return account.currentPlan;}}Func<Form,object,bool> openPlan{get{return account.openPlan;}}Timer refreshTimer{get{return timer.refreshTimer;}}
    public void NameChanged(object sender,EventArgs e){enabled();}
    public void SelectionChanged(object sender,EventArgs e){updateSlots();}
    public void SlotChanged(object sender,EventArgs e){enabled();}

@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -13,6 +14,7 @@ namespace AtlasCompanion {
  [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr handle, int message, IntPtr wParam, IntPtr lParam);
  private readonly Client client;
  private readonly Action signIn;
+ private readonly string assets;
  private readonly bool multiplayerFlights;
  private Button airportButton;
  private ComboBox findAirport;
@@ -98,7 +100,7 @@ namespace AtlasCompanion {
  private string careerFlightId = "";
  private string careerOwner = "";
  internal Window(string connection, string assets, Action account, bool embedded=false, bool multiplayerFlights=true){
-  client=new Client(connection);signIn=account;this.multiplayerFlights=multiplayerFlights;
+  client=new Client(connection);signIn=account;this.assets=assets;this.multiplayerFlights=multiplayerFlights;
   Text="ATLAS Companion";FormBorderStyle=FormBorderStyle.None;Padding=new Padding(8);DoubleBuffered=true;Width=1220;Height=820;MinimumSize=new Size(800,600);StartPosition=FormStartPosition.CenterParent;
   BackColor=Brand.Paper;ForeColor=Brand.Ink;Font=Brand.BodyFont(10);
   timer=new System.Windows.Forms.Timer{Interval=1500};status=new Label();instruments=new Label();taxiInstruction=new Label();
@@ -150,12 +152,12 @@ namespace AtlasCompanion {
   AddMap("Moving map",map,File.Exists(Path.Combine(assets,"vr.html")));AddText("Clearance",clearance);AddMap("Taxi",taxi,false);AddText("Comms",comms);AddText("Mission briefing",briefing);
   var chartTray=new FlowLayoutPanel{Dock=DockStyle.Top,Height=42};chartTray.Controls.Add(charts);chartTray.Controls.Add(Button("Refresh",async delegate{await LoadChart(true);}));
   chartPage.Controls.Add(chart);chartPage.Controls.Add(chartTray);tabs.TabPages.Add(chartPage);tabs.TabPages.Add(planPage);Planner();InstallLogbook();charts.SelectedIndexChanged+=async delegate{await LoadChart(false);};
-  tabs.SelectedIndexChanged+=async delegate{if(tabs.SelectedTab==chartPage)await LoadChart(false);if(tabs.SelectedTab==logbookPage)RefreshLogbook();};
+  tabs.SelectedIndexChanged+=async delegate{if(tabs.SelectedTab==chartPage)await LoadChart(false);if(tabs.SelectedTab==logbookPage)RefreshCareerAsync();};
   timer.Tick+=async delegate{
    string last=lastFilingNotice;
-   await RefreshSnapshotAsync();
+   await Poll();
    if(multiplayerFlights)await RefreshMultiplayerAsync();
-   if(last!=lastFilingNotice){lastPlanMap="";planValidationMessage="";RefreshPlanControls();}
+   if(last!=lastFilingNotice){lastPlanMap="";planValidationMessage="";UpdatePlanAccess();RefreshFlightSheet();}
   };
   Shown+=this_Shown;
   if(embedded){TopLevel=false;ShowInTaskbar=false;MinimumSize=Size.Empty;Padding=Padding.Empty;header.Visible=false;a.RowStyles[0].Height=0;a.Padding=new Padding(8,0,8,8);}
@@ -172,7 +174,7 @@ namespace AtlasCompanion {
   bool info=name=="Flight info";
   if(infoNavigation!=null)infoNavigation.Visible=info;
   SelectInnerSection(info?"Clearance":name);
-  if(name=="Captain's log")RefreshLogbook();
+  if(name=="Captain's log")RefreshCareerAsync();
  }
  private void DisposeResources(){
   if(resourcesDisposed)return;
@@ -180,6 +182,10 @@ namespace AtlasCompanion {
   if(chart.Image!=null){chart.Image.Dispose();chart.Image=null;}
  }
  protected override void Dispose(bool disposing){if(disposing)DisposeResources();base.Dispose(disposing);}
+ private void this_Shown(object sender,EventArgs e){timer.Start();LoadBackgroundAsync(assets);}
+ private Task RefreshMultiplayerAsync(){return Task.CompletedTask;}
+ private void header_Paint(object sender,PaintEventArgs e){Control header=(Control)sender;using(Pen rule=new Pen(Brand.Rule))e.Graphics.DrawLine(rule,0,header.Height-1,header.Width,header.Height-1);}
+ private void SetCompact(bool compact,Size expanded,Button button){Size=compact?MinimumSize:expanded;button.Text=compact?"Expand":"Compact";}
  static Button HeaderButton(string text,int width,EventHandler action){
   Button button=new Button{Text=text,Width=width,Height=34,FlatStyle=FlatStyle.Flat,BackColor=Brand.Paper,ForeColor=Brand.Ink,Margin=new Padding(1,0,1,0),Cursor=Cursors.Hand};
   button.FlatAppearance.BorderSize=0;button.FlatAppearance.MouseOverBackColor=Brand.Rule;button.Click+=action;return button;

@@ -6,6 +6,8 @@ using System.Windows.Forms;
 
 namespace AtlasCompanion {
 internal sealed partial class Window : Form {
+    private readonly bool dev;
+    private PlanMap selectedPlanMap { get { return new PlanMap { Meta = Data.Map(SelectedPlanMap()) }; } }
 
     private void SetupPlanningMap(Control editor) {
         // There is one plan, one route and one waypoint list. The map merely
@@ -37,7 +39,7 @@ internal sealed partial class Window : Form {
         foreach (Control row in new Control[] {
             procedureOrigin, sidRunway, sidChoice, procedureDestination, starRunway, starChoice,
             new Label{ Text = "Connect via a published airway", AutoSize = true }, airwayChoice,
-            Button("Connect selected airway", async delegate(object s, EventArgs ev) { await ConnectAirway(); }),
+            Button("Connect selected airway", async delegate(object s, EventArgs ev) { await ConnectAirwayAsync(); }),
             Secondary(Button("Edit / add waypoints", delegate(object s, EventArgs ev) { planningTabs.SelectedIndex = 0; }))
         }) {
             rules.RowStyles.Add(new RowStyle(SizeType.Absolute, 31));
@@ -100,8 +102,8 @@ internal sealed partial class Window : Form {
         };
         sidRunway.SelectedIndexChanged += delegate(object s, EventArgs ev) { FilterProcedureChoices(true); };
         starRunway.SelectedIndexChanged += delegate(object s, EventArgs ev) { FilterProcedureChoices(false); };
-        sidRunway.SelectionChangeCommitted += delegate(object s, EventArgs ev) { departureRunwayChosen = true; RefreshRouteSuggestion(); };
-        starRunway.SelectionChangeCommitted += delegate(object s, EventArgs ev) { arrivalRunwayChosen = true; RefreshRouteSuggestion(); };
+        sidRunway.SelectionChangeCommitted += delegate(object s, EventArgs ev) { departureRunwayChosen = true; SuggestRouteAsync(); };
+        starRunway.SelectionChangeCommitted += delegate(object s, EventArgs ev) { arrivalRunwayChosen = true; SuggestRouteAsync(); };
         sidChoice.SelectedIndexChanged += delegate(object s, EventArgs ev) { ProcedureChanged(true); };
         starChoice.SelectedIndexChanged += delegate(object s, EventArgs ev) { ProcedureChanged(false); };
         planningCanvas.PointSelected = delegate(PlanPoint p) { addMapFix.Enabled = allowed;
@@ -148,7 +150,7 @@ internal sealed partial class Window : Form {
         };
         Button apply = Button("Apply suggestion", delegate(object sender, EventArgs ev) { ApplyRouteSuggestion(); });
         apply.AutoSize = false; apply.Width = 145; apply.Height = 31; apply.Enabled = false;
-        Button retry = Secondary(Button("Refresh", delegate(object sender, EventArgs ev) { RefreshRouteSuggestion(); }));
+        Button retry = Secondary(Button("Refresh", delegate(object sender, EventArgs ev) { SuggestRouteAsync(); }));
         retry.Enabled = false;
         Button account = Button("Sign in", delegate(object sender, EventArgs ev) { if (signIn != null) signIn(); });
         account.Visible = false;
@@ -257,7 +259,7 @@ internal sealed partial class Window : Form {
     private async Task ConnectAirway() {
         if (!allowed) { UpdatePlanAccess(); return; }
         object ways = selectedPlanMap.Meta["airways"];
-        object edge = null, direct = null; Geo origin = Origin, destination = Destination; int index = -1;
+        object edge = null, direct = null; PlanPoint origin = planFrom.SelectedItem as PlanPoint, destination = planTo.SelectedItem as PlanPoint; int index = -1;
         foreach (object way in Data.Rows(Data.Get(ways, "airways"))) {
             if (Convert.ToString(way) != Convert.ToString(airwayChoice.SelectedItem)) continue;
             foreach (object fix in Data.Rows(way)) {
@@ -392,4 +394,16 @@ internal sealed partial class Window : Form {
     }
 }
 
+internal sealed class PlanMap { internal Dictionary<string, object> Meta; }
+internal sealed class Flight { internal string Origin = "", Destination = ""; internal List<Geo> Route = new List<Geo>(); }
+internal sealed class FlightSheet {
+    private readonly string country; private Flight flight = new Flight();
+    internal FlightSheet(string country) { this.country = country; }
+    internal void Use(Flight flight) { this.flight = flight; }
+    internal string Json() { return Data.Json().Serialize(new { country, origin = flight.Origin, destination = flight.Destination, route = flight.Route.ConvertAll(p => new { name = p.Name, latitude = p.Lat, longitude = p.Lon }) }); }
+    internal static void SheetTab(IWin32Window owner, object record) { MessageBox.Show(owner, Data.Json().Serialize(record), "Flight plan"); }
+}
+internal static class Net {
+    internal static Task<object> Get(string path) { return Task.FromException<object>(new System.IO.IOException("The route data service is not reachable from Companion.")); }
+}
 }

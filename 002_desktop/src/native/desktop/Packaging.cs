@@ -17,7 +17,8 @@ namespace AtlasCompanion {
             List<string> aliases = new List<string>(); foreach (object alias in Data.Rows(Data.Get(value, "aliases"))) aliases.Add(Data.Text(alias));
             result.Search = (result.Name + " " + result.Ident + " " + string.Join(" ", aliases)).ToUpperInvariant(); return result;
         }
-        internal object Record() { return new { id = Id, name = Name, ident = Ident, kind = Kind, lat = Lat, lon = Lon }; }
+        internal void EnsureSearchText() { if (Search == null) Search = (Name + " " + Ident).ToUpperInvariant(); }
+        internal object Record() { return new { id = Id, name = Name, ident = Ident, kind = Kind, latitude = Lat, longitude = Lon }; }
         internal string RouteName { get { return string.IsNullOrEmpty(Ident) ? Name : Ident; } }
         public override string ToString() { return Kind == "AIRPORT" ? Name + " (" + Ident + ")" : RouteName + " · " + Name + " · " + Kind + " · " + Lat.ToString("0.0000", System.Globalization.CultureInfo.InvariantCulture) + ", " + Lon.ToString("0.0000", System.Globalization.CultureInfo.InvariantCulture); } internal static double Distance(PlanPoint a, PlanPoint b) { double r = Math.PI / 180, dLat = (b.Lat - a.Lat) * r, dLon = (b.Lon - a.Lon) * r; double h = Math.Pow(Math.Sin(dLat / 2), 2) + Math.Cos(a.Lat * r) * Math.Cos(b.Lat * r) * Math.Pow(Math.Sin(dLon / 2), 2); return 6880.13 * Math.Asin(Math.Sqrt(Math.Max(0, Math.Min(1, h)))); } internal static double Bearing(PlanPoint a, PlanPoint b) { double r = Math.PI / 180, dLon = (b.Lon - a.Lon) * r; return ((Math.Atan2(Math.Sin(dLon) * Math.Cos(b.Lat * r), Math.Cos(a.Lat * r) * Math.Sin(b.Lat * r) - Math.Sin(a.Lat * r) * Math.Cos(b.Lat * r) * Math.Cos(dLon)) / r) + 360) % 360; }
     }

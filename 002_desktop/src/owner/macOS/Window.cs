@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -140,7 +141,7 @@ namespace AtlasCompanion
             catch { }
         }
 
-        private async Task ChangeOfflineBackground(string action, object value)
+        private async Task ChangeLocalBackground(string action, object value)
         {
             try
             {
@@ -175,20 +176,20 @@ namespace AtlasCompanion
                     if (offlineBackground.Available)
                     {
                         menu.Items.Add(new ToolStripMenuItem("Use downloaded background") { Checked = true, CheckState = CheckState.Checked });
-                        ToolStripMenuItem off = new ToolStripMenuItem("Use bundled map"); off.Click += (_, __) => ChangeOfflineBackground("select", ""); menu.Items.Add(off);
+                        ToolStripMenuItem off = new ToolStripMenuItem("Use bundled map"); off.Click += (_, __) => ChangeLocalBackground("select", ""); menu.Items.Add(off);
                     }
                     foreach (object pack in Data.Rows(Data.Get(Data.Parse(value), "packs")))
                     {
                         string id = Data.Str(pack, "id"); bool selected = id == offlineBackground.SelectedId;
                         ToolStripMenuItem item = new ToolStripMenuItem(Data.Str(pack, "title") + " · " + Data.Measure(Data.Get(pack, "size_mb"), 1d, " MB") + (selected ? " · selected" : ""));
                         item.Checked = selected; item.CheckState = selected ? CheckState.Checked : CheckState.Unchecked;
-                        item.Click += (_, __) => ChangeOfflineBackground("select", id); ToolStripMenuItem remove = new ToolStripMenuItem("Remove " + Data.Str(pack, "title")); remove.Click += (_, __) => ChangeOfflineBackground("delete", id);
+                        item.Click += (_, __) => ChangeLocalBackground("select", id); ToolStripMenuItem remove = new ToolStripMenuItem("Remove " + Data.Str(pack, "title")); remove.Click += (_, __) => ChangeLocalBackground("delete", id);
                         menu.Items.Add(item); menu.Items.Add(remove);
                     }
                     foreach (object pack in Data.Rows(Data.Get(Data.Parse(value), "available")))
                     {
                         ToolStripMenuItem item = new ToolStripMenuItem("Download offline " + Data.Str(pack, "title") + " · " + Data.Measure(Data.Get(pack, "size_mb"), 1d, " MB"));
-                        item.Click += (_, __) => ChangeOfflineBackground("download", pack); menu.Items.Add(item);
+                        item.Click += (_, __) => ChangeLocalBackground("download", pack); menu.Items.Add(item);
                     }
                 }
             }
@@ -255,13 +256,13 @@ namespace AtlasCompanion
             UpdatePlanAccess();
         }
 
-        private async Task Poll()
+        private async Task PollLocalPort()
         {
             try
             {
                 if ((DateTime.UtcNow - lastFrame).TotalSeconds > 90)
                 {
-                    Geo p = Data.Position(view.Aircraft);
+                    PointF p = Data.Position(view.Aircraft);
                     Apply(View.Sample(p.X, p.Y).Snapshot);
                     return;
                 }
@@ -274,11 +275,11 @@ namespace AtlasCompanion
             catch { if ((DateTime.UtcNow - lastFrame).TotalSeconds > 30) Apply(View.Waiting.Snapshot); }
         }
 
-        private async Task LoadCharts()
+        private async Task LoadLocalCharts()
         {
-            try { using (HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(2) }) { string value = await client.GetStringAsync("http://127.0.0.1:28315/api/charts"); charts = (object[])Data.Get(Data.Parse(value), "charts"); } }
-            catch { charts = new object[0]; } chartList.Items.Clear();
-            foreach (object chart in charts) chartList.Items.Add(new ChartEntry(chart));
+            try { using (HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(2) }) { string value = await client.GetStringAsync("http://127.0.0.1:28315/api/charts"); chartRows = (object[])Data.Get(Data.Parse(value), "charts"); } }
+            catch { chartRows = new object[0]; } chartList.Items.Clear();
+            foreach (object chart in chartRows) chartList.Items.Add(new ChartEntry(chart));
             if (chartList.Items.Count > 0) { chartList.SelectedIndex = 0; await LoadChart(); } else { chartStatus.Text = "No chart packs installed."; }
         }
 
@@ -290,6 +291,15 @@ namespace AtlasCompanion
             catch (Exception exception) { chartDocument = null; RichTextBox fallback = TextBox(); fallback.DetectUrls = true; fallback.SelectionColor = Brand.Muted; fallback.AppendText("The standard Windows web control is not available.\r\n\r\nThis chart still works in the desktop browser:\r\n"); fallback.SelectionStart = fallback.TextLength; fallback.SelectionLength = 0; fallback.SelectionColor = Brand.Yellow; fallback.SelectionFont = new Font("Consolas", 10.5f, FontStyle.Bold); fallback.AppendText(entry.StaticUrl + "\r\n\r\n" + exception.Message); fallback.SelectAll(); fallback.SelectionAlignment = HorizontalAlignment.Center; fallback.SelectionStart = 0; fallback.SelectionLength = 0; chartArea.Controls.Add(fallback); }
         }
 
+        private readonly ListBox chartList = new ListBox { Dock = DockStyle.Top };
+        private readonly Label chartStatus = new Label { Dock = DockStyle.Top };
+        private readonly Panel chartArea = new Panel { Dock = DockStyle.Fill };
+        private WebView2 chartView = new WebView2();
+        private Control chartDocument;
+        private object[] chartRows = new object[0];
+        private async void CacheCharts() { await LoadLocalCharts(); }
+        private static void OpenPath(string path) { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
+        private static ComboBox Combo(string[] items, string selected) { ComboBox box = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList }; box.Items.AddRange(items); box.SelectedItem = selected; return box; }
         private static ComboBox PlanCombo() { return new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, AutoCompleteSource = AutoCompleteSource.ListItems, AutoCompleteMode = AutoCompleteMode.SuggestAppend, DropDownWidth = 600 }; }
         private void ClearPlanValidation() { if (planValidationMessage != "" && planOutcome.Text == planValidationMessage) planOutcome.Text = ""; planValidationMessage = ""; }
         private static Button Secondary(Button button) { button.BackColor = SystemColors.Control; return button; }
@@ -319,11 +329,7 @@ namespace AtlasCompanion
             planHelp.Text = "Choose your airports above. A route suggestion will appear automatically.";
             footer.Controls.Add(planHelp, 0, 1);
             planReview = Button("Review route →", (_, __) => { planningTabs.SelectedIndex = 2; RefreshFlightSheet(); }); planReview.Dock = DockStyle.Fill;
-            sheetUse = Button("Use this route", async (_, __) =>
-            {
-                if (sheetUse.Tag is DestinationOption) await ChooseDestinationRoute();
-                else await RequestSelectedPlan(false, SheetRules, AlternateId(sheetAlternate));
-            }); sheetUse.Dock = DockStyle.Fill; sheetUse.Visible = false; planUseButtons.Add(sheetUse);
+            sheetUse = Button("Use this route", FileClicked); sheetUse.Dock = DockStyle.Fill; sheetUse.Visible = false; planUseButtons.Add(sheetUse);
             Panel actions = new Panel { Dock = DockStyle.Fill }; actions.Controls.Add(planReview); actions.Controls.Add(sheetUse);
             footer.Controls.Add(actions, 1, 1);
             footer.Controls.Add(planOutcome, 0, 2); footer.SetColumnSpan(planOutcome, 2); planOutcome.ForeColor = Brand.Muted;
@@ -344,5 +350,27 @@ namespace AtlasCompanion
         }
         private string SheetRules { get { return Convert.ToString(sheetRules.SelectedItem) == "VFR" ? "VFR" : "IFR"; } }
         private static string AlternateId(ComboBox choice) { PlanPoint point = choice.SelectedItem as PlanPoint; return point == null ? "" : point.Id; }
+    }
+    internal static class Json
+    {
+        internal static string Stringify(object value) { return Data.Json().Serialize(value); }
+    }
+    internal static class Confirm
+    {
+        internal static Task<bool> Notice(IWin32Window owner, string text, string title, string accept, string cancel = null) { return Task.FromResult(MessageBox.Show(owner, text, title, cancel == null ? MessageBoxButtons.OK : MessageBoxButtons.OKCancel) == DialogResult.OK); }
+    }
+    internal sealed class MessageForm : Form
+    {
+        internal static MessageForm Error(string title, string text) { MessageForm form = new MessageForm { Text = title, Size = new Size(420, 200), StartPosition = FormStartPosition.CenterParent, BackColor = Brand.Paper }; form.Controls.Add(new Label { Text = text, Dock = DockStyle.Fill, Padding = new Padding(14) }); return form; }
+    }
+    internal static class ConnectionFile
+    {
+        internal static string Root() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ATLAS-Fly-Solo"); }
+    }
+    internal sealed class ChartEntry
+    {
+        internal readonly string Label, StaticUrl;
+        internal ChartEntry(object chart) { Label = Data.Str(chart, "title"); StaticUrl = Data.Str(chart, "url"); }
+        public override string ToString() { return Label; }
     }
 }

@@ -74,6 +74,9 @@ internal sealed class Client : IDisposable {
         Uri u; if(!Uri.TryCreate(Data.Str(reply,"url"),UriKind.Absolute,out u)||u.GetLeftPart(UriPartial.Authority)!=origin.GetLeftPart(UriPartial.Authority)||u.AbsolutePath!="/vr"||u.Fragment!=""||u.UserInfo!=""||!System.Text.RegularExpressions.Regex.IsMatch(u.Query,"^\\?key=[A-Za-z0-9_-]{43}$")) throw new IOException("The VR link is unavailable.");
         return u.AbsoluteUri;
     }
+    internal bool HasAccount, UsesClientMap; internal string AccountId=""; internal object PlanPlannedRoute; internal Font Font { get { return Brand.BodyFont(10); } }
+    internal Task<object> Request(System.Net.Http.HttpMethod method, string path, object body=null) { return Task.FromException<object>(new System.Net.Http.HttpRequestException("The ATLAS account service is not reachable from Companion.")); }
+    internal void ShowArtifact(IWin32Window owner, string title, object artifact) { MessageBox.Show(owner, Data.Json().Serialize(artifact), title); }
     public void Dispose() { stopped.Cancel(); stopped.Dispose(); }
 }
 internal struct Geo {
@@ -111,6 +114,8 @@ internal static class ChartSymbols {
     }
 }
 internal sealed class View {
+    internal object Snapshot; internal static readonly View Waiting=new View{Snapshot=new Dictionary<string,object>{{"status","waiting"}}};
+    internal static View Sample(float lon,float lat) { return new View{Snapshot=new Dictionary<string,object>{{"status","sample"},{"aircraft",new object[]{new Dictionary<string,object>{{"latitude",lat},{"longitude",lon}}}}}}; }
     internal object Aircraft,Procedure,Details,Instruction,Mission; internal string Identity="",Airport="",Terrain=""; internal List<Geo> Route=new List<Geo>(),Taxi=new List<Geo>(); internal bool Live,Accepted,Filed,TaxiAccepted; internal Geo? Position;
     internal static View Read(object snapshot) {
         View v=new View(); object[] aircraft=Data.Rows(Data.Get(snapshot,"aircraft")); if(Data.Str(snapshot,"status")!="live"||aircraft.Length!=1) return v; object c=aircraft[0]; double? age=Data.Number(Data.Get(c,"age_s")); if(Data.Yes(Data.Get(c,"stale"))||age==null||age<0||age>3)return v; v.Live=true; v.Aircraft=c; v.Identity=Data.Str(snapshot,"session")+":"+Data.Str(c,"id"); v.Procedure=Data.Get(c,"procedure"); v.Details=Data.Get(v.Procedure,"details"); v.Instruction=Data.Get(v.Procedure,"last_instruction"); v.Mission=Data.Get(snapshot,"mission"); v.Airport=Data.Str(v.Procedure,"airport"); v.Terrain=Data.Str(snapshot,"terrain"); Geo g; if(Geo.Read(c,out g))v.Position=g;
