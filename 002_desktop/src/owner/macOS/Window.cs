@@ -112,8 +112,8 @@ namespace AtlasCompanion
                     };
                     bar.Controls.Add(findAirport);
                 }
-                bar.Controls.Add(Button("Background", async (sender, e) => await ShowBackgroundMenu((Button)sender)));
-                if (vrAvailable) bar.Controls.Add(Button("VR kneeboard", async (_, __) => await CopyVrLink()));
+                bar.Controls.Add(Button("Background", async (sender, e) => await ModifyOfflineBackgroundAsync((Button)sender)));
+                if (vrAvailable) bar.Controls.Add(Button("VR kneeboard", async (_, __) => await CopyVrLinkAsync()));
             }
             tabs.TabPages.Add(page);
         }
