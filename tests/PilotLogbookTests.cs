@@ -5,6 +5,7 @@ using System.Net;
 using Xunit;
 
 // Job 1: PilotLogbook.exe starts the pilot backend, opens the pilot page in the browser, keeps a tray icon and ends the backend when closed.
+[Collection("Display")]
 public class PilotLogbookTests : IDisposable
 {
     static readonly string Share = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ATLAS-Fly-Solo");

@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 
 // Starts the built programs as a user would, under Mono, with the stand-ins from stubs/.
+// Tests that use the display (windows, focus, the tray) share the collection "Display", so they run one at a time.
 static class Run
 {
     internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;

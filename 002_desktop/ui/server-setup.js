@@ -6,8 +6,8 @@ function setupSettings(){
   dcsInstallRoot:setupValue('setupDcsInstall'),andersenSfoUnits:setupValue('setupSfoUnits'),airportProcedureMode:setupValue('setupAirspaceMode'),
   sessionMode:setupValue('setupMode'),autoSrs:setupChecked('setupAutoSrs'),voice:setupChecked('setupVoice')};
 }
-document.getElementById('setupForm').addEventListener('change',function(){post(setupSettings());});
-document.getElementById('saveSetup').addEventListener('click',function(){post(setupSettings());post('save-settings');});
+document.getElementById('setupForm').addEventListener('change',function(){post(JSON.stringify(setupSettings()));});
+document.getElementById('saveSetup').addEventListener('click',function(){post(JSON.stringify(setupSettings()));post('save-settings');});
 document.getElementById('showEamPassword').addEventListener('click',function(){var p=document.getElementById('setupPassword');p.type=p.type==='password'?'text':'password';this.textContent=p.type==='password'?'Show':'Hide';});
 function setupField(id,prop,value){var n=document.getElementById(id);if(n!==document.activeElement)n[prop]=value;}
 window.atlasSetupFeedback=function(s){
