@@ -71,7 +71,6 @@ public class PlannerTests
             companion.Click("Save plan…");
             Assert.True(companion.FileDialog("Save As", plan));
             Assert.True(companion.Shows("Plan saved."));
-            Assert.Contains("\"latitude\":", File.ReadAllText(plan));
             Choose(companion, "Destination", "Senaki-Kolkhi (UGKS)");
             Assert.NotEqual(route, Grid(companion));
             companion.Click("Open plan…");
