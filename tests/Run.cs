@@ -44,7 +44,7 @@ static class Run
     // Right-clicks the first tray icon and clicks the item of its menu at that row.
     internal static void TrayMenu(int row)
     {
-        Tool("xdotool", "mousemove 13 13 click 3");
+        Tool("xdotool", "mousemove 300 300 sleep 0.5 mousemove 13 13 sleep 0.5 click 3");
         Thread.Sleep(1000);
         Tool("xdotool", "mousemove 100 " + (13 + 22 * row) + " click 1");
     }
