@@ -42,9 +42,12 @@ sealed class Companion : IDisposable
     static Exception uiFailure;
     readonly UdpClient udp = new UdpClient();
     System.Threading.Timer feed;
+    // Mono's file dialogs keep the recent file names of earlier runs here and offer them as a test types a path.
+    static readonly string DialogConfig = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".mono", "mwf_config");
 
     internal Companion(bool member = true)
     {
+        File.Delete(DialogConfig);
         string state = Path.Combine(Temp, "state"), assets = Directory.CreateDirectory(Path.Combine(Temp, "pilot-web")).FullName;
         File.WriteAllText(Path.Combine(assets, "vr.html"), "");
         Backend = Process.Start(new ProcessStartInfo(Path.Combine(Run.Repo, "stubs", "pilot", "python", "python.exe"), "-I -B \"" + Path.Combine(Run.Repo, "stubs", "pilot", "app", "radio_premium_companion.py") +
