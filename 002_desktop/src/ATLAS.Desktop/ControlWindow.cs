@@ -113,8 +113,7 @@ public partial class ControlWindow : Form
     }
     internal void SoloPreferences() { ConfigureSpeechOutput(); }
     void ConfigureSpeechOutput() {
-        CloudVoiceSettings.Provider = voiceProvider;
-        if (!CloudVoiceSettings.Show(DialogOwner)) return;
+        if (!WithVoice(() => CloudVoiceSettings.Show(DialogOwner))) return;
         voiceProvider = CloudVoiceSettings.Provider;
         SaveSettings();
         PublishShellState();

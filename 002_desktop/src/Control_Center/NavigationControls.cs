@@ -33,7 +33,9 @@ namespace AtlasDesktop
                 items[i].MouseEnter += delegate { Expand(true); };
                 Controls.Add(items[i]);
             }
-            MouseLeave += delegate { if (!ClientRectangle.Contains(PointToClient(Cursor.Position))) Expand(false); };
+            EventHandler leave = delegate { if (!ClientRectangle.Contains(PointToClient(Cursor.Position))) Expand(false); };
+            MouseLeave += leave;
+            foreach (Control item in items) item.MouseLeave += leave;
             slide.Tick += delegate { Frames++; DateTime now = DateTime.UtcNow; Advance((int)(now - last).TotalMilliseconds); last = now; };
             Disposed += delegate { slide.Dispose(); };
         }

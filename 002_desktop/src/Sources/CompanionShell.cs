@@ -50,7 +50,7 @@ namespace AtlasCompanion
         internal static Font BodyFont(float size, FontStyle style) { return new Font(Body, size, style); }
         internal static Font DisplayFont(float size) { return new Font(Display, size, FontStyle.Regular); }
         internal static readonly Color Paper = Color.FromArgb(242, 244, 245), Ink = Color.FromArgb(19, 32, 51), Muted = Color.FromArgb(74, 86, 104), Yellow = Color.FromArgb(247, 207, 10), Rule = Color.FromArgb(203, 211, 219);
-        internal static readonly Color Warning = Color.FromArgb(166, 48, 48), Gold = Color.FromArgb(247, 207, 10);
+        internal static readonly Color Warning = Color.FromArgb(166, 48, 48), Gold = Yellow;
     }
     internal sealed class BrandMark : Control
     {
