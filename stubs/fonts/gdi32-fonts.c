@@ -3,10 +3,10 @@
  * libgdiplus lacks it. Windows runs the real call.
  *
  * On Windows the call makes the process's memory fonts usable. Mono's libgdiplus (the pango build these machines have) cannot
- * use a private font collection: it sets each collection's pango font map up before any font is added, and HarfBuzz does not
- * read .woff, so every family of a PrivateFontCollection fails with FontFamilyNotFound. The stand-in therefore points
+ * use a private font collection: it sets each collection's pango font map up before any font is added, so a family of a
+ * PrivateFontCollection is found by name but draws every glyph as an empty box. The stand-in therefore points
  * libgdiplus's pango_fc_font_map_set_config at one that keeps pango on the system fontconfig: private families then resolve
- * like installed ones, and the brand fonts render with fontconfig's fallback face. */
+ * like installed ones, and the brand fonts (TrueType) render with fontconfig's fallback face. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <link.h>
