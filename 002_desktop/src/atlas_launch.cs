@@ -89,6 +89,7 @@ namespace AtlasDesktop {
      }
      SaveSettings();
      if (!flySolo) await EnsureLocalSrs();
+     if (!flySolo) await EnsureSrsIfNeeded();
      if (IsDisposed) return;
      busy = false;
      runLock = File.Open(Path.Combine(dataRoot, "runtime.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);

@@ -133,11 +133,13 @@ namespace AtlasDesktop {
             }
             if(installed){
                 var result=await Task.Run(()=>srsInstaller.Install(Environment.SystemDirectory));
+                srsServerExecutable=Convert.ToString(result["path"]);
                 Log("Installed "+result["path"]);
             }
             else{
                 var result=await Task.Run(()=>srsInstaller.Locate(Environment.SystemDirectory,state));
                 if(Convert.ToString(result["state"])!="ready")throw new Exception(Convert.ToString(result["message"]));
+                srsServerExecutable=Convert.ToString(result["path"]);
                 Log("SRS server: "+result["path"]);
             }
             state=SrsServerSetup.ResolveLocal(Environment.SystemDirectory,server.Text,srsServerExecutable);
