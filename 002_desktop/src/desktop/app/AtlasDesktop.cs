@@ -64,6 +64,7 @@ namespace AtlasDesktop {
     startSolo.Click+=async(_,__)=>{
      try {
       if(mic.SelectedIndex<0||output.SelectedIndex<0){state.AppendText("Choose a microphone and a headset/output first."+Environment.NewLine);return;}if(keys.Any(k=>k.Text.StartsWith("Click this")||k.Text.EndsWith("…"))){state.AppendText("Finish all three key/HOTAS or mouse 4/5 bindings first."+Environment.NewLine);return;}
+      config["mic"]=mic.SelectedIndex>0?(object)mics[mic.SelectedIndex]:null;config["output"]=output.SelectedIndex>0?(object)outputs[output.SelectedIndex]:null;config["bindings"]=binds;config["cue"]=cue.Checked;config["game"]=game.Text.Trim();config["dcsProfile"]=profile.Text.Trim();if(!config.ContainsKey("mode"))config["mode"]="CLASS_D";
       ControlWindow.SelectSoloProfile(config);string outPath=Path.Combine(root,"app","dcs","fly-solo");await PrepareSoloCockpit(outPath,Convert.ToString(config["game"]));
       ControlWindow.SelectSoloProfile(config);
       await PrepareSoloTelemetry(ControlWindow.SoloProfile);
@@ -119,6 +120,7 @@ namespace AtlasDesktop {
   Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
   try {
    PrivateIfrBootstrap.Enable(AppDomain.CurrentDomain.BaseDirectory);
+   if(new IntegratedUpdate("atlas",IntegratedUpdate.OriginalRoot(AppDomain.CurrentDomain.BaseDirectory,"atlas")).OpenSelected(args))return;
    if(args.Length==1&&args[0]=="--verify-private-ifr"){Console.WriteLine(PrivateIfrBootstrap.Proof());return;}
    if(args.Length==2&&args[0]=="--self-test-cloud-settings"){CloudVoiceSettings.SelfTest(args[1]);return;}
    if(args.Length==2&&args[0]=="--self-test-radio-advertisement"){RadioAdvertisement.SelfTest(args[1]);return;}
