@@ -137,7 +137,7 @@ public partial class ControlWindow : Form {
   try{RequireUpdateIdle();if(release==null)throw new InvalidOperationException("Select Check for updates first.");if(IntegratedUpdate.Compare(release.version,shellVersion)<=0)throw new InvalidOperationException("ATLAS is already current.");
    updateApplying=true;updatePercent=2;SetUpdateState("downloading","Downloading the verified package.");
    updateCancel=new CancellationTokenSource();await embeddedUpdate.Apply(release,delegate(IntegratedUpdate.Progress p){BeginInvoke(new Action(delegate{ReportUpdateProgress(p);}));},RequireUpdateIdleOffThread,UpdateDcsIntegration,updateCancel.Token);
-   root=embeddedUpdate.ActiveRoot;shellVersion=null;updateRelease=null;
+   root=embeddedUpdate.ActiveRoot;shellVersion=null;updateRelease=null;if(workspace!=null)workspace.UpdateFinished();
   }catch(OperationCanceledException){SetUpdateState("failed","The update was cancelled. ATLAS is unchanged.");}catch(Exception e){SetUpdateState("failed","The update did not finish and was rolled back. "+e.Message);}
   updateApplying=false;updateCancel=null;IsWorking=false;if(!IsDisposed)LockUpdateControls(false);
  }
@@ -191,7 +191,7 @@ public partial class ControlWindow : Form {
   else if(action=="save-dcs-install")SaveDcsInstallFolder(dcsInstallFolder.Text,true);
   else if(action=="save-settings")SaveSessionSettings();
   else if(action=="launch-srs-server")LaunchSrsServer();
-  else if(action=="check-install"){ShowSection(2);CheckInstallation();}
+  else if(action=="check-install"&&check.Enabled){ShowSection(2);CheckInstallation();}
   else if(action=="open-logs"){var path=Path.Combine(dataRoot,"runtime","logs");Directory.CreateDirectory(path);Process.Start("explorer.exe",Quote(path));}
   else if(action=="open-guide")Process.Start("notepad.exe",Quote(Path.Combine(root,"README.txt")));
   else if(action=="open-map")OpenMap();
@@ -269,7 +269,7 @@ public partial class ControlWindow : Form {
    if(GoldDialogs.ShowDialog(dialog,DialogOwner)!=DialogResult.OK){return;}
    FileVersionInfo version=FileVersionInfo.GetVersionInfo(dialog.FileName);
    if(String.IsNullOrEmpty(version.ProductName)||!version.ProductName.StartsWith("ATLAS",StringComparison.OrdinalIgnoreCase)){MessageBox.Show(DialogOwner,"Select an ATLAS installer.");return;}
-   try{Process.Start(new ProcessStartInfo(dialog.FileName){UseShellExecute=true,Verb="runas"});Close();}
+   try{Process.Start(new ProcessStartInfo(dialog.FileName){UseShellExecute=true,Verb="runas"});if(workspace!=null)workspace.Close();else Close();}
    catch(Win32Exception e){Log("Installer did not start: "+e.Message);}
   }
  }
