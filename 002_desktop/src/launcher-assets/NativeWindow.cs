@@ -56,7 +56,7 @@ namespace AtlasDesktop
 
     internal bool WorkspaceUpdating { get { return updateApplying; } }
     internal bool WorkspaceActive { get { return busy || stop.Enabled || controller != null || listener != null || (helper != null && !helper.HasExited); } }
-    internal bool WorkspaceRunning { get { return LauncherRuntimeFeedback.Alive(controller) && LauncherRuntimeFeedback.Alive(listener) && LauncherRuntimeFeedback.Alive(atisListener); } }
+    internal bool WorkspaceRunning { get { return LauncherRuntimeFeedback.Alive(controller) && (flySolo || (LauncherRuntimeFeedback.Alive(listener) && LauncherRuntimeFeedback.Alive(atisListener))); } }
     internal bool WorkspaceFailed { get { return setupMessageError || service.Text=="Start failed" || service.Text.StartsWith("A component exited"); } }
     internal string WorkspaceTelemetry { get { return telemetry.Text + " · " + aircraft.Text; } }
     internal string WorkspaceStatus { get { return busy ? "Preparing…" : !stop.Enabled ? "Stopped" : service.Text; } }
