@@ -188,7 +188,7 @@ namespace AtlasDesktop {
   // Speech settings are one static choice; each instance applies its own before using them.
   T WithVoice<T>(Func<T> action) {
    CloudVoiceSettings.Provider = voiceProvider;
-   return action();
+   try { return action(); } finally { voiceProvider = CloudVoiceSettings.Provider; }
   }
 
   static bool TcpAnswers(int port, int timeout = 500) {
