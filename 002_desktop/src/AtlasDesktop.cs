@@ -398,6 +398,9 @@ public partial class ControlWindow : Form
         layout.Controls.Add(localAddress);
         var advanced = new Button { Text = "Advanced settings", Width = 180, Height = 36 };
         layout.Controls.Add(advanced);
+        var installConnector = new Button { Text = "Install Remote map connector", Width = 240, Height = 36 };
+        installConnector.Click += InstallRemoteMapHost;
+        layout.Controls.Add(installConnector);
         bool initializing = true, refreshing = false, saving = false, useLocal = false, verified = false;
         int choiceVersion = 0;
         string browserLink = "", fingerprint = "", revision = "", saveError = "";
