@@ -143,7 +143,7 @@ public partial class ControlWindow : Form {
  }
  void LayoutShell(){content.Bounds=new Rectangle(270,24,Math.Max(400,ClientSize.Width-292),Math.Max(300,ClientSize.Height-64));rail.Height=ClientSize.Height;}
  void PublishShellState(){
-  var running=LauncherRuntimeFeedback.Alive(controller)&&(flySolo||(LauncherRuntimeFeedback.Alive(listener)&&LauncherRuntimeFeedback.Alive(atisListener)));
+  var running=WorkspaceRunning;
   var failed=setupMessageError||service.Text=="Start failed"||service.Text.StartsWith("A component exited");
   if(stop.Enabled&&!busy&&!running)failed=true;
   var feedback=LauncherRuntimeFeedback.Evaluate(running,busy&&!updateApplying,failed,service.Text=="Stopped",telemetry.Text=="Telemetry: receiving",failed&&!setupMessageError?service.Text:setupMessage);
