@@ -88,8 +88,7 @@ namespace AtlasDesktop {
       return;
      }
      SaveSettings();
-     if (!flySolo) await EnsureLocalSrs();
-     if (!flySolo) await EnsureSrsIfNeeded();
+     if (!flySolo) { await EnsureLocalSrs(); await EnsureSrsIfNeeded(); }
      if (IsDisposed) return;
      busy = false;
      runLock = File.Open(Path.Combine(dataRoot, "runtime.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
