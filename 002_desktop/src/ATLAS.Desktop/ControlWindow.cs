@@ -114,7 +114,6 @@ public partial class ControlWindow : Form
     internal void SoloPreferences() { ConfigureSpeechOutput(); }
     void ConfigureSpeechOutput() {
         if (!WithVoice(() => CloudVoiceSettings.Show(DialogOwner))) return;
-        voiceProvider = CloudVoiceSettings.Provider;
         SaveSettings();
         PublishShellState();
     }
