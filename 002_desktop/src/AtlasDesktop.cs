@@ -454,7 +454,7 @@ public partial class ControlWindow : Form
                 string choiceText = choices == null ? "" : string.Join(",", System.Linq.Enumerable.Select(
                     System.Linq.Enumerable.Cast<object>(choices),
                     item => Convert.ToString(((Dictionary<string, object>)item)["family"])));
-                if (choiceText != selectedFamily)
+                if (choiceText != string.Join(",", System.Linq.Enumerable.Cast<object>(localAddress.Items)))
                 {
                     localAddress.Items.Clear();
                     if (choices != null)
@@ -495,7 +495,7 @@ public partial class ControlWindow : Form
                 {
                     status.Text = "✓ Same-network access is enabled and verified. Internet access is OFF.\nScan again or paste this invitation within 3 minutes.";
                     instruction.Text = "On your iPhone or iPad, open ATLAS Companion and choose Scan pairing code or Paste pairing link. Codes expire in 3 minutes.";
-                    retry.Enabled = true; verifiedAt = DateTime.UtcNow;
+                    retry.Enabled = true;
                 }
                 else if (desired)
                 {
@@ -545,7 +545,7 @@ public partial class ControlWindow : Form
                 saveError = "";
                 retry.Enabled = false;
                 if (enable.Checked || lanChanged) await refresh();
-                else status.Text = "Same-network access is ON.\nInternet access is OFF.\nThis phone should trust 192.168.1.131";
+                else status.Text = "Same-network access is ON.\nInternet access is OFF.\nThis phone should trust " + string.Join(", ", System.Linq.Enumerable.Where(System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName()), a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(a)));
             }
             catch (Exception problem) { saveError = problem.Message; await refresh(); }
             finally { saving = false; retry.Enabled = true; }
@@ -564,13 +564,13 @@ public partial class ControlWindow : Form
         initializing = false;
         enable.CheckedChanged += async (_, _) =>
         {
-            if (initializing || refreshing) return;
+            if (initializing) return;
             try { revision = SetCompanionEnabled(enable.Checked); saveError = ""; }
             catch (Exception problem) { saveError = problem.Message; }
             useLocal = !enable.Checked; verified = false; verifiedAt = DateTime.MinValue;
             choiceVersion++;
             localAddress.Items.Clear(); localAddress.Visible = false;
-            if (enable.Checked) await JsonAsync("/api/v1/surface/lan-network/clear", new { });
+            if (enable.Checked) try { await JsonAsync("/api/v1/surface/lan-network/clear", new { }); } catch (Exception problem) { saveError = problem.Message; }
             if (enable.Checked) await refresh();
             else dialog.Close();
         };

@@ -128,7 +128,7 @@ namespace AtlasDesktop {
                         if (dialog.IsDisposed || startedVersion != choiceVersion) return;
                     }
                     if (!String.Equals(remote, "safe", StringComparison.Ordinal)) {
-                        fingerprint = ""; revision = ""; enable.Checked = false; enable.Enabled = true;
+                        fingerprint = ""; revision = ""; initializing = true; enable.Checked = false; initializing = false; enable.Enabled = true;
                         sameWifi.Enabled = true; sameWifi.Text = "Use Wi-Fi only"; sameWifi.Visible = true;
                         if (remote.StartsWith("firewall", StringComparison.Ordinal) || remote == "unverified") Conceal(state);
                         status.Text = Public(state, remote == "unverified" ? "Companion is not open yet. Use Wi-Fi only combines firewall repair and a verified Wi-Fi invitation."
@@ -158,7 +158,7 @@ namespace AtlasDesktop {
                     if (dialog.IsDisposed || startedVersion != choiceVersion) return;
                     var target = new CompanionConnection.RelayTarget((object)remoteState);
                     if (!secure || !target.AllowByLocalAllowlist) {
-                        fingerprint = ""; revision = ""; enable.Checked = false; enable.Enabled = true;
+                        fingerprint = ""; revision = ""; initializing = true; enable.Checked = false; initializing = false; enable.Enabled = true;
                         status.Text = !secure ? "Remote access is off. Share my apps creates and verifies a Companion connection and QR code on this PC. This Wi-Fi-only invitation cannot be saved as Remote Companion and will stop with ATLAS." : target.Error;
                         instruction.Text = "The QR code never carries the managing credential and loses access when ATLAS stops. Use the invitation only on devices you trust."; await showLink(""); return;
                     }
@@ -167,7 +167,7 @@ namespace AtlasDesktop {
 #pragma warning restore SYSLIB0045
                         fingerprint = BitConverter.ToString(hash.ComputeHash(Encoding.ASCII.GetBytes(token + "|" + target.Fingerprint + "|" + target.Host + "|" + target.Port + "|" + target.Path + "|" + target.Transport))).Replace("-", "").ToLowerInvariant();
                     revision = Convert.ToString(remoteState["updated_at"]);
-                    enable.Checked = true; enable.Enabled = true;
+                    initializing = true; enable.Checked = true; initializing = false; enable.Enabled = true;
                     sameWifi.Enabled = true; sameWifi.Text = "Use Wi-Fi only instead"; sameWifi.Visible = true;
                     verified = wasVerified || (DateTime.UtcNow - startedAt).TotalSeconds >= 1;
                     verifiedAt = verified ? DateTime.UtcNow : DateTime.MinValue;
@@ -234,7 +234,7 @@ namespace AtlasDesktop {
                             try {
                                 var current = await Task.Run(() => Json("companion-remote"));
                                 revision = current == null || !current.ContainsKey("updated_at") ? revision : Convert.ToString(current["updated_at"]);
-                                enable.Checked = current != null && current.ContainsKey("enabled") && Convert.ToBoolean(current["enabled"]);
+                                initializing = true; enable.Checked = current != null && current.ContainsKey("enabled") && Convert.ToBoolean(current["enabled"]); initializing = false;
                                 if (current != null && current.ContainsKey("last_url") && (Convert.ToString(current["last_url"]) == "https://api.companion-relay.example" || Convert.ToString(current["last_url"]) == "https://companion-relay.example"))
                                     fingerprint = current.ContainsKey("fingerprint") ? Convert.ToString(current["fingerprint"]) : fingerprint;
                             } catch { }
@@ -297,8 +297,9 @@ namespace AtlasDesktop {
                 try { await refresh(); } catch { }
             };
             timer.Start();
+            initializing = false;
             refresh();
-            dialog.ShowDialog(this);
+            using (dialog) dialog.ShowDialog(this);
         }
     }
 }
