@@ -146,7 +146,7 @@ namespace AtlasDesktop
             button.Resize += (sender, e) => RoundedUi.Clip(button, 9);
         }
 
-        private static string Quote(string value) { return "\"" + value.Replace("\"", "") + "\""; }
+        private static string Quote(string value) { return "\"" + System.Text.RegularExpressions.Regex.Replace(value.Replace("\"", ""), @"(\\+)$", "$1$1") + "\""; }
         private void Log(string text)
         {
             if (this.IsDisposed || this.Disposing) return;
@@ -329,7 +329,7 @@ namespace AtlasDesktop
             int revision = dcsInstallRevision;
             SetDcsInstallStatus("Looking in known local folders... This does not scan the whole drive.", false);
             System.Collections.Generic.List<string> found = await System.Threading.Tasks.Task.Run(() => DcsInstallFolders.Discover());
-            if (CompleteAutomaticDcsFolder(found, revision, true)) return;
+            if (CompleteAutomaticDcsFolder(found, revision, true) || revision != dcsInstallRevision) return;
             if (found.Count > 1) SetDcsInstallStatus("More than one DCS installation was found. Browse DCS Folder to choose which one ATLAS should use.", true);
             else SetDcsInstallStatus("No complete DCS installation was found automatically. Browse DCS Folder to choose it manually.", true);
             BrowseDcsInstallFolder();
@@ -349,7 +349,7 @@ namespace AtlasDesktop
                 }
                 foreach (string name in new[] { "SRS-Server", "SRS-Server-Commandline" })
                     foreach (System.Diagnostics.Process running in System.Diagnostics.Process.GetProcessesByName(name))
-                        if (!running.HasExited) throw new System.InvalidOperationException(
+                        using (running) if (!running.HasExited) throw new System.InvalidOperationException(
                             "SRS Server is already running. Close it before changing the session type, then click Launch SRS Server again.");
                 string mode = SelectedSessionMode();
                 string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(executable), "server.cfg");

@@ -119,7 +119,7 @@ internal sealed class IntegratedUpdate {
         var selected = Safe(ActiveRoot, executable);
         if (Hash(selected) != Installed.files[executable].sha256) throw new InvalidDataException("Application verification failed. Repair this installation.");
         if (string.Equals(Path.GetFullPath(Application.ExecutablePath), selected, StringComparison.OrdinalIgnoreCase)) return false;
-        Process.Start(new ProcessStartInfo(selected, string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "") + "\""))) { UseShellExecute = false, WorkingDirectory = ActiveRoot }); return true;
+        Process.Start(new ProcessStartInfo(selected, string.Join(" ", args.Select(a => "\"" + Regex.Replace(a.Replace("\"", ""), @"(\\+)$", "$1$1") + "\""))) { UseShellExecute = false, WorkingDirectory = ActiveRoot }); return true;
     }
 
     private bool Allowed(Uri uri) {

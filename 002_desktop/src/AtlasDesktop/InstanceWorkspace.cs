@@ -125,8 +125,8 @@ namespace AtlasDesktop {
             var solo = new Button { Text = "Fly Solo", Name = "FlySolo", AccessibleName = "Fly Solo radio", Height = 43, Width = 166,
                 Margin = new Padding(12, 6, 12, 6), BackColor = Color.FromArgb(211, 173, 82), FlatStyle = FlatStyle.Flat };
             solo.Click += (_, __) => {
-                if (!Updating && !installing && selected != null)
-                    Get(selected).FlySoloPanel();
+                if (!Updating && !installing && selected.Length > 0)
+                    try { Get(selected).FlySoloPanel(); } catch (Exception error) { Error(error); }
             };
             nav.Controls.Add(solo);
             var support = new Button {
@@ -150,7 +150,7 @@ namespace AtlasDesktop {
             };
             support.Click += (_, __) => {
                 var choices = new ContextMenuStrip();
-                choices.Items.Add("Patreon", null, (sender, ev) => Get(selected).WorkspaceAction("donate"));
+                choices.Items.Add("Patreon", null, (sender, ev) => { try { Get(selected).WorkspaceAction("donate"); } catch (Exception error) { Error(error); } });
                 choices.Items.Add("PayPal", null, (sender, ev) =>
                     Process.Start(new ProcessStartInfo("https://www.paypal.com/qrcodes/p2pqrc/EXAMPLE00000") { UseShellExecute = true }));
                 choices.Closed += (sender, ev) => choices.Dispose();
@@ -408,7 +408,7 @@ namespace AtlasDesktop {
             }
         }
 
-        private static string Quote(string value) { return "\"" + value.Replace("\"", "") + "\""; }
+        private static string Quote(string value) { return "\"" + Regex.Replace(value.Replace("\"", ""), @"(\\+)$", "$1$1") + "\""; }
 
         internal ControlWindow Get(string id) {
             ControlWindow window;
@@ -729,7 +729,7 @@ namespace AtlasDesktop {
             else if (bottom) m.Result = (IntPtr)15;
         }
 
-        internal void OpenUpdates() { SelectPage("updates"); if (!Updating) Get(selected).WorkspaceAction("update"); }
+        internal void OpenUpdates() { SelectPage("updates"); if (!Updating) try { Get(selected).WorkspaceAction("update"); } catch (Exception error) { Error(error); } }
 
         internal void RequireIdle() {
             if (AnyActive) throw new InvalidOperationException("Stop all ATLAS instances before updating. This window will stay open.");
