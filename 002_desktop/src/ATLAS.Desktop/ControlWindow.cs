@@ -106,7 +106,7 @@ public partial class ControlWindow : Form
                     string log = Path.Combine(SoloProfile, "Logs", "dcs.log");
                     var written = File.Exists(log) ? File.GetLastWriteTimeUtc(log) : (DateTime?)null;
                     if (!SoloProfileMatches(process.StartTime.ToUniversalTime(), written)) return true;
-                } catch (Win32Exception) { }
+                } catch (Win32Exception) { } catch (InvalidOperationException) { }
             }
         }
         return false;

@@ -62,12 +62,12 @@ namespace AtlasDesktop {
             var cfg = JsonPath("fly-solo.json");
             var ser = new JavaScriptSerializer();
             var old = File.Exists(cfg) ? ser.Deserialize<Dictionary<string,object>>(File.ReadAllText(cfg)) : new Dictionary<string,object>();
-            var mics = new List<int>(); mics.Add(0);
+            var mics = new List<int>(); mics.Add(-1);
             for (int i=0;i<WaveIn.DeviceCount;i++) { mics.Add(i); mics.Add(i+1000);} 
-            var outputs = new List<int>(); outputs.Add(0);
+            var outputs = new List<int>(); outputs.Add(-1);
             for (int i=0;i<WaveOut.DeviceCount;i++) outputs.Add(i);
-            int selectedMic = old.ContainsKey("mic") ? Convert.ToInt32(old["mic"]) : 0;
-            int selectedOutput = old.ContainsKey("output") ? Convert.ToInt32(old["output"]) : 0;
+            int selectedMic = old.ContainsKey("mic") && old["mic"] != null ? Convert.ToInt32(old["mic"]) : -1;
+            int selectedOutput = old.ContainsKey("output") && old["output"] != null ? Convert.ToInt32(old["output"]) : -1;
             var binds = new string[] {"F9","F10","F11"};
             if (old.ContainsKey("voiceKeys")) {
                 Array.Copy((object[])old["voiceKeys"], binds, 3);
@@ -132,7 +132,7 @@ namespace AtlasDesktop {
             a("ATLAS Simulator", Tile("ATLAS Simulator", "Practice missions and readiness reports.", Path.Combine(assets,"atlas_logo_cockpit_transparent.png"), delegate {Launch("ATLAS-Simulator.exe","");}));
             a("ATLAS Tower", Tile("ATLAS Tower", "Live assistant behind the fullscreen overlay.", Path.Combine(app,"system","ATLAS.ico"), delegate {Launch("ATLAS.exe","");}));
             var startSolo = new System.Windows.Forms.Button { Text="Start Fly Solo", Width=130, Height=38, BackColor = Color.FromArgb(35, 86, 133), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
-            var clock = new Timer(); clock.Interval=5000; int ticks=-1;
+            var clock = new Timer(); clock.Interval=100; int ticks=-1;
             clock.Tick += delegate {
                 if(binding>=0) { var down=SoloButtons(); string capture=NewSoloBinding(down, previouslyDown); previouslyDown=down; if(capture!=null){binds[binding]=capture; keys[binding].Text=BindingLabel(capture); binding=-1;} }
                 ticks++; if(ticks%10==0 && flySolo) { try { var r = ser.Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(dataRoot,"runtime","state","fly-solo-radio.json"))); state.Text = Convert.ToString(r["status"])+"   "+r["callsign"]+Environment.NewLine+"Heard: "+r["heard"]+Environment.NewLine+"ATLAS: "+r["reply"]+Environment.NewLine+r["suggestion"]; } catch(IOException) {} catch(ArgumentException) {} }
@@ -156,7 +156,7 @@ namespace AtlasDesktop {
                         break;
                     }
                 }
-                startSolo.Enabled=false; await PrepareSoloCockpit(src, game.Text.Trim()); await PrepareSoloTelemetry(user);
+                startSolo.Enabled=false; await PrepareSoloCockpit(src, old.ContainsKey("game") ? Convert.ToString(old["game"]) : ""); await PrepareSoloTelemetry(user);
                 foreach(KeyValuePair<string,string> pair in hooks) SoloCopy(Path.Combine(src,pair.Key),pair.Value,pair.Key.EndsWith(".lua"));
                 dcsProfile.Text=user; Directory.CreateDirectory(dataRoot);
                 File.WriteAllText(cfg, ser.Serialize(new { callsign=game.Text.Trim(), voiceKeys=binds, mic=(mic.SelectedIndex==0?(int?)null:mics[mic.SelectedIndex]), output=(output.SelectedIndex==0?(int?)null:outputs[output.SelectedIndex]), cue=cue.Checked }));
@@ -168,7 +168,7 @@ namespace AtlasDesktop {
             startSolo.Left=628; startSolo.Top=18;
             bottom.Controls.Add(cancel); bottom.Controls.Add(startSolo);
             f.Controls.Add(bottom); f.AcceptButton=startSolo; f.CancelButton=cancel;
-            f.ShowDialog(this);
+            using (f) f.ShowDialog(this);
         }
     }
 }

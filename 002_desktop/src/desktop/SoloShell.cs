@@ -71,7 +71,7 @@ namespace AtlasDesktop
                     try
                     {
                         var packet = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(state, "companion-connection.json")));
-                        if (Convert.ToInt32(packet["pid"]) != pilotCareerProcess.Id || Convert.ToInt32(packet["parent"]) != Process.GetCurrentProcess().Id) continue;
+                        if (packet == null || Convert.ToInt32(packet["pid"]) != pilotCareerProcess.Id || Convert.ToInt32(packet["parent"]) != Process.GetCurrentProcess().Id) continue;
                         Uri url;
                         if (!Uri.TryCreate(Convert.ToString(packet["url"]), UriKind.Absolute, out url) || url.Scheme != "http" || url.Host != "127.0.0.1" || url.AbsolutePath != "/" || !url.Query.StartsWith("?key=")) continue;
                         if (companion || !open) MountSoloCompanion(url.AbsoluteUri, Path.Combine(host.SoloInstall, "app", "pilot-web"), companion);
@@ -80,6 +80,8 @@ namespace AtlasDesktop
                         return;
                     }
                     catch (IOException) { }
+                    catch (ArgumentException) { }
+                    catch (KeyNotFoundException) { }
                 }
                 throw new IOException("Pilot account is not ready. Try Sign in again.");
             }

@@ -66,7 +66,8 @@ namespace AtlasDesktop {
      try {
       if(mic.SelectedIndex<0||output.SelectedIndex<0){state.AppendText("Choose a microphone and a headset/output first."+Environment.NewLine);return;}if(keys.Any(k=>k.Text.StartsWith("Click this")||k.Text.EndsWith("…"))){state.AppendText("Finish all three key/HOTAS or mouse 4/5 bindings first."+Environment.NewLine);return;}
       config["mic"]=mic.SelectedIndex>0?(object)mics[mic.SelectedIndex]:null;config["output"]=output.SelectedIndex>0?(object)outputs[output.SelectedIndex]:null;config["bindings"]=binds;config["cue"]=cue.Checked;config["game"]=game.Text.Trim();config["dcsProfile"]=profile.Text.Trim();if(!config.ContainsKey("mode"))config["mode"]="CLASS_D";
-      ControlWindow.SelectSoloProfile(config);string outPath=Path.Combine(root,"app","dcs","fly-solo");await PrepareSoloCockpit(outPath,Convert.ToString(config["game"]));
+      startSolo.Enabled=false;ControlWindow.SelectSoloProfile(config);if(ControlWindow.WrongSoloProfile())throw new IOException(ControlWindow.MismatchMessage);if(!ControlWindow.SoloProfileFound)throw new IOException("Choose your DCS Saved Games profile under DCS setup first.");
+      string outPath=Path.Combine(root,"app","dcs","fly-solo");await PrepareSoloCockpit(outPath,Convert.ToString(config["game"]));
       ControlWindow.SelectSoloProfile(config);
       await PrepareSoloTelemetry(ControlWindow.SoloProfile);
       ControlWindow.SelectSoloProfile(config);
@@ -81,7 +82,7 @@ namespace AtlasDesktop {
        SoloStartupLog("Started.");
       }catch{flySolo=false;throw;}
       dialog.Close();
-     } catch(Exception error) {MessageBox.Show(DialogOwner,error.Message,"Fly Solo");}
+     } catch(Exception error) {startSolo.Enabled=true;MessageBox.Show(DialogOwner,error.Message,"Fly Solo");}
     };
     if(flySolo)mic.Enabled=output.Enabled=game.Enabled=profile.Enabled=cue.Enabled=keys[0].Enabled=keys[1].Enabled=keys[2].Enabled=false;
     dialog.ShowDialog(DialogOwner);
