@@ -45,11 +45,12 @@ sealed class Companion : IDisposable
     // Mono's file dialogs keep the recent file names of earlier runs here and offer them as a test types a path.
     static readonly string DialogConfig = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".mono", "mwf_config");
 
-    internal Companion(bool member = true)
+    internal Companion(bool member = true, string basemapMasks = null)
     {
         File.Delete(DialogConfig);
         string state = Path.Combine(Temp, "state"), assets = Directory.CreateDirectory(Path.Combine(Temp, "pilot-web")).FullName;
         File.WriteAllText(Path.Combine(assets, "vr.html"), "");
+        if (basemapMasks != null) File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(assets, "airport-layouts")).FullName, "basemap-masks.json"), basemapMasks);
         Backend = Process.Start(new ProcessStartInfo(Path.Combine(Run.Repo, "stubs", "pilot", "python", "python.exe"), "-I -B \"" + Path.Combine(Run.Repo, "stubs", "pilot", "app", "radio_premium_companion.py") +
             "\" --mode solo --radio-root \"" + state + "\" --assets \"" + assets + "\" --parent " + Process.GetCurrentProcess().Id) { UseShellExecute = false });
         string file = Path.Combine(state, "companion-connection.json");

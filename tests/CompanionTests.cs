@@ -53,6 +53,16 @@ public class CompanionTests
     }
 
     [Fact]
+    public void AnUnreadableAirportMaskFileLeavesTheMovingMapWorking()
+    {
+        using (var companion = new Companion(basemapMasks: "schema: 1"))
+        {
+            companion.Fly(AtKutaisi);
+            Assert.True(companion.Shows("Connected to your aircraft"));
+        }
+    }
+
+    [Fact]
     public void WhenTheBackendIsGoneTheWindowSaysSoAndSuspendsPlanning()
     {
         using (var companion = new Companion())

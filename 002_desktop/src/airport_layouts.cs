@@ -16,7 +16,7 @@ internal sealed class AirportLayouts : IDisposable {
  long decodedPixels;
  internal AirportLayouts(string assets){directory=Path.Combine(assets,"airport-layouts");ReadPack(directory,"Caucasus");ReadPack(Path.Combine(directory,"PersianGulf"),"PersianGulf");fields.Sort((a,b)=>StringComparer.OrdinalIgnoreCase.Compare(a.Name,b.Name));LoadBasemapMasks();}
  void ReadPack(string folder,string terrain){string path=Path.Combine(folder,"layouts.json");if(!File.Exists(path))return;try{if(new FileInfo(path).Length>32768)return;object document=Data.Json().DeserializeObject(File.ReadAllText(path));if(Data.Number(Data.Get(document,"schema"))!=1||Data.Str(document,"terrain")!=terrain)return;foreach(object raw in Data.Rows(Data.Get(document,"airports"))){AirportLayout candidate=new AirportLayout{Id=Data.Str(raw,"id"),Name=Data.Str(raw,"name"),Terrain=terrain,Directory=folder};if(!Regex.IsMatch(candidate.Id,@"\A(?:[A-Z0-9]{4}|ATLAS-[A-Z0-9-]{1,24})\z"))continue;if(candidate.Name.Length==0)candidate.Name=candidate.Id;if(Geo.Pair(Data.Get(raw,"southwest"),out candidate.Southwest,false)&&Geo.Pair(Data.Get(raw,"northeast"),out candidate.Northeast,false)&&Geo.Pair(Data.Get(raw,"field_southwest"),out candidate.FieldSouthwest,false)&&Geo.Pair(Data.Get(raw,"field_northeast"),out candidate.FieldNortheast,false)&&candidate.Northeast.Lat>candidate.Southwest.Lat&&candidate.Northeast.Lon>candidate.Southwest.Lon)fields.Add(candidate);}}catch(IOException){}catch(UnauthorizedAccessException){}catch(ArgumentException){}catch(InvalidOperationException){}}
- void LoadBasemapMasks(){
+ void LoadBasemapMasks(){try{
   FileInfo file=new FileInfo(Path.Combine(directory,"basemap-masks.json"));
   if(!file.Exists||file.Length>65536)return;
   object doc=Data.Json().DeserializeObject(File.ReadAllText(file.FullName));
@@ -29,7 +29,7 @@ internal sealed class AirportLayouts : IDisposable {
    foreach(object row in rows){Geo point;if(!Geo.Pair(row,out point,false)||point.Lat<f.Southwest.Lat-.01||point.Lat>f.Northeast.Lat+.01||point.Lon<f.Southwest.Lon-.01||point.Lon>f.Northeast.Lon+.01)break;polygon.Add(point);}
    if(polygon.Count==rows.Length)f.BasemapMask=polygon.ToArray();
   }
- }
+ }catch(IOException){}catch(UnauthorizedAccessException){}catch(ArgumentException){}catch(InvalidOperationException){}}
  internal bool Available{get{return fields.Count>0;}}
  internal IEnumerable<AirportLayout> Fields{get{return fields.AsReadOnly();}}
  internal bool Supports(View view){return fields.Exists(delegate(AirportLayout candidate){return Matches(candidate,view);});}
@@ -84,7 +84,7 @@ internal class MapCanvas : Control {
  internal void SetFlight(View flight){if(Flight.Identity!=flight.Identity)lastAirportFocus="";Flight=flight;if(!Follow||Width<200||Height<200||Layouts==null)return;string state=Data.Str(flight.Procedure,"state");bool surface=state=="PARKED"||state=="STARTUP"||state=="TAXI_OUT"||state=="TAXIING"||state=="HOLD_SHORT"||state=="TAXI_IN"||state=="PARKING";if(!surface)return;AirportLayout f=Layouts.Nearby(flight);if(f!=null&&lastAirportFocus!=f.Id)FitAirport();}
  internal bool FitAirport(){AirportLayout field=Layouts==null?null:Layouts.Nearby(Flight);if(field==null)return false;lastAirportFocus=field.Id;ShowAirport(field);return true;}
  internal void ShowAirport(AirportLayout field){FitBounds(field.FieldSouthwest.Lat,field.FieldSouthwest.Lon,field.FieldNortheast.Lat,field.FieldNortheast.Lon);}
- internal void ShowAirportOverview(){if(Layouts==null||!Layouts.Available)return;double south=90,west=180,north=-90,east=-180;foreach(AirportLayout f in Layouts.VisibleFields(Flight)){Geo c=f.Center;south=Math.Min(south,c.Lat);west=Math.Min(west,c.Lon);north=Math.Max(north,c.Lat);east=Math.Max(east,c.Lon);}FitBounds(south,west,north,east);}
+ internal void ShowAirportOverview(){if(Layouts==null||!Layouts.Supports(Flight))return;double south=90,west=180,north=-90,east=-180;foreach(AirportLayout f in Layouts.VisibleFields(Flight)){Geo c=f.Center;south=Math.Min(south,c.Lat);west=Math.Min(west,c.Lon);north=Math.Max(north,c.Lat);east=Math.Max(east,c.Lon);}FitBounds(south,west,north,east);}
  internal void Fit(){if(TaxiMode&&FitAirport())return;
  List<Geo> pts=TaxiMode?Flight.Taxi:Flight.Route;
  if(pts.Count==0&&TaxiMode){object[] rows=Data.Rows(Data.Get(Diagram,"bounds"));var tmp=new List<Geo>();Geo got;foreach(object r in rows)if(Geo.Pair(r,out got,false))tmp.Add(got);pts=tmp;}
