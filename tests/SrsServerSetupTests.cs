@@ -19,4 +19,20 @@ public sealed class SrsServerSetupTests {
             Assert.Contains("COALITION_AUDIO_SECURITY=True\r\n", text); Assert.DoesNotContain("COALITION_AUDIO_SECURITY=False", text);
         } finally { File.Delete(config); }
     }
+
+    // Local SRS: a server moved over from the legacy runtime folder is older than the bundled one, so it still needs the update.
+    [Fact]
+    public void AMigratedLegacyServerStillNeedsTheBundledUpdate() {
+        var root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "atlas-srs-" + Guid.NewGuid().ToString("N"))).FullName;
+        try {
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "install", "srs")).FullName, "SRS-Server.exe"), "bundled");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "data", "runtime", "srs-server")).FullName, "SRS-Server.exe"), "legacy");
+            var installer = new SrsInstaller(Path.Combine(root, "install"), Path.Combine(root, "data"));
+            installer.MigrateLegacyRuntime();
+            Assert.True(File.Exists(Path.Combine(root, "data", "srs-server", "SRS-Server.exe")));
+            Assert.True(installer.UpdateNeeded());
+            installer.Install("");
+            Assert.False(installer.UpdateNeeded());
+        } finally { Directory.Delete(root, true); }
+    }
 }

@@ -61,7 +61,8 @@ internal static class ReleaseFeed {
             foreach (Dictionary<string, object> item in items) {
                 if ((bool)item["draft"]) continue;
                 if (!SupportedTag((string)item["tag_name"])) continue;
-                Info candidate = Parse(serializer.Serialize(item));
+                Info candidate;
+                try { candidate = Parse(serializer.Serialize(item)); } catch (Exception) { continue; }
                 if (newest == null || Newer(candidate.Version, newest.Version)) newest = candidate;
             }
             client.Headers[HttpRequestHeader.UserAgent] = "ATLAS-Update-Check";

@@ -137,7 +137,7 @@ namespace AtlasDesktop
             if (File.Exists(exe)) return new Dictionary<string, object> { { "state", "ready" }, { "path", exe } };
             return new Dictionary<string, object> { { "state", "missing" }, { "path", "" }, { "message", Convert.ToString(state["message"]) } };
         }
-        void Record() { IntegratedUpdate.Atomic(stateFile, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new { path = managed, sha256 = BundledVersion })); }
+        void Record() { IntegratedUpdate.Atomic(stateFile, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new { path = managed, sha256 = IntegratedUpdate.Hash(Path.Combine(managed, "SRS-Server.exe")) })); }
     }
 
     // The DCS program folder (bin or bin-mt, and Mods\terrains), not Saved Games.
