@@ -27,7 +27,7 @@ namespace AtlasCompanion {
         fields[2] = Combo(new [] { "IFR", "VFR" }, "IFR");
         EventHandler refresh = delegate {
           origin.Items.Clear(); destination.Items.Clear();
-          foreach (object row in Data.Rows(catalogue[Convert.ToString(mapChoice.SelectedItem)])) {
+          foreach (object row in Data.Rows(Data.Get(catalogue, Convert.ToString(mapChoice.SelectedItem)))) {
             KeyValuePair<string, string> airport = new KeyValuePair<string, string>(Data.Str(row, "id"), Data.Str(row, "name") + " (" + Data.Str(row, "ident") + ")");
             origin.Items.Add(airport); destination.Items.Add(airport);
           }

@@ -85,6 +85,7 @@ namespace AtlasCompanion
                 }
                 catch
                 {
+                    planCatalog = null; if (!IsDisposed) { planAircraft.Items.Clear(); planMap.Items.Clear(); }
                     if (!IsDisposed) planOutcome.Text = "Could not load airports. Reopen Plan a route to retry.";
                 }
             }

@@ -77,7 +77,7 @@ internal sealed partial class Window : Form {
                 slots.Items.Clear(); object flight = selected();
                 if (flight == null) { slots.Enabled = false; return; }
                 object[] rows = Data.Rows(Data.Get(flight, "slots"));
-                foreach (object row in rows) if (row == null) slots.Items.Add((slots.Items.Count + 1).ToString(CultureInfo.InvariantCulture));
+                for (int seat = 0; seat < rows.Length; seat++) if (rows[seat] == null) slots.Items.Add((seat + 1).ToString(CultureInfo.InvariantCulture));
                 if (slots.Items.Count > 0) slots.SelectedIndex = 0;
                 slots.Enabled = slots.Items.Count > 0;
             };
@@ -106,14 +106,18 @@ internal sealed partial class Window : Form {
                     return;
                 }
                 int count = size.SelectedIndex == 0 ? 2 : 4;
-                if (attach.Checked && currentPlan == null) { notice.Text = "You do not have a route to share yet."; return; }
+                if (attach.Checked && currentPlan() == null) { notice.Text = "You do not have a route to share yet."; return; }
                 Dictionary<string, object> body = new Dictionary<string, object> { { "callsign", name.Text.Trim() }, { "slot_count", count } };
                 if (attach.Checked) body["plan"] = currentPlan();
-                await call(body, true);
+                try { await call(body, true); }
+                catch (ArgumentException problem) { notice.ForeColor = Brand.Warning; notice.Text = problem.Message; return; }
+                catch (HttpRequestException) { notice.ForeColor = Brand.Warning; notice.Text = "Could not create your flight. Checked again just now."; return; }
                 dialog.DialogResult = DialogResult.OK;
                 dialog.Close();
             };
-            join.Click += async delegate { if (create.Enabled) create.PerformClick(); else await call(new Dictionary<string, object> { { "slot_index", slots.SelectedIndex } }, false); };
+            join.Click += async delegate { if (create.Enabled) create.PerformClick(); else try { await call(new Dictionary<string, object> { { "slot_index", int.Parse(Convert.ToString(slots.SelectedItem), CultureInfo.InvariantCulture) - 1 } }, false); }
+                catch (ArgumentException problem) { notice.ForeColor = Brand.Warning; notice.Text = problem.Message; }
+                catch (HttpRequestException) { notice.ForeColor = Brand.Warning; notice.Text = "Could not join this seat. Checked again just now."; } };
             share.Click += async delegate {
                 try {
                     object plan = currentPlan == null ? await ChooseSharedFlightPlan(dialog, client) : currentPlan();
@@ -137,7 +141,11 @@ internal sealed partial class Window : Form {
                 } catch (ArgumentException problem) { notice.Text = problem.Message; }
                 catch (Exception problem) { if (Data.Fatal(problem)) throw; notice.Text = "The shared route could not be displayed."; }
             };
-            leave.Click += async delegate { await call(null, false); dialog.DialogResult = DialogResult.Cancel; dialog.Close(); };
+            leave.Click += async delegate {
+                try { await call(null, false); }
+                catch (ArgumentException problem) { notice.ForeColor = Brand.Warning; notice.Text = problem.Message; return; }
+                catch (HttpRequestException) { notice.ForeColor = Brand.Warning; notice.Text = "Could not leave your flight. Checked again just now."; return; }
+                dialog.DialogResult = DialogResult.Cancel; dialog.Close(); };
             refresh.Click += async delegate {
                 busy = true; enabled();
                 try {
@@ -170,7 +178,7 @@ internal sealed partial class Window : Form {
                     list.EndUpdate();
                     if (!seeded && createMode) {
                         if (mine != null) dialog.DialogResult = DialogResult.OK;
-                        else create.PerformClick();
+                        else dialog.BeginInvoke(new Action(create.PerformClick));
                     }
                     seeded = true;
                 } catch (ArgumentException problem) {

@@ -263,7 +263,7 @@ internal sealed partial class Window : Form {
         foreach (object way in Data.Rows(Data.Get(ways, "airways"))) {
             if (Convert.ToString(way) != Convert.ToString(airwayChoice.SelectedItem)) continue;
             foreach (object fix in Data.Rows(way)) {
-                index++;
+                if (edge == null) index++;
                 if (origin != null && Data.Str(fix, "name") == origin.Name && (double)fix.Get("lat") == origin.Lat && (double)fix.Get("lon") == origin.Lon) edge = null;
                 if (origin != null && (direct == null || (double)fix.Get("lat") == origin.Lat && (double)fix.Get("lon") == origin.Lon)) direct = fix;
                 if (edge == null && origin != null && (double)fix.Get("lat") == origin.Lat && (double)fix.Get("lon") == origin.Lon && index + 1 < ((object[])way).Length) edge = way;

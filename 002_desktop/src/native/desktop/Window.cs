@@ -61,6 +61,8 @@ namespace AtlasCompanion {
                 selectedAirwayEdges = Data.Rows(Data.Get(result, "edge_ids"));
                 RenderPlan(-1); FitPlanningMap();
                 procedureInfo.Text = airwaySelection + " · " + Data.Str(result, "distance_nm") + " NM\r\n\r\n" + Data.Str(result, "note");
+            } catch (AccessException problem) {
+                if (!IsDisposed && requestGeneration == generation) { allowed = false; SuspendPlanning(problem.Message); }
             } catch {
                 if (!IsDisposed) procedureInfo.Text = "No connection on this airway for the selected SID and STAR. Check the airway direction and terminal fixes, or choose different procedures.";
             }

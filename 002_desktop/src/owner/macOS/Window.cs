@@ -195,6 +195,7 @@ namespace AtlasCompanion
             }
             catch { menu.Items.Add(new ToolStripMenuItem("Offline background catalog unreachable") { Enabled = false }); }
             ToolStripMenuItem settings = new ToolStripMenuItem("Open Settings..."); settings.Click += (_, __) => OpenPath(ConnectionFile.Root() + "\\Settings - ATLAS Companion.html"); menu.Items.Add(settings);
+            menu.Closed += (_, __) => BeginInvoke(new Action(menu.Dispose));
             menu.Show(button, new Point(0, button.Height));
         }
 
@@ -357,7 +358,7 @@ namespace AtlasCompanion
     }
     internal static class Confirm
     {
-        internal static Task<bool> Notice(IWin32Window owner, string text, string title, string accept, string cancel = null) { return Task.FromResult(MessageBox.Show(owner, text, title, cancel == null ? MessageBoxButtons.OK : MessageBoxButtons.OKCancel) == DialogResult.OK); }
+        internal static Task<bool> Notice(IWin32Window owner, string text, string title, string accept, string cancel = null) { return Task.FromResult(MessageBox.Show(owner, text + "\n\nOK: " + accept + (cancel == null ? "" : "\nCancel: " + cancel), title, cancel == null ? MessageBoxButtons.OK : MessageBoxButtons.OKCancel) == DialogResult.OK); }
     }
     internal sealed class MessageForm : Form
     {
