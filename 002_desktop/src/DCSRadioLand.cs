@@ -146,7 +146,7 @@ namespace AtlasDesktop
             button.Resize += (sender, e) => RoundedUi.Clip(button, 9);
         }
 
-        private static string Quote(string value) { return "\"" + System.Text.RegularExpressions.Regex.Replace(value.Replace("\"", ""), @"(\\+)$", "$1$1") + "\""; }
+        internal static string Quote(string value) { return "\"" + System.Text.RegularExpressions.Regex.Replace(value.Replace("\"", ""), @"(\\+)$", "$1$1") + "\""; }
         private void Log(string text)
         {
             if (this.IsDisposed || this.Disposing) return;

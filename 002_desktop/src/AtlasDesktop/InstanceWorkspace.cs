@@ -408,7 +408,7 @@ namespace AtlasDesktop {
             }
         }
 
-        private static string Quote(string value) { return "\"" + Regex.Replace(value.Replace("\"", ""), @"(\\+)$", "$1$1") + "\""; }
+        private static string Quote(string value) { return ControlWindow.Quote(value); }
 
         internal ControlWindow Get(string id) {
             ControlWindow window;

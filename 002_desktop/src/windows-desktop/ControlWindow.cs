@@ -80,6 +80,8 @@ namespace AtlasDesktop {
             DateTime verifiedAt = DateTime.MinValue, qrAttemptAt = DateTime.MinValue;
 
             var enable = new CheckBox { Text = "Share my apps on your phone and tablet", Location = new Point(18, 18), Size = new Size(510, 24) };
+            // The dialog's own changes to the box; only the user's toggle saves.
+            var showEnabled = new Action<bool>(delegate (bool value) { initializing = true; enable.Checked = value; initializing = false; });
             var status = new Label { Location = new Point(18, 50), Size = new Size(510, 52) };
             var qr = new PictureBox { Location = new Point(176, 100), Size = new Size(218, 218), SizeMode = PictureBoxSizeMode.Zoom };
             qr.Paint += delegate (object sender, PaintEventArgs args) { if (qr.Image == null) TextRenderer.DrawText(args.Graphics, "Your QR code appears when\nCompanion is ready.", Font, qr.ClientRectangle, Color.Gray, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak); };
@@ -128,7 +130,7 @@ namespace AtlasDesktop {
                         if (dialog.IsDisposed || startedVersion != choiceVersion) return;
                     }
                     if (!String.Equals(remote, "safe", StringComparison.Ordinal)) {
-                        fingerprint = ""; revision = ""; initializing = true; enable.Checked = false; initializing = false; enable.Enabled = true;
+                        fingerprint = ""; revision = ""; showEnabled(false); enable.Enabled = true;
                         sameWifi.Enabled = true; sameWifi.Text = "Use Wi-Fi only"; sameWifi.Visible = true;
                         if (remote.StartsWith("firewall", StringComparison.Ordinal) || remote == "unverified") Conceal(state);
                         status.Text = Public(state, remote == "unverified" ? "Companion is not open yet. Use Wi-Fi only combines firewall repair and a verified Wi-Fi invitation."
@@ -158,7 +160,7 @@ namespace AtlasDesktop {
                     if (dialog.IsDisposed || startedVersion != choiceVersion) return;
                     var target = new CompanionConnection.RelayTarget((object)remoteState);
                     if (!secure || !target.AllowByLocalAllowlist) {
-                        fingerprint = ""; revision = ""; initializing = true; enable.Checked = false; initializing = false; enable.Enabled = true;
+                        fingerprint = ""; revision = ""; showEnabled(false); enable.Enabled = true;
                         status.Text = !secure ? "Remote access is off. Share my apps creates and verifies a Companion connection and QR code on this PC. This Wi-Fi-only invitation cannot be saved as Remote Companion and will stop with ATLAS." : target.Error;
                         instruction.Text = "The QR code never carries the managing credential and loses access when ATLAS stops. Use the invitation only on devices you trust."; await showLink(""); return;
                     }
@@ -167,7 +169,7 @@ namespace AtlasDesktop {
 #pragma warning restore SYSLIB0045
                         fingerprint = BitConverter.ToString(hash.ComputeHash(Encoding.ASCII.GetBytes(token + "|" + target.Fingerprint + "|" + target.Host + "|" + target.Port + "|" + target.Path + "|" + target.Transport))).Replace("-", "").ToLowerInvariant();
                     revision = Convert.ToString(remoteState["updated_at"]);
-                    initializing = true; enable.Checked = true; initializing = false; enable.Enabled = true;
+                    showEnabled(true); enable.Enabled = true;
                     sameWifi.Enabled = true; sameWifi.Text = "Use Wi-Fi only instead"; sameWifi.Visible = true;
                     verified = wasVerified || (DateTime.UtcNow - startedAt).TotalSeconds >= 1;
                     verifiedAt = verified ? DateTime.UtcNow : DateTime.MinValue;
@@ -234,7 +236,7 @@ namespace AtlasDesktop {
                             try {
                                 var current = await Task.Run(() => Json("companion-remote"));
                                 revision = current == null || !current.ContainsKey("updated_at") ? revision : Convert.ToString(current["updated_at"]);
-                                initializing = true; enable.Checked = current != null && current.ContainsKey("enabled") && Convert.ToBoolean(current["enabled"]); initializing = false;
+                                showEnabled(current != null && current.ContainsKey("enabled") && Convert.ToBoolean(current["enabled"]));
                                 if (current != null && current.ContainsKey("last_url") && (Convert.ToString(current["last_url"]) == "https://api.companion-relay.example" || Convert.ToString(current["last_url"]) == "https://companion-relay.example"))
                                     fingerprint = current.ContainsKey("fingerprint") ? Convert.ToString(current["fingerprint"]) : fingerprint;
                             } catch { }
