@@ -115,7 +115,7 @@ internal sealed partial class Window : Form {
                 dialog.DialogResult = DialogResult.OK;
                 dialog.Close();
             };
-            join.Click += async delegate { if (create.Enabled) create.PerformClick(); else try { await call(new Dictionary<string, object> { { "slot_index", int.Parse(Convert.ToString(slots.SelectedItem), CultureInfo.InvariantCulture) - 1 } }, false); }
+            join.Click += async delegate { if (create.Enabled) create.PerformClick(); else try { await call(new Dictionary<string, object> { { "slot_index", Convert.ToInt32(slots.SelectedItem, CultureInfo.InvariantCulture) - 1 } }, false); }
                 catch (ArgumentException problem) { notice.ForeColor = Brand.Warning; notice.Text = problem.Message; }
                 catch (HttpRequestException) { notice.ForeColor = Brand.Warning; notice.Text = "Could not join this seat. Checked again just now."; } };
             share.Click += async delegate {
