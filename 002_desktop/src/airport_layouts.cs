@@ -87,7 +87,7 @@ internal class MapCanvas : Control {
  internal void ShowAirportOverview(){if(Layouts==null||!Layouts.Supports(Flight))return;double south=90,west=180,north=-90,east=-180;foreach(AirportLayout f in Layouts.VisibleFields(Flight)){Geo c=f.Center;south=Math.Min(south,c.Lat);west=Math.Min(west,c.Lon);north=Math.Max(north,c.Lat);east=Math.Max(east,c.Lon);}FitBounds(south,west,north,east);}
  internal void Fit(){if(TaxiMode&&FitAirport())return;
  List<Geo> pts=TaxiMode?Flight.Taxi:Flight.Route;
- if(pts.Count==0&&TaxiMode){object[] rows=Data.Rows(Data.Get(Diagram,"bounds"));var tmp=new List<Geo>();Geo got;foreach(object r in rows)if(Geo.Pair(r,out got,false))tmp.Add(got);pts=tmp;}
+ if(pts.Count==0&&TaxiMode){object[] rows=Data.Rows(Data.Get(Diagram,"bounds"));var boundsPoints=new List<Geo>();Geo point;foreach(object r in rows)if(Geo.Pair(r,out point,false))boundsPoints.Add(point);pts=boundsPoints;}
  if(pts.Count==0){CenterFlight();scale=TaxiMode?30000:300;return;}double south=90,north=-90,west=180,east=-180;foreach(Geo p in pts){south=Math.Min(south,p.Lat);north=Math.Max(north,p.Lat);west=Math.Min(west,p.Lon);east=Math.Max(east,p.Lon);}FitBounds(south,west,north,east);}
  void FitBounds(double south,double west,double north,double east){lat=(north+south)/2;lon=(east+west)/2;scale=Math.Min((Math.Max(1,Width-100))/Math.Max(0.0005,(east-west)*Cos()),(Math.Max(1,Height-100))/Math.Max(0.0005,(north-south)));scale=Math.Max(.1,Math.Min(500000,scale));Follow=false;Invalidate();}
  double Cos(){return Math.Max(.03,Math.Cos(lat*Math.PI/180));}
@@ -112,22 +112,22 @@ internal class MapCanvas : Control {
  protected override void OnPaint(PaintEventArgs e){base.OnPaint(e);Graphics g=e.Graphics;g.SmoothingMode=SmoothingMode.AntiAlias;
   if(Follow&&Flight.Position!=null){lat=Flight.Position.Value.Lat;lon=Flight.Position.Value.Lon;}
   foreach(object feature in Geography){object[] bbox=Data.Rows(Data.Get(feature,"bbox"));if(bbox.Length!=4)continue;double west=Convert.ToDouble(bbox[0]),south=Convert.ToDouble(bbox[1]),east=Convert.ToDouble(bbox[2]),north=Convert.ToDouble(bbox[3]);if(east<lon-Width/scale/Cos()||west>lon+Width/scale/Cos()||north<lat-Height/scale||south>lat+Height/scale)continue;object geom=Data.Get(feature,"geometry");GeographyPath(g,Data.Get(geom,"coordinates"),Data.Str(geom,"type"),Data.Str(feature,"kind"));}
-  bool worldMask=Background!=null&&Background.Draw(g,ClientSize,lat,lon,scale,Cos(),PointOf);bool detailedBase=worldMask&&Background.DcsF10;
+  bool backgroundDrawn=Background!=null&&Background.Draw(g,ClientSize,lat,lon,scale,Cos(),PointOf);bool detailedBase=backgroundDrawn&&Background.DcsF10;
   using(Pen grid=new Pen(Color.FromArgb(25,60,85,100))){for(int x=0;x<Width;x+=100)g.DrawLine(grid,x,0,x,Height);for(int y=0;y<Height;y+=100)g.DrawLine(grid,0,y,Width,y);}
-  bool runwayCutout=Layouts!=null&&Layouts.Supports(Flight)&&Layouts.Draw(g,ClientRectangle,PointOf,worldMask,!detailedBase);
-  if(!runwayCutout&&!TaxiMode&&!PlanningMode&&Layouts!=null&&Layouts.Supports(Flight))DrawAirportIndex(g);
+  bool layoutsDrawn=Layouts!=null&&Layouts.Supports(Flight)&&Layouts.Draw(g,ClientRectangle,PointOf,backgroundDrawn,!detailedBase);
+  if(!layoutsDrawn&&!TaxiMode&&!PlanningMode&&Layouts!=null&&Layouts.Supports(Flight))DrawAirportIndex(g);
   // Draw the official taxi diagram underneath live aircraft and taxi instructions.
-  if(TaxiMode&&!runwayCutout){var labels=new HashSet<string>();foreach(object l in Data.Rows(Data.Get(Diagram,"lines"))){List<Geo> pts=Pairs(Data.Get(l,"points"),false);Line(g,pts,Color.SlateGray,3,Data.Yes(Data.Get(l,"restricted")));string label=Data.Str(l,"label");if(pts.Count>0&&label!=""){PointF mid=PointOf(pts[pts.Count/2]);if(mid.X>=0&&mid.X<Width-25&&mid.Y>=45&&mid.Y<Height-45&&labels.Add(label))g.DrawString(label,Font,Brushes.Black,mid);}}
+  if(TaxiMode&&!layoutsDrawn){var labels=new HashSet<string>();foreach(object l in Data.Rows(Data.Get(Diagram,"lines"))){List<Geo> pts=Pairs(Data.Get(l,"points"),false);Line(g,pts,Color.SlateGray,3,Data.Yes(Data.Get(l,"restricted")));string label=Data.Str(l,"label");if(pts.Count>0&&label!=""){PointF mid=PointOf(pts[pts.Count/2]);if(mid.X>=0&&mid.X<Width-25&&mid.Y>=45&&mid.Y<Height-45&&labels.Add(label))g.DrawString(label,Font,Brushes.Black,mid);}}
    foreach(object r in Data.Rows(Data.Get(Diagram,"runways"))){List<Geo> ends=Pairs(Data.Get(r,"ends"),false);Line(g,ends,Color.FromArgb(110,125,136),12,false);object[] runwayLabels=Data.Rows(Data.Get(r,"labels"));for(int i=0;i<Math.Min(ends.Count,runwayLabels.Length);i++)g.DrawString(Data.Text(runwayLabels[i]),Font,Brushes.Black,PointOf(ends[i]));}
   }
-  bool surface=TaxiMode||runwayCutout&&Flight.Taxi.Count>0&&Layouts.Nearby(Flight)!=null;
-  if(surface){Line(g,Flight.Taxi,runwayCutout?Color.DarkMagenta:ChartSymbols.Selected,4,!Flight.TaxiAccepted);if(Flight.Taxi.Count>0){PointF end=PointOf(Flight.Taxi[Flight.Taxi.Count-1]);g.FillEllipse(Brushes.OrangeRed,end.X-6,end.Y-6,12,12);}}
+  bool surface=TaxiMode||layoutsDrawn&&Flight.Taxi.Count>0&&Layouts.Nearby(Flight)!=null;
+  if(surface){Line(g,Flight.Taxi,layoutsDrawn?Color.DarkMagenta:ChartSymbols.Selected,4,!Flight.TaxiAccepted);if(Flight.Taxi.Count>0){PointF end=PointOf(Flight.Taxi[Flight.Taxi.Count-1]);g.FillEllipse(Brushes.OrangeRed,end.X-6,end.Y-6,12,12);}}
   else if(Flight.Accepted||Flight.Filed){
    Color c=Flight.Accepted?ChartSymbols.Selected:ChartSymbols.Route;Line(g,Flight.Route,c,3,!Flight.Accepted);foreach(Geo p in Flight.Route){PointF v=PointOf(p);ChartSymbols.Point(g,v,"FIX",c);ChartSymbols.Label(g,p.Name,Font,Brand.Ink,v.X+8,v.Y-19);} }
   // Own ship.
   if(Flight.Position!=null){PointF p=PointOf(Flight.Position.Value);GraphicsState save=g.Save();g.TranslateTransform(p.X,p.Y);g.RotateTransform((float)(Data.Number(Data.Get(Flight.Aircraft,"heading_deg"))??0));g.FillPolygon(Brushes.RoyalBlue,new[]{new PointF(0,-13),new PointF(-8,10),new PointF(0,5),new PointF(8,10)});g.Restore(save);}
   // Chart furniture: north-up, course scale, data source.
-  string source=detailedBase?"DCS F10 map · © Eagle Dynamics":worldMask?"© OpenStreetMap contributors · ODbL":runwayCutout?"ATLAS surface model":"Natural Earth / ATLAS";ChartSymbols.Label(g,"N ↑   ·   "+source+"   ·   "+(runwayCutout?"Airport layouts":PlanningMode?"Planning map":TaxiMode?"Taxi centerlines":"Ownship & flight plan"),Font,Brand.Ink,10,10);
+  string source=detailedBase?"DCS F10 map · © Eagle Dynamics":backgroundDrawn?"© OpenStreetMap contributors · ODbL":layoutsDrawn?"ATLAS surface model":"Natural Earth / ATLAS";ChartSymbols.Label(g,"N ↑   ·   "+source+"   ·   "+(layoutsDrawn?"Airport layouts":PlanningMode?"Planning map":TaxiMode?"Taxi centerlines":"Ownship & flight plan"),Font,Brand.Ink,10,10);
   if(PlanningMode)return;
   if(!Flight.Live)ChartSymbols.Label(g,"Waiting for your cockpit connection",Font,Brand.Ink,20,45);
   else if(Flight.Position==null)ChartSymbols.Label(g,"Ownship position unavailable",Font,Brand.Ink,20,45);

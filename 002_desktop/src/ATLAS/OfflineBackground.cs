@@ -88,7 +88,7 @@ sealed class OfflineBackground : IDisposable {
     int top = Math.Max(0, (int)Row(maxLat, n)), bottom = Math.Min(n - 1, (int)Row(minLat, n));
     if ((right - left + 1) * (bottom - top + 1) > 64) return false;
     bool painted = false;
-    var o = g.Save();
+    var savedState = g.Save();
     try {
       var c0 = point(new() { Lat = maxLat, Lon = minLon });
       var c1 = point(new() { Lat = minLat, Lon = maxLon });
@@ -110,7 +110,7 @@ sealed class OfflineBackground : IDisposable {
             painted = true;
           }
         }
-    } finally { g.Restore(o); }
+    } finally { g.Restore(savedState); }
     return painted;
   }
   async void Fetch(string pack, string key, int ticket) {
@@ -194,8 +194,7 @@ sealed class OfflineBackground : IDisposable {
       using var font = Brand.BodyFont(8);
       using var text = new SolidBrush(Color.FromArgb(80, 101, 118));
       foreach (var pair in labels) {
-        var at = Project(pair.Key, target);
-        g.DrawString(pair.Value, font, text, at);
+        g.DrawString(pair.Value, font, text, Project(pair.Key, target));
       }
     }
   }

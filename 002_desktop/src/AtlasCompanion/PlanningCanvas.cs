@@ -37,8 +37,7 @@ namespace AtlasCompanion
   {
    var pt=PointOf(GeoOf(p));
    if(pt.X<0||pt.X>Width||pt.Y<35||pt.Y>Height-28) return;
-   var type=airport?"AIRPORT":p.Kind;
-   ChartSymbols.Point(g,pt,type,color);
+   ChartSymbols.Point(g,pt,airport?"AIRPORT":p.Kind,color);
    if(label) ChartSymbols.Label(g,p.RouteName,Font,color,pt.X+8,pt.Y-17);
    pointHits.Add(Tuple.Create(pt,p));
   }
@@ -83,8 +82,8 @@ namespace AtlasCompanion
      if(sel || MapScale>900)
      {
       var text=id;
-      var mid=Data.Number(Data.Get(airway,"distance_nm"));
-      if(mid.HasValue && MapScale>500)text+=" · "+mid.Value.ToString("0.0",CultureInfo.InvariantCulture)+" NM";
+      var distanceNm=Data.Number(Data.Get(airway,"distance_nm"));
+      if(distanceNm.HasValue && MapScale>500)text+=" · "+distanceNm.Value.ToString("0.0",CultureInfo.InvariantCulture)+" NM";
       var lower=Data.Number(Data.Get(airway,"lower_ft"));
       if(lower.HasValue && MapScale>1200)
       {
@@ -135,9 +134,9 @@ namespace AtlasCompanion
    {
     var hit=lineHits[i];
     double vx=hit.Item2.X-hit.Item1.X,vy=hit.Item2.Y-hit.Item1.Y;
-    double widthSquared=vx*vx+vy*vy;
-    if(widthSquared<1)continue;
-    double t=Math.Max(0,Math.Min(1,((e.X-hit.Item1.X)*vx+(e.Y-hit.Item1.Y)*vy)/widthSquared));
+    double lengthSquared=vx*vx+vy*vy;
+    if(lengthSquared<1)continue;
+    double t=Math.Max(0,Math.Min(1,((e.X-hit.Item1.X)*vx+(e.Y-hit.Item1.Y)*vy)/lengthSquared));
     double dx=hit.Item1.X+t*vx-e.X,dy=hit.Item1.Y+t*vy-e.Y;
     if(dx*dx+dy*dy<49)
     {

@@ -164,8 +164,8 @@ internal sealed partial class Window : Form {
                         int filled = 0; foreach (object row in rows) if (row != null) filled++;
                         ListViewItem item = new ListViewItem(Data.Str(flight, "callsign"));
                         bool mineFlight = mine != null && Convert.ToInt64(Data.Get(flight, "id")) == Convert.ToInt64(Data.Get(mine, "id"));
-                        string endpoints = Data.Str(flight, "origin"), destination = Data.Str(flight, "destination");
-                        item.SubItems.Add(endpoints == "" && destination == "" ? "No route yet" : endpoints + " → " + destination);
+                        string origin = Data.Str(flight, "origin"), destination = Data.Str(flight, "destination");
+                        item.SubItems.Add(origin == "" && destination == "" ? "No route yet" : origin + " → " + destination);
                         item.SubItems.Add((mineFlight ? "Your flight" : filled + "/" + rows.Length) + " · " + Data.Str(flight, "status"));
                         item.SubItems.Add(Data.Str(Data.Get(flight, "lead"), "display_name"));
                         for (int slot = 0; slot < 4; slot++) {
@@ -230,7 +230,7 @@ internal sealed partial class Window : Form {
     }
 
     private async Task LoadPlanningCatalog() {
-        client.PlanPlannedRoute = null;
+        client.PlannedRoute = null;
         planningAccessMessage = "";
         planningTabs.Visible = false;
         object me = await client.Request(HttpMethod.Get, "me");
@@ -242,8 +242,7 @@ internal sealed partial class Window : Form {
         }
         planningTabs.Visible = true;
         planningTabs.SelectedIndex = 0;
-        object catalog = await client.Request(HttpMethod.Get, "flight-plan-sharing/catalog");
-        planCatalog = Data.Get(catalog, "catalog");
+        planCatalog = Data.Get(await client.Request(HttpMethod.Get, "flight-plan-sharing/catalog"), "catalog");
         planAircraft.Items.Clear(); planMap.Items.Clear();
         foreach (object item in Data.Rows(Data.Get(planCatalog, "aircraft"))) planAircraft.Items.Add(Data.Str(item, "name"));
         foreach (object item in Data.Rows(Data.Get(Data.Get(planCatalog, "maps"), "items"))) planMap.Items.Add(Data.Str(item, "name"));
@@ -252,8 +251,8 @@ internal sealed partial class Window : Form {
         object saved = await client.Request(HttpMethod.Get, "flight-plan-sharing/saved");
         object[] savedPlans = Data.Rows(Data.Get(saved, "routes"));
         if (savedPlans.Length > 0) {
-            object savedPlan = Data.Get(Data.Get(savedPlans[0], "plan"), "dispatch");
-            if (savedPlan != null) RestoreFlightDetails(Data.Map(savedPlan));
+            object savedDispatch = Data.Get(Data.Get(savedPlans[0], "plan"), "dispatch");
+            if (savedDispatch != null) RestoreFlightDetails(Data.Map(savedDispatch));
             using (Form opening = new Form { Text = "Welcome back", Width = 500, Height = 190,
                     StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog,
                     MaximizeBox = false, MinimizeBox = false, BackColor = Brand.Paper, Font = client.Font }) {
@@ -262,7 +261,7 @@ internal sealed partial class Window : Form {
                 prompt.Controls.Add(new Label { Dock=DockStyle.Fill, Text = "Would you like to continue with your upcoming flight?", TextAlign=ContentAlignment.MiddleLeft, Font = Brand.BodyFont(10) });
                 string lastAircraft = Data.Str(savedPlans[0], "aircraft");
                 lastPlanMap = Data.Str(savedPlans[0], "map");
-                if (savedPlan != null) RestoreFlightDetails(Data.Map(savedPlan));
+                if (savedDispatch != null) RestoreFlightDetails(Data.Map(savedDispatch));
                 prompt.Controls.Add(Button("Continue with " + (lastAircraft == "" ? "our last saved plan" : lastAircraft + " · " + lastPlanMap +
                     " · " + Data.Str(savedPlans[0], "departure") + " → " + Data.Str(savedPlans[0], "arrival")), delegate {
                         LoadSavedPlan(savedPlans[0], saved);
@@ -327,7 +326,7 @@ internal sealed partial class Window : Form {
             if (!editable) planGrid.Rows[row].DefaultCellStyle.ForeColor = Brand.Muted;
             if (editable && edit == select) planGrid.CurrentCell = planGrid.Rows[row].Cells[1];
         }
-        double? capacity = Data.Number(Data.Get(Data.Get(planCatalog, "aircraft_capacity"), Convert.ToString(planAircraft.SelectedItem))); int limit = (int)(capacity ?? 0);
+        int limit = (int)(Data.Number(Data.Get(Data.Get(planCatalog, "aircraft_capacity"), Convert.ToString(planAircraft.SelectedItem))) ?? 0);
         planSummary.Text = limit == 0 ? string.Format("{0:0.0} NM drawn legs · {1} points · Moving map and ATLAS filing available; no DTC for this aircraft", distance, plan.Count) :
             string.Format("{0:0.0} NM drawn legs · {1} points / {2} DTC limit\n{3}", distance, plan.Count, limit,
                 Data.Yes(Data.Get(SelectedPlanMap(), "dtc_supported")) ? "DTC contains fixed positions only. Follow procedure altitude and speed instructions separately." : "Plan saving available; DTC export is not supported on this map yet.");

@@ -74,7 +74,7 @@ internal sealed class Client : IDisposable {
         Uri u; if(!Uri.TryCreate(Data.Str(reply,"url"),UriKind.Absolute,out u)||u.GetLeftPart(UriPartial.Authority)!=origin.GetLeftPart(UriPartial.Authority)||u.AbsolutePath!="/vr"||u.Fragment!=""||u.UserInfo!=""||!System.Text.RegularExpressions.Regex.IsMatch(u.Query,"^\\?key=[A-Za-z0-9_-]{43}$")) throw new IOException("The VR link is unavailable.");
         return u.AbsoluteUri;
     }
-    internal bool HasAccount, UsesClientMap; internal string AccountId=""; internal object PlanPlannedRoute; internal Font Font { get { return Brand.BodyFont(10); } }
+    internal bool HasAccount, UsesClientMap; internal string AccountId=""; internal object PlannedRoute; internal Font Font { get { return Brand.BodyFont(10); } }
     internal Task<object> Request(System.Net.Http.HttpMethod method, string path, object body=null) { return Task.FromException<object>(new System.Net.Http.HttpRequestException("The ATLAS account service is not reachable from Companion.")); }
     internal void ShowArtifact(IWin32Window owner, string title, object artifact) { MessageBox.Show(owner, Data.Json().Serialize(artifact), title); }
     public void Dispose() { stopped.Cancel(); stopped.Dispose(); }
