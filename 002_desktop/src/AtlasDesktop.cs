@@ -242,11 +242,11 @@ public partial class ControlWindow : Form
         return quoted.Substring(1, quoted.Length - 2);
     }
 
-    private System.Threading.Tasks.Task<string> JsonAsync(string path, object body) =>
+    private System.Threading.Tasks.Task<string> PostCompanionJsonAsync(string path, object body) =>
         HttpPostAsync(new Uri("http://127.0.0.1:51820" + path), new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(body));
 
     // The remote map host setup (Setup-Remote-Map.ps1) with its own settings window.
-    private async System.Threading.Tasks.Task LaunchControllerAsync(string[] arguments)
+    private async System.Threading.Tasks.Task RunRemoteMapSetupAsync(string[] arguments)
     {
         string powershell = Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe");
         using var process = Process.Start(new ProcessStartInfo(powershell, "-NoProfile -ExecutionPolicy Bypass -File " + Quote(Path.Combine(root, "Setup-Remote-Map.ps1")) + " -DataRoot " + Quote(baseDataRoot) + " " + string.Join(" ", arguments)) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = root });
@@ -415,8 +415,8 @@ public partial class ControlWindow : Form
             qrAttemptAt = DateTime.UtcNow;
             try
             {
-                var pngs = await HttpPostAsync(new Uri("http://127.0.0.1:51820/qr-png"), "{\"link\":\"" + JsonEscape(link) + "\"}");
-                var parsed = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(pngs) as Dictionary<string, object>;
+                var qrResponse = await HttpPostAsync(new Uri("http://127.0.0.1:51820/qr-png"), "{\"link\":\"" + JsonEscape(link) + "\"}");
+                var parsed = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(qrResponse) as Dictionary<string, object>;
                 if (parsed == null || !parsed.ContainsKey("qr_png")) throw new Exception("QR code invalid.");
                 byte[] png = Convert.FromBase64String(Convert.ToString(parsed["qr_png"]));
                 using var stream = new MemoryStream(png);
@@ -540,7 +540,7 @@ public partial class ControlWindow : Form
                 bool lanChanged = requestedFamily != "" && (stored == null ||
                     !stored.TryGetValue("local_network_family", out var storedFamily) ||
                     requestedFamily != Convert.ToString(storedFamily));
-                if (lanChanged) await JsonAsync("/api/v1/surface/lan-network/select", new { family = requestedFamily });
+                if (lanChanged) await PostCompanionJsonAsync("/api/v1/surface/lan-network/select", new { family = requestedFamily });
                 revision = SetCompanionEnabled(enable.Checked);
                 saveError = "";
                 retry.Enabled = false;
@@ -570,7 +570,7 @@ public partial class ControlWindow : Form
             useLocal = !enable.Checked; verified = false; verifiedAt = DateTime.MinValue;
             choiceVersion++;
             localAddress.Items.Clear(); localAddress.Visible = false;
-            if (enable.Checked) try { await JsonAsync("/api/v1/surface/lan-network/clear", new { }); } catch (Exception problem) { saveError = problem.Message; }
+            if (enable.Checked) try { await PostCompanionJsonAsync("/api/v1/surface/lan-network/clear", new { }); } catch (Exception problem) { saveError = problem.Message; }
             if (enable.Checked) await refresh();
             else dialog.Close();
         };
@@ -597,7 +597,7 @@ public partial class ControlWindow : Form
             string selectedFamily = localAddress.SelectedItem as string ?? "";
             string reference = Path.Combine(dataRoot, "logs", "map-interface." +
                 Guid.NewGuid().ToString("N") + ".ref");
-            int version = ++choiceVersion;
+            ++choiceVersion;
             status.Text = "Preparing ATLAS Companion…";
             try
             {
@@ -635,7 +635,7 @@ public partial class ControlWindow : Form
         browserCopy.Click += (_, _) => { if (verified && browserLink.Length > 0) Clipboard.SetText(browserLink.Replace("atlas://connect?", PublicMapOrigin + "/companion#")); };
         advanced.Click += async (_, _) =>
         {
-            await LaunchControllerAsync(new[] { "-ShowAdvanced", "-Wait" });
+            await RunRemoteMapSetupAsync(new[] { "-ShowAdvanced", "-Wait" });
         };
         var timer = new System.Windows.Forms.Timer { Interval = 1000 };
         timer.Tick += async (_, _) => await refresh();

@@ -48,11 +48,11 @@ namespace AtlasDesktop
                 File.WriteAllText(planPath, new JavaScriptSerializer().Serialize(plan));
                 string desktopBackup = File.ReadAllText(Path.Combine(dataRoot, "desktop-settings.json"));
                 SaveCarrierPlan(true, "CASE_III", "NATIVE", false);
-                Dictionary<string, object> saved3 = ReadStationPlan();
-                if (!CarrierEnabled(saved3) || CarrierRecoveryCase(saved3) != "CASE_III" || StationPlanPath() != planPath || new JavaScriptSerializer().Serialize(saved3["airports"]) != manual || File.ReadAllText(Path.Combine(dataRoot, "desktop-settings.json")) != desktopBackup)
+                Dictionary<string, object> caseThreePlan = ReadStationPlan();
+                if (!CarrierEnabled(caseThreePlan) || CarrierRecoveryCase(caseThreePlan) != "CASE_III" || StationPlanPath() != planPath || new JavaScriptSerializer().Serialize(caseThreePlan["airports"]) != manual || File.ReadAllText(Path.Combine(dataRoot, "desktop-settings.json")) != desktopBackup)
                     throw new Exception("Carrier save changed unrelated settings");
                 bool customRetained = false;
-                foreach (Dictionary<string, object> row in PlanRows(saved3, "services"))
+                foreach (Dictionary<string, object> row in PlanRows(caseThreePlan, "services"))
                 {
                     if (Convert.ToString(row["airport_icao"]) == "CUSTOM") customRetained = true;
                     if (IsCarrier(row)) throw new Exception("Carrier settings retained manually configured channels");
@@ -112,7 +112,7 @@ namespace AtlasDesktop
                 if (!(bool)enabledPolicyState["enabled"] || Convert.ToString(enabledPolicyState["key"]).Length != 64 || Convert.ToInt32(enabledPolicyState["port"]) != (int)telemetryPort.Value)
                     throw new Exception("Carrier recovery ownership was not configured");
                 enabledPolicyState["key"] = new string('b', 64);
-                AtomicCarrierJson(policyPath, enabledPolicyState);
+                WriteJsonAtomic(policyPath, enabledPolicyState);
                 blocked = false;
                 try { ConfigureCarrierRecovery(policyProfile); } catch { blocked = true; }
                 Dictionary<string, object> preservedPolicy = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(policyPath));

@@ -61,7 +61,7 @@ namespace AtlasDesktop {
     }
    }
    try { PrivateIfrBootstrap.Enable(root); } catch (Exception ex) { Log(ex.Message); return; }
-   if (voice.Checked && !WithVoice<bool>(Ensure)) return;
+   if (voice.Checked && !WithVoice<bool>(EnsureSpeechOutput)) return;
    try {
     try {
      if (runtimeUpdateLease == null) runtimeUpdateLease = embeddedUpdate.SessionLease();

@@ -152,10 +152,10 @@ public partial class ControlWindow : Form
     internal async Task SoloStart(Dictionary<string, object> config) {
         await LaunchSolo(config);
     }
-    void WaitForSetupLog() {
+    void WaitForHelperExit() {
         helper.WaitForExit();
     }
-    bool Ensure() {
+    bool EnsureSpeechOutput() {
         return CloudVoiceSettings.Ensure(DialogOwner);
     }
     async Task<bool> EnsureWorkspaceRunning() {

@@ -178,8 +178,8 @@ namespace AtlasDesktop
             foreach (int width in new[] { 42, 33, 25 }) { dcsInstallButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, width)); }
             var browseDcs = MakeButton("Browse DCS Folder"); var findDcs = MakeButton("Find Automatically"); var useDcs = MakeButton("Use Folder");
             browseDcs.Click += delegate { BrowseDcsInstallFolder(); }; findDcs.Click += delegate { FindDcsInstallFolder(); }; useDcs.Click += delegate { SaveDcsInstallFolder(dcsInstallFolder.Text, true); };
-            int dcsButton = 0;
-            foreach (Button button in new[] { browseDcs, findDcs, useDcs }) { button.Dock = DockStyle.Fill; dcsInstallButtons.Controls.Add(button, dcsButton++, 0); }
+            int dcsButtonColumn = 0;
+            foreach (Button button in new[] { browseDcs, findDcs, useDcs }) { button.Dock = DockStyle.Fill; dcsInstallButtons.Controls.Add(button, dcsButtonColumn++, 0); }
             generalCard.Controls.Add(dcsInstallButtons);
             dcsInstallStatus.Height = 76;
             dcsInstallStatus.Font = new Font("Segoe UI", 9F); dcsInstallStatus.UseMnemonic = false;
@@ -244,7 +244,7 @@ namespace AtlasDesktop
             rightStack.Controls.Add(check, 0, 3); rightStack.Controls.Add(logs, 0, 5);
             service.Text = "Stopped"; telemetry.Text = "Telemetry: waiting"; aircraft.Text = "Aircraft: —";
             foreach (var label in new[] { service, telemetry, aircraft }) { label.Dock = DockStyle.Fill; label.Padding = new Padding(0, 10, 0, 0); label.Font = new Font("Segoe UI", 10F); }
-            var donateButton2 = MakeButton("Keep us running — Donate"); donateButton2.Dock = DockStyle.Fill; donateButton2.Margin = new Padding(0, 0, 0, 8); donateButton2.Click += delegate { Process.Start(new ProcessStartInfo("https://support.example/membership") { UseShellExecute = true }); }; rightStack.Controls.Add(donateButton2, 0, 6);
+            var sessionDonateButton = MakeButton("Keep us running — Donate"); sessionDonateButton.Dock = DockStyle.Fill; sessionDonateButton.Margin = new Padding(0, 0, 0, 8); sessionDonateButton.Click += delegate { Process.Start(new ProcessStartInfo("https://support.example/membership") { UseShellExecute = true }); }; rightStack.Controls.Add(sessionDonateButton, 0, 6);
             rightStack.Controls.Add(service, 0, 7); rightStack.Controls.Add(telemetry, 0, 8); rightStack.Controls.Add(aircraft, 0, 9);
             start.BackColor = Color.FromArgb(20, 50, 106); start.FlatAppearance.BorderColor = Color.FromArgb(65, 101, 162); start.Dock = DockStyle.Fill; start.Margin = new Padding(0, 6, 0, 6);
             stop.Dock = DockStyle.Fill; stop.Enabled = false;

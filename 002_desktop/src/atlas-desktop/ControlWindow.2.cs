@@ -49,13 +49,13 @@ namespace AtlasDesktop
                 }
                 if (managed && !validKey) {
                     key = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
-                    owner["key"] = key; AtomicCarrierJson(ownerPath, owner);
+                    owner["key"] = key; WriteJsonAtomic(ownerPath, owner);
                 }
                 if (boundProfile.Length > 0 && !string.Equals(boundProfile, profile, StringComparison.OrdinalIgnoreCase)) {
                     string old = Path.Combine(boundProfile, "Scripts", "ATLAS", ScopedPolicy("carrier-recovery-policy"));
                     if (File.Exists(old)) {
                         var previous = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(old));
-                        if (previous.ContainsKey("key") && Convert.ToString(previous["key"]) == key) { previous["enabled"] = false; AtomicCarrierJson(old, previous); }
+                        if (previous.ContainsKey("key") && Convert.ToString(previous["key"]) == key) { previous["enabled"] = false; WriteJsonAtomic(old, previous); }
                     }
                 }
                 if (managed || also)
@@ -63,7 +63,7 @@ namespace AtlasDesktop
                     var data = new Dictionary<string, object> { { "schema", "atlas.carrier.recovery-policy.v1" },
                         { "enabled", managed }, { "key", key }, { "port", (int)telemetryPort.Value },
                         { "coalition_id", coalition.SelectedIndex == 0 ? 2 : 1 }, { "owner", instanceName } };
-                    if (handoff == null) AtomicCarrierJson(target, data);
+                    if (handoff == null) WriteJsonAtomic(target, data);
                     else {
                         handoff.Commit(data);
                         Log("Carrier recovery transferred from a verified inactive ATLAS session. Previous profile policy backed up.");

@@ -61,7 +61,7 @@ namespace AtlasDesktop
                 SaveSettings();
                 string arguments = "-NoProfile -ExecutionPolicy Bypass -File " + Quote(Path.Combine(root, "Test-ATLAS.ps1"));
                 helper = Launch(Info(Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe"), arguments, root), "setup");
-                await Task.Run(new Action(WaitForSetupLog));
+                await Task.Run(new Action(WaitForHelperExit));
                 if (helper.ExitCode != 0) throw new Exception("Installation check failed. Details are in the log.");
                 service.Text = "Installation checks passed";
                 Log("Offline runtime and listener checks passed. To change or repair DCS integration, rerun the ATLAS installer.");

@@ -48,7 +48,7 @@ namespace AtlasDesktop {
             try { return Json("companion-lan"); } catch { if (strict) throw; return null; }
         }
         // Text safe to show: the state's session secrets are masked.
-        static string Public(Dictionary<string, object> state, string text) {
+        static string MaskSecrets(Dictionary<string, object> state, string text) {
             if (state != null) foreach (var key in new[] { "token", "server_id" }) if (state.ContainsKey(key) && Convert.ToString(state[key]).Length > 0) text = text.Replace(Convert.ToString(state[key]), "****");
             return text;
         }
@@ -133,7 +133,7 @@ namespace AtlasDesktop {
                         fingerprint = ""; revision = ""; showEnabled(false); enable.Enabled = true;
                         sameWifi.Enabled = true; sameWifi.Text = "Use Wi-Fi only"; sameWifi.Visible = true;
                         if (remote.StartsWith("firewall", StringComparison.Ordinal) || remote == "unverified") Conceal(state);
-                        status.Text = Public(state, remote == "unverified" ? "Companion is not open yet. Use Wi-Fi only combines firewall repair and a verified Wi-Fi invitation."
+                        status.Text = MaskSecrets(state, remote == "unverified" ? "Companion is not open yet. Use Wi-Fi only combines firewall repair and a verified Wi-Fi invitation."
                             : remote == "port" ? "This PC's selected Companion port changed. Use Wi-Fi only repairs firewall access and creates a fresh invitation."
                             : remote == "process" ? "Companion stopped. Use Wi-Fi only repairs access, starts it, and creates a fresh invitation."
                             : remote == "lan" ? "Companion is available on the same Wi-Fi. Remote access is sharing verified; use the repair button to create a fresh invitation."
@@ -151,14 +151,14 @@ namespace AtlasDesktop {
                         token = revealed.ContainsKey("token") ? Convert.ToString(revealed["token"]) : "";
                         serverId = revealed.ContainsKey("server_id") ? Convert.ToString(revealed["server_id"]) : "";
                     }
-                    var remoteOrigin = new CompanionConnection.RelayTarget((object)Json("companion-remote")).Transport == "api" ?
+                    var remoteOrigin = new CompanionConnection.RelayTarget(Json("companion-remote")).Transport == "api" ?
                         "https://api.companion-relay.example" : "https://companion-relay.example";
                     bool secure = token.Length == 64 && serverId.Length == 64 && DateTime.TryParse(Convert.ToString(state["created_at"]), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out _)
                         && await Task.Run(() => CompanionConnection.VerifyRemote(remoteOrigin, token, serverId));
                     if (dialog.IsDisposed || startedVersion != choiceVersion) return;
                     var remoteState = await Task.Run(() => Json("companion-remote"));
                     if (dialog.IsDisposed || startedVersion != choiceVersion) return;
-                    var target = new CompanionConnection.RelayTarget((object)remoteState);
+                    var target = new CompanionConnection.RelayTarget(remoteState);
                     if (!secure || !target.AllowByLocalAllowlist) {
                         fingerprint = ""; revision = ""; showEnabled(false); enable.Enabled = true;
                         status.Text = !secure ? "Remote access is off. Share my apps creates and verifies a Companion connection and QR code on this PC. This Wi-Fi-only invitation cannot be saved as Remote Companion and will stop with ATLAS." : target.Error;
@@ -226,7 +226,7 @@ namespace AtlasDesktop {
                     if (result == null || !result.ContainsKey("updated_at")) throw new Exception("Refresh Remote Access before changing it again.");
                     revision = Convert.ToString(result["updated_at"]);
                     persisted = enable.Checked;
-                } catch (Exception exception) { saveError = Public(Json(false), exception.Message); }
+                } catch (Exception exception) { saveError = MaskSecrets(Json(false), exception.Message); }
                 finally {
                     if (!dialog.IsDisposed) {
                         int version = choiceVersion;
@@ -248,7 +248,7 @@ namespace AtlasDesktop {
             });
             enable.CheckedChanged += async delegate { if (dialog.IsDisposed || initializing) return; choiceVersion++; verified = false; await save(); };
             retry.Click += async delegate { await refresh(); };
-            repairLan.Click += async delegate { if (saving) return; repairLan.Enabled = retry.Enabled = false; try { await RepairLan(useLocal && localAddress.SelectedItem is CompanionConnection.LocalCandidate ? ((CompanionConnection.LocalCandidate)localAddress.SelectedItem).Port : 8765); } catch (Exception exception) { if (!dialog.IsDisposed) MessageBox.Show(dialog, Public(Json(false), exception.Message), "Companion", MessageBoxButtons.OK, MessageBoxIcon.Warning); } finally { if (!dialog.IsDisposed) repairLan.Enabled = retry.Enabled = true; await refresh(); } };
+            repairLan.Click += async delegate { if (saving) return; repairLan.Enabled = retry.Enabled = false; try { await RepairLan(useLocal && localAddress.SelectedItem is CompanionConnection.LocalCandidate ? ((CompanionConnection.LocalCandidate)localAddress.SelectedItem).Port : 8765); } catch (Exception exception) { if (!dialog.IsDisposed) MessageBox.Show(dialog, MaskSecrets(Json(false), exception.Message), "Companion", MessageBoxButtons.OK, MessageBoxIcon.Warning); } finally { if (!dialog.IsDisposed) repairLan.Enabled = retry.Enabled = true; await refresh(); } };
             sameWifi.Click += async delegate {
                 if (saving || dialog.IsDisposed) return;
                 sameWifi.Enabled = repairLan.Enabled = retry.Enabled = localAddress.Enabled = enable.Enabled = false;
@@ -259,7 +259,7 @@ namespace AtlasDesktop {
                     if (dialog.IsDisposed || version != choiceVersion) return;
                     string remote = state != null && state.ContainsKey("remote") ? Convert.ToString(state["remote"]) : "unsafe";
                     int port = state != null && state.ContainsKey("port") ? Convert.ToInt32(state["port"], CultureInfo.InvariantCulture) : 0;
-                    bool running = state != null && state.ContainsKey("running") && Convert.ToBoolean(state["running"]), resetToken = state == null || !state.ContainsKey("reset_allowed") || Convert.ToBoolean(state["reset_allowed"]);
+                    bool running = state != null && state.ContainsKey("running") && Convert.ToBoolean(state["running"]), resetAllowed = state == null || !state.ContainsKey("reset_allowed") || Convert.ToBoolean(state["reset_allowed"]);
                     if (running && (remote == "firewall-missing" || remote == "firewall-mismatch")) {
                         await RepairLan(port); if (dialog.IsDisposed || version != choiceVersion) return;
                         state = await Task.Run(() => Json("companion-lan"));
@@ -276,7 +276,7 @@ namespace AtlasDesktop {
                         if (selected == null) throw new Exception("No usable Wi-Fi or Ethernet address is available.");
                         state = await Task.Run(() => Json("companion-lan", remote == "firewall-missing" || remote == "firewall-mismatch" || (state != null && state.ContainsKey("reveal_allowed") && Convert.ToBoolean(state["reveal_allowed"])) ? "allow" : "deny", selected.Hostname, Convert.ToString(selected.Port)));
                         if (dialog.IsDisposed || version != choiceVersion || state == null || !state.ContainsKey("remote_result") || Convert.ToString(state["remote_result"]) != "port") throw new Exception("Same-Wi-Fi repair did not complete.");
-                    } else if (!resetToken) {
+                    } else if (!resetAllowed) {
                         if (MessageBox.Show(dialog, "This port is already serving the local token. Regenerate it for same-Wi-Fi use and invalidate existing LAN links on this port?", "Use Wi-Fi only", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
                         state = await Task.Run(() => Json("companion-lan", "offer", port.ToString(CultureInfo.InvariantCulture)));
                         if (dialog.IsDisposed || version != choiceVersion || state == null || !state.ContainsKey("remote_result") || Convert.ToString(state["remote_result"]) != "port") throw new Exception("Same-Wi-Fi refresh did not complete.");
@@ -284,7 +284,7 @@ namespace AtlasDesktop {
                     local = true; useLocal = true; fingerprint = revision = ""; enable.Checked = false; enable.Enabled = false;
                     status.Text = "Same Wi-Fi only. Use the browser link on an iPhone or iPad connected to this PC's Wi-Fi network or subnet."; sameWifi.Enabled = false;
                     await refresh();
-                } catch (Exception exception) { if (!dialog.IsDisposed && version == choiceVersion) MessageBox.Show(dialog, Public(Json(false), exception.Message), "Use Wi-Fi only", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+                } catch (Exception exception) { if (!dialog.IsDisposed && version == choiceVersion) MessageBox.Show(dialog, MaskSecrets(Json(false), exception.Message), "Use Wi-Fi only", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
                 finally { if (!dialog.IsDisposed && version == choiceVersion && !local) { sameWifi.Enabled = repairLan.Enabled = retry.Enabled = localAddress.Enabled = true; enable.Enabled = true; try { await refresh(); } catch { } } }
             };
             var close = new Button { Text = "Close", DialogResult = DialogResult.OK, Location = new Point(468, 606), Size = new Size(80, 26) };

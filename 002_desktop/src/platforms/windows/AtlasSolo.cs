@@ -65,7 +65,7 @@ namespace AtlasDesktop {
         string EamPassword(){
             if(password.Text.Length>0)return password.Text;
             if(protectedEam.Length==0)return "";
-            if(protectedEamVersion>=2)return WindowsSecret.Unprotect(protectedEam,EamBinding());
+            if(protectedEamVersion>=CurrentEamCredentialVersion)return WindowsSecret.Unprotect(protectedEam,EamBinding());
             if(protectedEamServer==server.Text.Trim().ToLowerInvariant() && protectedEamCoalition==coalition.Text)
                 return WindowsSecret.Unprotect(protectedEam,protectedEamServer+"|"+protectedEamCoalition);
             return "";
@@ -93,8 +93,8 @@ namespace AtlasDesktop {
         void DiscoverSetupDefaults(){
             if(workspace==null && string.IsNullOrWhiteSpace(dcsProfile.Text)){
                 try{
-                    var output=Path.Combine(baseDataRoot,"installation.json");
-                    var profiles=IntegratedSetupProfiles(File.ReadAllText(output));
+                    var installationFile=Path.Combine(baseDataRoot,"installation.json");
+                    var profiles=IntegratedSetupProfiles(File.ReadAllText(installationFile));
                     if(profiles.Count==1){dcsProfile.Text=profiles[0];setupMessage="DCS profile found. Check the SRS address, then Start ATLAS.";}
                     else if(profiles.Count>1)setupMessage="Choose which installed DCS profile this session will use under Advanced options.";
                 }catch{}
@@ -157,7 +157,7 @@ namespace AtlasDesktop {
                 services.Add(new Dictionary<string,object>{{"airport","Axeman"},{"airport_icao","ATLAS_JTAC"},{"callsigns",new[]{"Axeman","ATLAS JTAC","JTAC"}},{"facilities_hz",new Dictionary<string,object>{{"JTAC",frequency}}}});
             }
             plan["services"]=services;plan["jtac_enabled"]=enabled;plan["jtac_frequency_hz"]=frequency;plan["ai_intercept_enabled"]=false;
-            AtomicCarrierJson(file,plan);
+            WriteJsonAtomic(file,plan);
         }
         void ConfigureJtac(string profile){
             var plan=ReadStationPlan();bool enabled=plan.ContainsKey("jtac_enabled") && plan["jtac_enabled"] is bool && (bool)plan["jtac_enabled"];
@@ -176,11 +176,11 @@ namespace AtlasDesktop {
             }
             if(ownership.ContainsKey("profile") && !String.Equals(Convert.ToString(ownership["profile"]),profile,StringComparison.OrdinalIgnoreCase)){
                 string other=Path.Combine(Convert.ToString(ownership["profile"]),"Scripts","ATLAS",ScopedPolicy("jtac-policy"));
-                if(File.Exists(other)){var previous=serializer.Deserialize<Dictionary<string,object>>(File.ReadAllText(other));if(Convert.ToString(previous["key"])==key){previous["enabled"]=false;AtomicCarrierJson(other,previous);}}
+                if(File.Exists(other)){var previous=serializer.Deserialize<Dictionary<string,object>>(File.ReadAllText(other));if(Convert.ToString(previous["key"])==key){previous["enabled"]=false;WriteJsonAtomic(other,previous);}}
             }
-            ownership["key"]=key;ownership["profile"]=profile;ownership["enabled"]=enabled;AtomicCarrierJson(owner,ownership);
+            ownership["key"]=key;ownership["profile"]=profile;ownership["enabled"]=enabled;WriteJsonAtomic(owner,ownership);
             long frequency=plan.ContainsKey("jtac_frequency_hz")?Convert.ToInt64(plan["jtac_frequency_hz"]):249500000L;
-            AtomicCarrierJson(policy,new Dictionary<string,object>{{"schema","atlas.jtac-policy.v1"},{"enabled",enabled},{"key",key},{"port",(int)telemetryPort.Value},{"coalition_id",coalition.Text=="RED"?1:2},{"frequency_hz",frequency}});
+            WriteJsonAtomic(policy,new Dictionary<string,object>{{"schema","atlas.jtac-policy.v1"},{"enabled",enabled},{"key",key},{"port",(int)telemetryPort.Value},{"coalition_id",coalition.Text=="RED"?1:2},{"frequency_hz",frequency}});
         }
         Form JtacDialog(){
             var plan=ReadStationPlan();object o;
@@ -206,8 +206,7 @@ namespace AtlasDesktop {
             try{
                 SaveJtacPlan(false,249500000L);
                 using(var form=JtacDialog()){
-                    bool defaultOff=!((CheckBox)form.Controls.Find("JtacEnabled",true)[0]).Checked;
-                    if(!defaultOff)throw new Exception("JTAC must default off.");
+                    if(((CheckBox)form.Controls.Find("JtacEnabled",true)[0]).Checked)throw new Exception("JTAC must default off.");
                     form.Show();Application.DoEvents();
                     using(var bitmap=new Bitmap(form.Width,form.Height))
                     {form.DrawToBitmap(bitmap,new Rectangle(0,0,form.Width,form.Height));bitmap.Save(image);}
@@ -216,8 +215,8 @@ namespace AtlasDesktop {
                 SaveJtacPlan(true,249500000L);
                 var jtac=ReadStationPlan();
                 if(!(bool)jtac["jtac_enabled"] || (bool)jtac["ai_intercept_enabled"])throw new Exception("JTAC replacement failed.");
-                int services=0;foreach(var row in PlanRows(jtac,"services"))if(Convert.ToString(row["airport_icao"])=="ATLAS_JTAC")services++;
-                if(services!=1)throw new Exception("JTAC service missing or duplicated.");
+                int jtacServiceCount=0;foreach(var row in PlanRows(jtac,"services"))if(Convert.ToString(row["airport_icao"])=="ATLAS_JTAC")jtacServiceCount++;
+                if(jtacServiceCount!=1)throw new Exception("JTAC service missing or duplicated.");
                 bool blocked=false;
                 try{SaveJtacPlan(true,248000000L);}catch{blocked=true;}
                 if(!blocked)throw new Exception("JTAC took Instructor frequency.");
@@ -228,7 +227,7 @@ namespace AtlasDesktop {
                 string original=File.ReadAllText(ownedPolicy);
                 var ownedValue=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(original);
                 ownedValue["key"]=new string('c',64);
-                AtomicCarrierJson(ownedPolicy,ownedValue);
+                WriteJsonAtomic(ownedPolicy,ownedValue);
                 blocked=false;try{ConfigureJtac(profile);}catch{blocked=true;}
                 if(!blocked)throw new Exception("JTAC foreign owner overwritten.");
                 File.WriteAllText(ownedPolicy,original);
@@ -241,22 +240,22 @@ namespace AtlasDesktop {
         }
         string StationPlanPath(){
             var path=Path.Combine(dataRoot,"station-frequencies.json");
-            var mapPath=Path.Combine(root,"app","data","atlas_frequencies.json");
-            if(!File.Exists(path))return mapPath;
+            var bundledPlanPath=Path.Combine(root,"app","data","atlas_frequencies.json");
+            if(!File.Exists(path))return bundledPlanPath;
             var serializer=new JavaScriptSerializer();
             var plan=serializer.Deserialize<Dictionary<string,object>>(File.ReadAllText(path));
-            var map=serializer.Deserialize<Dictionary<string,object>>(File.ReadAllText(mapPath));
+            var bundledPlan=serializer.Deserialize<Dictionary<string,object>>(File.ReadAllText(bundledPlanPath));
             var planRows=PlanRows(plan,"airports");
             var planIcaos=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach(var row in planRows){planIcaos.Add(Convert.ToString(row["airport_icao"]));if(!row.ContainsKey("theater"))row["theater"]=plan["theater"];}
             bool added=false;
-            foreach(var row in PlanRows(map,"airports"))
+            foreach(var row in PlanRows(bundledPlan,"airports"))
                 if((Convert.ToString(row["theater"])=="MarianaIslands" || Convert.ToString(row["theater"])=="Kola" || Convert.ToString(row["theater"])=="Nevada" || Convert.ToString(row["theater"])=="Syria") && !planIcaos.Contains(Convert.ToString(row["airport_icao"]))) {planRows.Add(row);added=true;}
             if(!added)return path;
             plan["airports"]=planRows;
-            var distinct=Path.Combine(dataRoot,"station-frequencies-effective.json");
-            File.WriteAllText(distinct,serializer.Serialize(plan));
-            return distinct;
+            var effectivePath=Path.Combine(dataRoot,"station-frequencies-effective.json");
+            File.WriteAllText(effectivePath,serializer.Serialize(plan));
+            return effectivePath;
         }
         void ConfigureTelemetry(){
             if(controller!=null || listener!=null || atisListener!=null)throw new Exception("Stop this session before changing its telemetry settings.");
@@ -292,7 +291,7 @@ namespace AtlasDesktop {
                 ConfigureJtac(profile); boundProfile=profile;
             }finally{if(locked)changeLock.ReleaseMutex();}}
         }
-        static void AtomicCarrierJson(string path,Dictionary<string,object> value){
+        static void WriteJsonAtomic(string path,Dictionary<string,object> value){
             string tmp=path+"."+Guid.NewGuid().ToString("N")+".tmp";
             try{File.WriteAllText(tmp,new JavaScriptSerializer().Serialize(value),new UTF8Encoding(false));if(File.Exists(path))File.Replace(tmp,path,null);else File.Move(tmp,path);}
             finally{if(File.Exists(tmp))File.Delete(tmp);}
