@@ -25,8 +25,8 @@ namespace AtlasDesktop {
             string fullProfile = Path.GetFullPath(profile.Trim());
             string mode = string.IsNullOrEmpty(choice) ? Suggested(fullProfile) : choice;
             if (mode != "FullClient" && mode != "Dedicated") throw new InvalidDataException("Choose Full client or Dedicated server for this instance.");
-            string owner = mode == "FullClient" ? "options.lua" : "serverSettings.lua";
-            if (!File.Exists(Path.Combine(fullProfile, "Config", owner))) throw new InvalidDataException("The selected DCS profile has no " + owner + " for " + (mode == "FullClient" ? "Full client" : "Dedicated server") + ". Choose the matching configured profile.");
+            string configFile = mode == "FullClient" ? "options.lua" : "serverSettings.lua";
+            if (!File.Exists(Path.Combine(fullProfile, "Config", configFile))) throw new InvalidDataException("The selected DCS profile has no " + configFile + " for " + (mode == "FullClient" ? "Full client" : "Dedicated server") + ". Choose the matching configured profile.");
             return mode;
         }
         internal static bool SameProfile(string a, string b) {

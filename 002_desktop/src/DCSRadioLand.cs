@@ -420,12 +420,12 @@ namespace AtlasDesktop
             if (password.Text.Length > 0)
             {
                 protectedEam = WindowsSecret.Protect(password.Text, EamBinding());
-                protectedEamVersion = 2; protectedEamServer = ""; protectedEamCoalition = "";
+                protectedEamVersion = CurrentEamCredentialVersion; protectedEamServer = ""; protectedEamCoalition = "";
             }
             settings["rememberEam"] = true;
             settings["protectedEam"] = protectedEam;
             settings["protectedEamVersion"] = protectedEamVersion;
-            if (protectedEamVersion >= 2) { settings.Remove("protectedEamServer"); settings.Remove("protectedEamCoalition"); }
+            if (protectedEamVersion >= CurrentEamCredentialVersion) { settings.Remove("protectedEamServer"); settings.Remove("protectedEamCoalition"); }
             else { settings["protectedEamServer"] = protectedEamServer; settings["protectedEamCoalition"] = protectedEamCoalition; }
             settings.Remove("password");
             settings.Remove("eamPassword");

@@ -29,8 +29,7 @@ namespace AtlasDesktop {
         async Task PrepareSoloTelemetry(string profile) {
             if (SoloTelemetryCurrent(profile)) return;
             if (Process.GetProcessesByName("DCS").Length > 0) throw new Exception("Close DCS once and press Start Fly Solo to install the ATLAS telemetry hook.");
-            ProcessStartInfo si = Info("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -File " + Quote(Path.Combine(root, "Setup-DCS.ps1")) + " -Mode FullClient -Profile " + Quote(profile), root);
-            using (Process setup = Process.Start(si)) {
+            using (Process setup = Process.Start(Info("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -File " + Quote(Path.Combine(root, "Setup-DCS.ps1")) + " -Mode FullClient -Profile " + Quote(profile), root))) {
                 Task<string> error = setup.StandardError.ReadToEndAsync(), output = setup.StandardOutput.ReadToEndAsync();
                 await Task.WhenAll(error, output);
                 setup.WaitForExit();
@@ -79,7 +78,7 @@ namespace AtlasDesktop {
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 230));
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             f.Controls.Add(layout);
-            Action<string, Control> a = (label, control) => {
+            Action<string, Control> addRow = (label, control) => {
                 layout.RowCount++; int row = layout.RowCount - 1;
                 layout.Controls.Add(new System.Windows.Forms.Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left }, 0, row);
                 control.Dock = DockStyle.Fill; control.Margin = new Padding(0, 6, 0, 12); control.MinimumSize = new Size(0, 34);
@@ -95,7 +94,7 @@ namespace AtlasDesktop {
             };
             header("DCS instance", "Use the DCS instance where it is 13:00 on a Blue trainer. ATLAS-1 can negotiate carrier handoff from the platform when its Blue radio presets are tuned.");
             var profile = new TextBox { Text=old.ContainsKey("profile") ? Convert.ToString(old["profile"]) : DcsProfilePath(), Dock=DockStyle.Fill, ReadOnly=true, BackColor=Color.White };
-            var game = new TextBox { Text=old.ContainsKey("callsign") ? Convert.ToString(old["callsign"]) : "Darkstar1-1", Dock=DockStyle.Fill };
+            var callsignBox = new TextBox { Text=old.ContainsKey("callsign") ? Convert.ToString(old["callsign"]) : "Darkstar1-1", Dock=DockStyle.Fill };
             var mic = new ComboBox { DropDownStyle=ComboBoxStyle.DropDownList };
             mic.Items.Add("Default Windows microphone");
             for (int i=0;i<WaveIn.DeviceCount;i++) { var c=WaveIn.GetCapabilities(i); mic.Items.Add(i + "000  " + c.ProductName); mic.Items.Add(i + "000  " + c.ProductName + " (low gain)"); }
@@ -113,24 +112,24 @@ namespace AtlasDesktop {
                 keys[index].Click += delegate { binding=index; previouslyDown=SoloButtons(); keys[index].Text="Release, then press a key or HOTAS button"; };
             }
             header("ATLAS communication", "Press an active button to start recording and release it to send. ATLAS informs you verbally when a switch changes, its radio call pulses briefly and fades, and nothing is written to the DCS chat log.");
-            a("COMM 1 button", keys[0]);
-            a("COMM 2 button", keys[1]);
-            a("Jester intercom", keys[2]);
-            a("ATLAS voice", mic); a("ATLAS audio output", output);
+            addRow("COMM 1 button", keys[0]);
+            addRow("COMM 2 button", keys[1]);
+            addRow("Jester intercom", keys[2]);
+            addRow("ATLAS voice", mic); addRow("ATLAS audio output", output);
             var cue = new CheckBox { Text="Show a brief radio call pulse in DCS", AutoSize=true, Checked=(old.ContainsKey("cue") ? Convert.ToBoolean(old["cue"]) : true), Margin=new Padding(0,10,0,12) };
-            a("Cockpit radio call", cue);
-            int profileRow = -1; int gameRow = -1;
+            addRow("Cockpit radio call", cue);
+            int profileRow = -1; int callsignRow = -1;
             var advanced = new System.Windows.Forms.Button { Text="▸ DCS setup", Width=170, Height=36 };
-            advanced.Click += delegate { bool show=!profile.Visible; profile.Visible=game.Visible=show; layout.GetControlFromPosition(0,profileRow).Visible=show; layout.GetControlFromPosition(0,gameRow).Visible=show; advanced.Text=show ? "▾ DCS setup" : "▸ DCS setup"; };
-            a("", advanced);
-            profileRow = layout.RowCount; a("Selected profile", profile); profile.Visible=false; layout.GetControlFromPosition(0,profileRow).Visible=false;
-            gameRow = layout.RowCount; a("Player callsign", game); game.Visible=false; layout.GetControlFromPosition(0,gameRow).Visible=false;
+            advanced.Click += delegate { bool show=!profile.Visible; profile.Visible=callsignBox.Visible=show; layout.GetControlFromPosition(0,profileRow).Visible=show; layout.GetControlFromPosition(0,callsignRow).Visible=show; advanced.Text=show ? "▾ DCS setup" : "▸ DCS setup"; };
+            addRow("", advanced);
+            profileRow = layout.RowCount; addRow("Selected profile", profile); profile.Visible=false; layout.GetControlFromPosition(0,profileRow).Visible=false;
+            callsignRow = layout.RowCount; addRow("Player callsign", callsignBox); callsignBox.Visible=false; layout.GetControlFromPosition(0,callsignRow).Visible=false;
             header("Pilot-to-pilot check", "Use this when your callsign is in the Darkstar UFC list. Keep the same COMM channel set on both aircraft; joining your jet gives ATLAS the live tuned channels automatically.");
             var state = new TextBox { Text="Initializing…", Multiline=true, ReadOnly=true, Height=64, BackColor=Color.White };
-            a("Teammate status", state);
+            addRow("Teammate status", state);
             header("Supporting tools", "Simulator and Tower remain available for longer training sessions.");
-            a("ATLAS Simulator", Tile("ATLAS Simulator", "Practice missions and readiness reports.", Path.Combine(assets,"atlas_logo_cockpit_transparent.png"), delegate {Launch("ATLAS-Simulator.exe","");}));
-            a("ATLAS Tower", Tile("ATLAS Tower", "Live assistant behind the fullscreen overlay.", Path.Combine(app,"system","ATLAS.ico"), delegate {Launch("ATLAS.exe","");}));
+            addRow("ATLAS Simulator", Tile("ATLAS Simulator", "Practice missions and readiness reports.", Path.Combine(assets,"atlas_logo_cockpit_transparent.png"), delegate {Launch("ATLAS-Simulator.exe","");}));
+            addRow("ATLAS Tower", Tile("ATLAS Tower", "Live assistant behind the fullscreen overlay.", Path.Combine(app,"system","ATLAS.ico"), delegate {Launch("ATLAS.exe","");}));
             var startSolo = new System.Windows.Forms.Button { Text="Start Fly Solo", Width=130, Height=38, BackColor = Color.FromArgb(35, 86, 133), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
             var clock = new Timer(); clock.Interval=100; int ticks=-1;
             clock.Tick += delegate {
@@ -145,8 +144,7 @@ namespace AtlasDesktop {
                 if(new HashSet<string>(binds).Count!=3) throw new Exception("Choose different push-to-talk buttons for COMM 1, COMM 2 and Jester intercom.");
                 string user = Path.GetFullPath(profile.Text);
                 if(!File.Exists(Path.Combine(user,"Config","options.lua"))) throw new Exception("Choose the Saved Games folder used by your DCS client.");
-                string selectedCoalition = coalition.Text;
-                if(selectedCoalition!="BLUE") throw new Exception("Select a BLUE instance for Fly Solo.");
+                if(coalition.Text!="BLUE") throw new Exception("Select a BLUE instance for Fly Solo.");
                 string scripts = Path.Combine(user,"Scripts"); string src = Path.Combine(root,"app","dcs","fly-solo");
                 var hooks = new Dictionary<string,string> { {"atlas_fly_solo.lua", Path.Combine(scripts,"Hooks","atlas_fly_solo.lua")}, {"atlas_solo_cue.lua", Path.Combine(scripts,"Hooks","atlas_solo_cue.lua")} };
                 foreach (string cueFile in new[]{"ATLASReplyCue.dlg","ATLASReplyCue-Backdrop.png"}) hooks[cueFile]=Path.Combine(scripts,"ATLAS","FlySolo",cueFile);
@@ -159,7 +157,7 @@ namespace AtlasDesktop {
                 startSolo.Enabled=false; await PrepareSoloCockpit(src, old.ContainsKey("game") ? Convert.ToString(old["game"]) : ""); await PrepareSoloTelemetry(user);
                 foreach(KeyValuePair<string,string> pair in hooks) SoloCopy(Path.Combine(src,pair.Key),pair.Value,pair.Key.EndsWith(".lua"));
                 dcsProfile.Text=user; Directory.CreateDirectory(dataRoot);
-                File.WriteAllText(cfg, ser.Serialize(new { callsign=game.Text.Trim(), voiceKeys=binds, mic=(mic.SelectedIndex==0?(int?)null:mics[mic.SelectedIndex]), output=(output.SelectedIndex==0?(int?)null:outputs[output.SelectedIndex]), cue=cue.Checked }));
+                File.WriteAllText(cfg, ser.Serialize(new { callsign=callsignBox.Text.Trim(), voiceKeys=binds, mic=(mic.SelectedIndex==0?(int?)null:mics[mic.SelectedIndex]), output=(output.SelectedIndex==0?(int?)null:outputs[output.SelectedIndex]), cue=cue.Checked }));
                 flySolo=true; f.Close();
             } catch(Exception ex) { startSolo.Enabled=true; MessageBox.Show(f, ex.Message, "Fly Solo"); }
             };

@@ -37,11 +37,11 @@ namespace AtlasDesktop
                 ? js.Deserialize<Dictionary<string, object>>(File.ReadAllText(target))
                 : new Dictionary<string, object>();
             bool current = currentData.ContainsKey("enabled") && currentData["enabled"] is bool && (bool)currentData["enabled"];
-            bool also = currentData.ContainsKey("key") && validKey && Convert.ToString(currentData["key"]) == key;
+            bool ownsPolicy = currentData.ContainsKey("key") && validKey && Convert.ToString(currentData["key"]) == key;
             CarrierRecoveryHandoff handoff = null;
             try
             {
-                if (current && !also)
+                if (current && !ownsPolicy)
                 {
                     if (!managed) return;
                     handoff = CarrierRecoveryHandoff.Acquire(Path.GetDirectoryName(baseDataRoot), dataRoot, profile, target, currentData,
@@ -58,7 +58,7 @@ namespace AtlasDesktop
                         if (previous.ContainsKey("key") && Convert.ToString(previous["key"]) == key) { previous["enabled"] = false; WriteJsonAtomic(old, previous); }
                     }
                 }
-                if (managed || also)
+                if (managed || ownsPolicy)
                 {
                     var data = new Dictionary<string, object> { { "schema", "atlas.carrier.recovery-policy.v1" },
                         { "enabled", managed }, { "key", key }, { "port", (int)telemetryPort.Value },

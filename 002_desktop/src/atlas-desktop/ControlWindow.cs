@@ -99,9 +99,9 @@ public partial class ControlWindow : Form {
   catch(Exception e){SetUpdateState("failed","Update check failed. ATLAS is unchanged.");}
   finally{IsWorking=false;LockUpdateControls(false);}
  }
- bool IsWorking;string checkResult="",streamMemory="",shellHost,from;bool streamMonitorActive;
+ bool IsWorking;string checkResult="",streamMemory="",shellHost,uiFolder;bool streamMonitorActive;
  void LockUpdateControls(bool locked){updateButton.Enabled=!locked&&updateStage!="checking"&&updateStage!="applying"&&updateStage!="verifying";}
- static Tuple<string,int> RunCheckStatic(string root,string dataRoot){
+ static Tuple<string,int> RunInstallationCheck(string root,string dataRoot){
   var info=new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,"WindowsPowerShell","v1.0","powershell.exe"),"-NoProfile -ExecutionPolicy Bypass -File "+Quote(Path.Combine(root,"Test-ATLAS.ps1"))){WorkingDirectory=root,UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};
   info.EnvironmentVariables["ATLAS_DATA_DIR"]=dataRoot;
   using(var process=Process.Start(info)){var error=process.StandardError.ReadToEndAsync();var text=process.StandardOutput.ReadToEnd()+error.Result;process.WaitForExit();return Tuple.Create(text,process.ExitCode);}
@@ -217,14 +217,14 @@ public partial class ControlWindow : Form {
   using(var hash=SHA256.Create())return "atlas-ui-"+BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(value))).Replace("-","").ToLowerInvariant().Substring(0,16)+".local";
  }
  async void InitializeVideo(){
-  from=Path.Combine(root,"ui");
-  try{if(new[]{"video.html","video.css","video.js","server-setup.css","server-setup.js","companion-maps.js","brand-icons/icons.css"}.Any(name=>!File.Exists(Path.Combine(from,name)))){throw new FileNotFoundException("ATLAS Player interface files are missing.",Path.Combine(from,"video.html"));}
+  uiFolder=Path.Combine(root,"ui");
+  try{if(new[]{"video.html","video.css","video.js","server-setup.css","server-setup.js","companion-maps.js","brand-icons/icons.css"}.Any(name=>!File.Exists(Path.Combine(uiFolder,name)))){throw new FileNotFoundException("ATLAS Player interface files are missing.",Path.Combine(uiFolder,"video.html"));}
    shellHost=UiHost(root);shellPageUrl="https://"+shellHost+"/video.html";
    var environment=await CoreWebView2Environment.CreateAsync(null,Path.Combine(dataRoot,"webview2"));
    await videoView.EnsureCoreWebView2Async(environment);
    videoView.DefaultBackgroundColor=Color.FromArgb(7,13,21);
    var settings=videoView.CoreWebView2.Settings;settings.AreDefaultContextMenusEnabled=false;settings.AreBrowserAcceleratorKeysEnabled=false;settings.IsStatusBarEnabled=false;settings.IsZoomControlEnabled=false;settings.AreDevToolsEnabled=false;
-   videoView.CoreWebView2.SetVirtualHostNameToFolderMapping(shellHost,from,CoreWebView2HostResourceAccessKind.Allow);
+   videoView.CoreWebView2.SetVirtualHostNameToFolderMapping(shellHost,uiFolder,CoreWebView2HostResourceAccessKind.Allow);
    videoView.CoreWebView2.WebMessageReceived+=ShellMessageReceived;videoView.CoreWebView2.NavigationCompleted+=ShellNavigated;videoView.CoreWebView2.NavigationStarting+=RestrictNavigation;videoView.CoreWebView2.NewWindowRequested+=BlockNewWindow;videoView.CoreWebView2.PermissionRequested+=DenyPermission;
    shellReady=true;videoView.Source=new Uri(shellPageUrl);
   }catch(Exception error){Log("Shell interface failed to load: "+error.Message);shellLoading=false;loadingCover.Visible=false;fallbackHome.Visible=true;ShowSection(selectedSection);}
@@ -243,7 +243,7 @@ public partial class ControlWindow : Form {
     var work=Path.Combine(Path.GetTempPath(),"ATLAS-Support-"+Guid.NewGuid().ToString("N"));
     Directory.CreateDirectory(work);
     try{
-     var report=checkResult;if(String.IsNullOrWhiteSpace(report)){report=RunCheckStatic(root,dataRoot).Item1;}
+     var report=checkResult;if(String.IsNullOrWhiteSpace(report)){report=RunInstallationCheck(root,dataRoot).Item1;}
      File.WriteAllText(Path.Combine(work,"INSTALLATION_CHECK.txt"),report,new UTF8Encoding(false));
      if(streamMonitorActive)
       File.WriteAllText(Path.Combine(work,"LAST_MEMORY.txt"),streamMemory,new UTF8Encoding(false));

@@ -39,8 +39,7 @@ namespace AtlasDesktop
                     {
                         using (TcpClient client = new TcpClient())
                         {
-                            Task connect = client.ConnectAsync("127.0.0.1", port);
-                            if (connect.Wait(500) && client.Connected) return true;
+                            if (client.ConnectAsync("127.0.0.1", port).Wait(500) && client.Connected) return true;
                         }
                     }
                     catch { }

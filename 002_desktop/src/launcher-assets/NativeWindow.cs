@@ -92,7 +92,7 @@ namespace AtlasDesktop
     internal void WorkspaceNavigate(string page) { ShowSection(page=="setup" ? 1 : page=="logs" ? 2 : page=="updates" ? 3 : page=="airports" ? 4 : 0); workspaceCompanion = page=="companion"; if (shellReady) videoView.ExecuteScriptAsync("window.workspaceCompanion(" + (workspaceCompanion ? "true" : "false") + ")"); }
     internal void WorkspaceProfile(string path) { if (WorkspaceActive) throw new InvalidOperationException("Stop this instance before changing its DCS profile."); dcsProfile.Text=path; SaveSettings(); PublishShellState(); }
     internal void WorkspaceReloadRuntime() { if (WorkspaceActive) return; embeddedUpdate=new IntegratedUpdate("atlas", IntegratedUpdate.OriginalRoot(AppDomain.CurrentDomain.BaseDirectory,"atlas")); root=embeddedUpdate.ActiveRoot; shellVersion=null; PublishShellState(); }
-    IWin32Window DialogOwner { get { var window=workspace; return window!=null ? (IWin32Window)window : this; } }
+    IWin32Window DialogOwner { get { return workspace!=null ? workspace : this; } }
 
     bool IsSpeechPreview() { return File.Exists(Path.Combine(root, "speech-preview.json")); }
     bool IsPrivateExperiment()

@@ -97,8 +97,8 @@ namespace AtlasDesktop
                         "Start ATLAS for a same-Wi-Fi connection. The map must be running before your phone can connect.";
                     await showLink(local.Count > 0 ? Convert.ToString(localAddress.SelectedItem) : "");
                 } else if (link.Length > 0) {
-                    bool runningTunnel = d.ContainsKey("remote_provider") && Convert.ToString(d["remote_provider"]) == "quick";
-                    status.Text = runningTunnel ?
+                    bool quickTunnel = d.ContainsKey("remote_provider") && Convert.ToString(d["remote_provider"]) == "quick";
+                    status.Text = quickTunnel ?
                         "Companion is ready for remote use. This temporary address changes when the tunnel restarts; share a fresh invitation afterwards." :
                         "Companion is ready for remote use. Your saved server can reconnect while this PC and its secure connection are running.";
                     await showLink(link);
