@@ -664,8 +664,8 @@ namespace AtlasDesktop {
         }
 
         internal void SelectPage(string target) {
-            bool coming = target == "setup";
-            if (coming || target == "overview" || store.Ids().Count == 0) target = "servers";
+            bool setupRequested = target == "setup";
+            if (setupRequested || target == "overview" || store.Ids().Count == 0) target = "servers";
             page = target;
             bool setup = page == "setup";
             try {
@@ -679,7 +679,7 @@ namespace AtlasDesktop {
                      (page == "updates" ? "Updates apply to ATLAS after every instance is stopped." : "Selected instance: " + store.Name(selected)));
                 if (page == "servers") {
                     serverCards.BringToFront(); RefreshServerCards();
-                    if (coming && hosts.ContainsKey(selected)) ToggleEditor(selected, true);
+                    if (setupRequested && hosts.ContainsKey(selected)) ToggleEditor(selected, true);
                     foreach (var item in editors) if (item.Value.AdvancedOpen) {
                         var session = Get(item.Key); mounts[item.Key].Controls.Add(session);
                         session.WorkspaceNavigate("setup"); session.Show();
@@ -759,8 +759,7 @@ namespace AtlasDesktop {
         private IEnumerable<string> EnabledWorkers(string id) {
             foreach (string side in new[] { "BLUE", "RED" })
                 if (store.Enabled(id, side)) {
-                    string worker = store.SideId(id, side);
-                    yield return worker;
+                    yield return store.SideId(id, side);
                 }
         }
 
@@ -922,11 +921,11 @@ namespace AtlasDesktop {
             };
             public TextBox Server = new TextBox(), BluePass = new TextBox { UseSystemPasswordChar = true },
                 RedPass = new TextBox { UseSystemPasswordChar = true };
-            public CheckBox Blue = new GoldToggle22 { Text = "Blue coalition" }, Red = new GoldToggle22 { Text = "Red coalition" };
-            public CheckBox Carrier = new GoldToggle22 { Text = "Carrier operations" }, Jtac = new GoldToggle22 { Text = "Axeman JTAC" };
-            public CheckBox Auto = new GoldToggle22 { Text = "Auto-start when SRS is ready" };
+            public CheckBox Blue = new GoldToggle { Text = "Blue coalition" }, Red = new GoldToggle { Text = "Red coalition" };
+            public CheckBox Carrier = new GoldToggle { Text = "Carrier operations" }, Jtac = new GoldToggle { Text = "Axeman JTAC" };
+            public CheckBox Auto = new GoldToggle { Text = "Auto-start when SRS is ready" };
             public ComboBox Profile = new ComboBox();
-            public ProcedureChoice22 Mode = new ProcedureChoice22();
+            public ProcedureChoice Mode = new ProcedureChoice();
             public ComboBox RadioIdentity = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "Full Sim radio identity" };
             public Button Save = new Button { Text = "Save settings", MinimumSize = new Size(0, 36) },
                 Advanced = new Button { Text = "Advanced settings   ⌄", MinimumSize = new Size(0, 36) };
@@ -1209,8 +1208,8 @@ namespace AtlasDesktop {
                 cardAddresses[id].Text = "SRS   " + InstanceStore.Text(c, "server", "127.0.0.1:5002");
                 string profile = InstanceStore.Text(c, "dcsProfile", "");
                 cardProfiles[id].Text = profile.Length == 0 ? "DCS profile not configured" : Path.GetFileName(profile.TrimEnd('\\', '/'));
-                string side0 = store.Workers(id).FirstOrDefault(w => sessions.ContainsKey(w) && sessions[w].WorkspaceRunning);
-                cardTelemetry[id].Text = groupErrors.ContainsKey(id) ? groupErrors[id] : (side0 != null ? sessions[side0].WorkspaceTelemetry : "DCS telemetry —");
+                string runningWorker = store.Workers(id).FirstOrDefault(w => sessions.ContainsKey(w) && sessions[w].WorkspaceRunning);
+                cardTelemetry[id].Text = groupErrors.ContainsKey(id) ? groupErrors[id] : (runningWorker != null ? sessions[runningWorker].WorkspaceTelemetry : "DCS telemetry —");
                 var start = cardStarts[id]; start.Text = active ? "Stop" : "Start"; start.Enabled = !startingGroups.Contains(id) &&
                     !external && !Updating && !installing;
                 cards[id].Controls["CardRepair-" + id].Enabled = !AnyActive && !external && !Updating && !installing;

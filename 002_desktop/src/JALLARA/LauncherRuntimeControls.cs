@@ -18,8 +18,8 @@ namespace AtlasDesktop {
             return new LauncherRuntimeFeedback { state = "ready", text = detail };
         }
     }
-    internal sealed class GoldToggle22 : CheckBox {
-        internal GoldToggle22() { MinimumSize = new Size(0, 32); Cursor = Cursors.Hand; }
+    internal sealed class GoldToggle : CheckBox {
+        internal GoldToggle() { MinimumSize = new Size(0, 32); Cursor = Cursors.Hand; }
         protected override void OnPaint(PaintEventArgs ev) {
             Graphics graphics = ev.Graphics;
             graphics.Clear(BackColor);
@@ -34,11 +34,11 @@ namespace AtlasDesktop {
             if (Focused) ControlPaint.DrawFocusRectangle(graphics, ClientRectangle);
         }
     }
-    internal sealed class ProcedureChoice22 : TableLayoutPanel {
+    internal sealed class ProcedureChoice : TableLayoutPanel {
         private readonly Button[] items = new Button[2];
         private int index;
         public event EventHandler SelectedIndexChanged;
-        internal ProcedureChoice22() {
+        internal ProcedureChoice() {
             RowCount = 1; ColumnCount = 2; MinimumSize = new Size(0, 34); Height = 34; Margin = Padding.Empty;
             for (int i = 0; i < 2; i++) {
                 int pick = i; ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));

@@ -98,7 +98,7 @@ namespace AtlasDesktop
             try
             {
                 var packet = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(host.SoloRoot, "runtime", "state", "pilot-display.json")));
-                return DateTimeOffset.UtcNow.ToUnixTimeSeconds() - Convert.ToDouble(packet["updated"]) <= 15 ? (object)packet : null;
+                return DateTimeOffset.UtcNow.ToUnixTimeSeconds() - Convert.ToDouble(packet["updated"]) <= 15 ? packet : null;
             }
             catch { return null; }
         }
@@ -263,15 +263,14 @@ namespace AtlasDesktop
         static bool DcsRunning() { Process[] all = Process.GetProcessesByName("DCS"); foreach (Process each in all) each.Dispose(); return all.Length > 0; }
         void UseProfile(string profile)
         {
-            Dictionary<string, object> values = new Dictionary<string, object> { { "dcsProfile", profile } };
-            ControlWindow.SelectSoloProfile(values);
+            ControlWindow.SelectSoloProfile(new Dictionary<string, object> { { "dcsProfile", profile } });
             config["dcsProfile"] = ControlWindow.SoloProfile;
             Save(new Dictionary<string, object>());
             message = "DCS Saved Games folder: " + ControlWindow.SoloProfile;
         }
         void Save(Dictionary<string, object> values)
         {
-            if (values.ContainsKey("dcsProfile")) { var profile = new Dictionary<string, object> { { "dcsProfile", values["dcsProfile"] } }; ControlWindow.SelectSoloProfile(profile); }
+            if (values.ContainsKey("dcsProfile")) { ControlWindow.SelectSoloProfile(new Dictionary<string, object> { { "dcsProfile", values["dcsProfile"] } }); }
             foreach (string key in new[] {
       "game", "mic", "output", "cue", "holdCue", "radioEffects", "sidetone", "subtitles", "pttVolume", "mode", "dcsProfile" })
                 if (values.ContainsKey(key)) config[key] = values[key];

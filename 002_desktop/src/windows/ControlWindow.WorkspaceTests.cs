@@ -106,13 +106,13 @@ namespace AtlasDesktop
                 }
                 ui.Size = new Size(1400, 880); Pump(100);
                 using (var image = new Bitmap(ui.Width, ui.Height)) { ui.DrawToBitmap(image, new Rectangle(Point.Empty, ui.Size)); image.Save(proof + ".servers.png"); }
-                var idsq = store.Ids(); var idp = idsq[1];
-                var cardp = cards.Controls.Find("ServerCard-" + idp, false)[0];
-                ((Button)cardp.Controls.Find("CardDisclosure-" + idp, false)[0]).PerformClick(); Pump(100);
-                Check(cardp.Controls.Find("CardDisclosure-" + idp, false)[0].Text == "Hide settings", "Inline editor did not open.");
-                ((Button)cardp.Controls.Find("CardDisclosure-" + idp, false)[0]).PerformClick(); Pump(50);
-                ((Button)cardp.Controls.Find("CardLogs-" + idp, false)[0]).PerformClick(); Pump(50);
-                Check((string)Field(ui, "selected") == idp && (string)Field(ui, "page") == "logs", "Logs opened the wrong instance.");
+                var secondId = store.Ids()[1];
+                var secondCard = cards.Controls.Find("ServerCard-" + secondId, false)[0];
+                ((Button)secondCard.Controls.Find("CardDisclosure-" + secondId, false)[0]).PerformClick(); Pump(100);
+                Check(secondCard.Controls.Find("CardDisclosure-" + secondId, false)[0].Text == "Hide settings", "Inline editor did not open.");
+                ((Button)secondCard.Controls.Find("CardDisclosure-" + secondId, false)[0]).PerformClick(); Pump(50);
+                ((Button)secondCard.Controls.Find("CardLogs-" + secondId, false)[0]).PerformClick(); Pump(50);
+                Check((string)Field(ui, "selected") == secondId && (string)Field(ui, "page") == "logs", "Logs opened the wrong instance.");
                 File.WriteAllText(proof, new JavaScriptSerializer().Serialize(new { state = "PASS", cardsOpened = 3, cardsRemained = 3, telemetryDerived = 3, nonrunningStates = true, feedbackTransitions = true, runningBanner = true, singleFormClip = true, routedWithFlags = true, v25ClippingActuallyFixed = false }));
                 ui.Close();
             }
@@ -155,7 +155,7 @@ namespace AtlasDesktop
                 }
                 Check(ui.FormBorderStyle == FormBorderStyle.None, "A visible Windows title bar was restored.");
                 Check(ui.Controls.Find("MinimizeATLAS", true).Length == 1 && ui.Controls.Find("ExitATLAS", true).Length == 1, "Embedded window controls missing.");
-                Corrections27(ui, a1, a2, a3);
+                CheckGoldPalette(ui, a1, a2, a3);
                 foreach (var session in new[] { a1, a2, a3 })
                 {
                     Check(Script(session, "getComputedStyle(document.body).backgroundColor==='rgb(255, 255, 255)'") == "true", "White launcher surface missing.");
@@ -245,15 +245,14 @@ namespace AtlasDesktop
                 var hostPanel = ((Dictionary<string, Panel>)Field(ui, "hosts"))[newlySelected];
                 // Compact-mode layout diagnostic: screenshot the actual control tree.
                 using (var compactImage = new Bitmap(ui.Width, ui.Height)) { ui.DrawToBitmap(compactImage, new Rectangle(Point.Empty, ui.Size)); compactImage.Save(proof + ".compact-debug.png"); }
-                var hostLeft = hostPanel.Left;
-                Check(hostLeft >= viewport.ClientRectangle.Left && hostPanel.Right <= viewport.ClientRectangle.Right, "The selected instance is clipped after shrinking the window. Host=" + hostPanel.Bounds + " viewport=" + viewport.ClientRectangle + " scroll=" + viewport.AutoScrollPosition);
+                Check(hostPanel.Left >= viewport.ClientRectangle.Left && hostPanel.Right <= viewport.ClientRectangle.Right, "The selected instance is clipped after shrinking the window. Host=" + hostPanel.Bounds + " viewport=" + viewport.ClientRectangle + " scroll=" + viewport.AutoScrollPosition);
                 Check(a4.Visible, "The selected instance's controls are hidden in compact mode.");
                 var startInfo = Script(a4, "(()=>{const r=document.querySelector('#setupStart').getBoundingClientRect();return {width:r.width,left:r.left,right:r.right,top:r.top,bottom:r.bottom,innerWidth,innerHeight,bodyScroll:document.body.scrollHeight}})()");
                 Check(Script(a4, "(()=>{const r=document.querySelector('#setupStart').getBoundingClientRect();return r.width>80&&r.left>=0&&r.right<=innerWidth&&r.top>=0&&r.bottom<=innerHeight})()") == "true", "The Start button is clipped in compact mode: " + startInfo);
                 var a1panel = ((Dictionary<string, Panel>)Field(ui, "hosts"))["default"];
-                var migrationInstall = ui.Controls.Find("InstallIntegration-default", true).FirstOrDefault() as Button;
-                Check(migrationInstall != null && migrationInstall.Parent == a1panel.Controls.OfType<Panel>().First(p => p.Dock == DockStyle.Top), "The integration action is not in its instance panel.");
-                Check(migrationInstall.Width >= 300 && migrationInstall.Bottom <= migrationInstall.Parent.ClientSize.Height, "The integration action is clipped at minimum size.");
+                var integrationButton = ui.Controls.Find("InstallIntegration-default", true).FirstOrDefault() as Button;
+                Check(integrationButton != null && integrationButton.Parent == a1panel.Controls.OfType<Panel>().First(p => p.Dock == DockStyle.Top), "The integration action is not in its instance panel.");
+                Check(integrationButton.Width >= 300 && integrationButton.Bottom <= integrationButton.Parent.ClientSize.Height, "The integration action is clipped at minimum size.");
                 Check(viewport.HorizontalScroll.Visible, "Extra instances are not accessible in compact mode.");
                 using (var image = new Bitmap(ui.Width, ui.Height)) { ui.DrawToBitmap(image, new Rectangle(Point.Empty, ui.Size)); image.Save(proof + ".compact.png"); }
                 using (var image = new Bitmap(ui.Width, ui.Height)) { ui.DrawToBitmap(image, new Rectangle(Point.Empty, ui.Size)); image.Save(proof + ".png"); }
@@ -286,7 +285,7 @@ namespace AtlasDesktop
                 Check(Script(session, "document.querySelectorAll('details.theater-card').length===5 && !document.querySelector('details.theater-card[open]') && ![...document.querySelectorAll('[data-airport-icao]')].some(n=>n.getClientRects().length)") == "true", "Airport lists must initially be collapsed.");
                 Check(Script(session, "(()=>{const r=[...document.querySelectorAll('details.theater-card')].map(n=>n.getBoundingClientRect());return r.length===5 && Math.max(...r.map(n=>n.bottom))-Math.min(...r.map(n=>n.top))<400 && r.every(n=>n.height<100)})()") == "true", "Collapsed maps waste vertical space or hide Syria below stretched rows.");
                 Check(Script(session, "!document.querySelector('#airportsPage [data-action=\"carrier-settings\"]') && !document.querySelector('#airportsPage [data-action=\"jtac-settings\"]') && document.querySelector('.setup-ui [data-action=\"carrier-settings\"]') && document.querySelector('.setup-ui [data-action=\"jtac-settings\"]') ? true : false") == "true", "Operations controls are not scoped to Server Setup.");
-                Palette27(session, "Airports");
+                CheckNoBlueStyles(session, "Airports");
                 ui.Size = new Size(1400, 940); ui.SelectPage("airports"); Pump(400);
                 var web = (Microsoft.Web.WebView2.WinForms.WebView2)Field(session, "videoView");
                 using (var output = File.Create(proof + ".png"))
@@ -314,13 +313,13 @@ namespace AtlasDesktop
                 ui.Close();
             }
         }
-        static void Palette27(ControlWindow session, string label)
+        static void CheckNoBlueStyles(ControlWindow session, string label)
         {
             string js = "(()=>{const blue=value=>{const matches=[...value.matchAll(/rgba?\\((\\d+),\\s*(\\d+),\\s*(\\d+)/g)];return matches.some(m=>+m[3]>+m[1]+10&&+m[3]>+m[2]+6)};const failures=[];for(const node of document.querySelectorAll('body *')){if(!node.getClientRects().length)continue;const style=getComputedStyle(node);for(const key of ['backgroundColor','backgroundImage','color','borderTopColor','scrollbarColor'])if(blue(style[key]||''))failures.push(node.tagName+'.'+node.className+':'+key+'='+style[key]);}return failures.slice(0,12)})()";
             string result = Script(session, js);
             Check(result == "[]", label + " retains blue styles: " + result);
         }
-        internal static void Corrections27(InstanceWorkspace manager, ControlWindow a, ControlWindow b, ControlWindow c)
+        internal static void CheckGoldPalette(InstanceWorkspace manager, ControlWindow a, ControlWindow b, ControlWindow c)
         {
             // Prove the native voice dialog, navigation and add button use the
             // gold palette, then scan the expanded setup and every page for blue.
@@ -343,10 +342,10 @@ namespace AtlasDesktop
                 using (var stream = typeof(ControlWindow).Assembly.GetManifestResourceStream("Navigation." + name + ".normal"))
                 {
                     Check(stream != null, "Missing proposed Lucide icon: " + name);
-                    using (var imageStream = new System.Drawing.Bitmap(stream))
+                    using (var icon = new System.Drawing.Bitmap(stream))
                     {
                         int visible = 0;
-                        for (int y = 0; y < imageStream.Height; y++) for (int x = 0; x < imageStream.Width; x++) if (imageStream.GetPixel(x, y).A > 128) visible++;
+                        for (int y = 0; y < icon.Height; y++) for (int x = 0; x < icon.Width; x++) if (icon.GetPixel(x, y).A > 128) visible++;
                         Check(visible > 100 && visible < 4000, "Navigation icon is filled or empty: " + name);
                     }
                 }
@@ -374,20 +373,20 @@ namespace AtlasDesktop
             foreach (var session in new[] { a, b, c })
             {
                 Script(session, "document.querySelectorAll('.setup-details').forEach(d=>d.open=true);true");
-                Palette27(session, "Expanded Server Setup");
+                CheckNoBlueStyles(session, "Expanded Server Setup");
                 Script(session, "document.querySelectorAll('.setup-details').forEach(d=>d.open=false);true");
             }
             foreach (var page in new[] { "session", "airports", "logs", "updates" })
             {
                 manager.SelectInstancePage("default", page);
-                Pump(200); Palette27(a, page);
+                Pump(200); CheckNoBlueStyles(a, page);
             }
             manager.SelectPage("setup"); Pump(200);
         }
         internal static void Run(string proof)
         {
             if (Environment.GetEnvironmentVariable("ATLAS_UI_SELF_TEST") != "1" || string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("ATLAS_DATA_DIR"))) throw new InvalidOperationException("Workspace tests require isolated test mode.");
-            var store = new InstanceStore(InstanceStore.DataRoot); var failures = new List<string>(); Check(!File.Exists(Path.Combine(store.Root, "workspace-tests-ran")), "Use a fresh test data directory."); File.WriteAllText(Path.Combine(store.Root, "workspace-tests-ran"), "fixture");
+            var store = new InstanceStore(InstanceStore.DataRoot); var assertions = new List<string>(); Check(!File.Exists(Path.Combine(store.Root, "workspace-tests-ran")), "Use a fresh test data directory."); File.WriteAllText(Path.Combine(store.Root, "workspace-tests-ran"), "fixture");
             var clientProfile = Path.Combine(store.Root, "fixture-dcs-a"); var serverProfile = Path.Combine(store.Root, "fixture-dcs-b");
             foreach (var profile in new[] { clientProfile, serverProfile }) { Directory.CreateDirectory(Path.Combine(profile, "Scripts", "ATLAS")); File.WriteAllText(Path.Combine(profile, "Scripts", "ATLAS", "telemetry_targets.lua"), "-- isolated test integration marker"); }
             Directory.CreateDirectory(Path.Combine(clientProfile, "Config")); File.WriteAllText(Path.Combine(clientProfile, "Config", "options.lua"), "options = {}");
@@ -402,7 +401,7 @@ namespace AtlasDesktop
             var legacy = store.Read("default"); Check(InstanceStore.Port(legacy, "telemetryPort", 0) == 19087 && InstanceStore.Text(legacy, "unrelated", "") == "keep", "Legacy telemetry/settings changed.");
             Check(InstanceStore.Port(legacy, "radioPort", 0) >= 1024 && InstanceStore.Port(legacy, "mapPort", 0) >= 1024, "Default connection ports were not assigned.");
             Check(InstanceStore.Port(store.Read("old-red"), "radioPort", 0) != InstanceStore.Port(legacy, "radioPort", 0), "Legacy Radio ports collide.");
-            failures.Add("legacy instance discovery and settings-preserving port migration");
+            assertions.Add("legacy instance discovery and settings-preserving port migration");
             using (var occupied = new UdpClient(new IPEndPoint(IPAddress.Loopback, 9087)))
             {
                 var fresh = store.Create("default");
@@ -419,12 +418,12 @@ namespace AtlasDesktop
                 if (id.StartsWith("instance-")) Check(!settings.ContainsKey("protectedEam") && !settings.ContainsKey("boundProfile"), "Credentials or ownership cloned.");
             }
             foreach (var kv in previousPorts) { var after = store.Read(kv.Key); Check(new[] { InstanceStore.Port(after, "telemetryPort", 0), InstanceStore.Port(after, "radioPort", 0), InstanceStore.Port(after, "mapPort", 0) }.SequenceEqual(kv.Value), "Ports changed on reopen."); }
-            failures.Add("eleven instances have unique saved ports, occupied-port avoidance and safe defaults");
+            assertions.Add("eleven instances have unique saved ports, occupied-port avoidance and safe defaults");
             var autoInstance = store.Read("instance-2");
             autoInstance["autoStartWithAtlas"] = true; store.Save("instance-2", autoInstance);
             var automatic = store.AutoStartIds();
             Check(automatic.SequenceEqual(new[] { "instance-2" }), "Only the opted-in instance may start automatically.");
-            failures.Add("auto-start is opt-in and isolated per instance");
+            assertions.Add("auto-start is opt-in and isolated per instance");
             var srsListener = new TcpListener(IPAddress.Loopback, 0);
             try
             {
@@ -434,7 +433,7 @@ namespace AtlasDesktop
                 Check(InstanceStore.WaitForSrsPort(srsServer, 1000).GetAwaiter().GetResult(), "Listening SRS port was not detected.");
                 srsListener.Stop();
                 Check(!InstanceStore.WaitForSrsPort(srsServer, 250).GetAwaiter().GetResult(), "Closed SRS port started an instance.");
-                failures.Add("auto-start waits for the configured SRS TCP port and times out");
+                assertions.Add("auto-start waits for the configured SRS TCP port and times out");
             }
             finally { srsListener.Stop(); }
             var noPassword = new ControlWindow("password-required", null);
@@ -456,8 +455,8 @@ namespace AtlasDesktop
                 Check(!File.ReadAllText(Path.Combine(store.Folder("password-required"), "desktop-settings.json")).Contains("fixture-restart-secret") && Convert.ToInt32(persisted["protectedEamVersion"]) == 2, "The restarted credential is plaintext or obsolete.");
             }
             finally { restarted.Dispose(); }
-            failures.Add("Multiplayer blocks blank credentials; DPAPI password survives restart per instance");
-            var redSettings = store.Read("instance-2"); int occupiedPort = InstanceStore.Port(redSettings, "radioPort", 0);
+            assertions.Add("Multiplayer blocks blank credentials; DPAPI password survives restart per instance");
+            var instanceSettings = store.Read("instance-2"); int occupiedPort = InstanceStore.Port(instanceSettings, "radioPort", 0);
             var conflict = new TcpListener(IPAddress.Loopback, occupiedPort);
             conflict.Start();
             try
@@ -466,14 +465,14 @@ namespace AtlasDesktop
                 Check(InstanceStore.Port(store.Read("instance-2"), "radioPort", 0) != occupiedPort, "Start did not repair newly occupied auto port.");
             }
             finally { conflict.Stop(); }
-            failures.Add("automatic port conflict repair before Start");
+            assertions.Add("automatic port conflict repair before Start");
             using (var legacyOwner = System.IO.File.Open(Path.Combine(store.Folder("old-red"), "runtime.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
             {
                 string before = File.ReadAllText(Path.Combine(store.Folder("old-red"), "desktop-settings.json"));
                 bool refused = false; try { store.Ensure("old-red", false); } catch (IOException) { refused = true; }
                 Check(refused && store.ExternalActive("old-red") && before == File.ReadAllText(Path.Combine(store.Folder("old-red"), "desktop-settings.json")), "Active legacy ownership was rewritten.");
             }
-            failures.Add("active legacy sessions remain protected");
+            assertions.Add("active legacy sessions remain protected");
 
             using (var ui = new InstanceWorkspace("default"))
             {
@@ -483,35 +482,35 @@ namespace AtlasDesktop
                 Check(!column.TopLevel && column.Parent != null, "New instance opened a separate window."); ((Dictionary<string, TextBox>)Field(ui, "names"))[id].Text = "Nevada – Blue"; Call(ui, "RenameColumn", id);
                 Check(store.Name(id) == "Nevada – Blue" && store.Ids().Contains(id), "Rename changed identity or was not saved."); column.WorkspaceProfile(serverProfile);
                 Check(InstanceStore.Text(store.Read(id), "dcsProfile", "") == serverProfile, "Profile dropdown did not save.");
-                failures.Add("real + button creates immediately, inline rename and profile selection persist");
+                assertions.Add("real + button creates immediately, inline rename and profile selection persist");
                 var first = ui.Get("default"); var second = ui.Get("old-red");
                 // Run the real installer for every instance profile; only the
                 // isolated fixture profiles are written.
                 if(Environment.GetEnvironmentVariable("ATLAS_INTEGRATION_SELF_TEST")=="1")
                 {
-                    foreach(var box in new[]{
+                    foreach(var fixture in new[]{
                         new {Id="default", Profile=clientProfile, Port=19087},
                         new {Id="old-red", Profile=serverProfile, Port=19088}})
                     {
-                        var installWork=ui.InstallIntegration(box.Id);
+                        var installWork=ui.InstallIntegration(fixture.Id);
                         var installTimer=Stopwatch.StartNew();
                         while(!installWork.IsCompleted&&installTimer.ElapsedMilliseconds<120000)Pump(40);
-                        Check(installWork.IsCompleted,"DCS integration installer timed out for "+box.Id);
+                        Check(installWork.IsCompleted,"DCS integration installer timed out for "+fixture.Id);
                         installWork.GetAwaiter().GetResult();
-                        Check(!ui.IsDisposed,"The instance window closed while installing integration for "+box.Id);
-                        var policy=Path.Combine(box.Profile,"Scripts","ATLAS","telemetry-targets.json");
-                        Check(File.Exists(policy),"The instance installer did not configure telemetry: "+box.Id);
-                        var doc=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(policy));
+                        Check(!ui.IsDisposed,"The instance window closed while installing integration for "+fixture.Id);
+                        var targetsPath=Path.Combine(fixture.Profile,"Scripts","ATLAS","telemetry-targets.json");
+                        Check(File.Exists(targetsPath),"The instance installer did not configure telemetry: "+fixture.Id);
+                        var doc=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(targetsPath));
                         var destinations=(Dictionary<string,object>)doc["instances"];
-                        Check(Convert.ToInt32(destinations[box.Id])==box.Port,"The instance installer assigned the wrong telemetry port: "+box.Id);
+                        Check(Convert.ToInt32(destinations[fixture.Id])==fixture.Port,"The instance installer assigned the wrong telemetry port: "+fixture.Id);
                     }
                     Check(File.Exists(Path.Combine(clientProfile,"Scripts","Hooks","atlas_server_hook.lua"))&&File.Exists(Path.Combine(serverProfile,"Scripts","Hooks","atlas_server_hook.lua")), "An instance profile did not receive the DCS server hook.");
-                    failures.Add("each instance panel installs and binds its own full-client or dedicated DCS profile");
+                    assertions.Add("each instance panel installs and binds its own full-client or dedicated DCS profile");
                 }
                 Check((string)Field(first, "voiceProvider") == "POCKET_TTS" && (string)Field(second, "voiceProvider") == "GEMINI_LIVE_GUARDED", "Provider choices bled across instances.");
                 Call(first, "SaveSettings"); Call(second, "SaveSettings");
                 Check(InstanceStore.Text(store.Read("default"), "voiceProvider", "") == "POCKET_TTS" && InstanceStore.Text(store.Read("old-red"), "voiceProvider", "") == "GEMINI_LIVE_GUARDED", "Saving changed another voice provider.");
-                failures.Add("Local and Gemini provider choices stay isolated");
+                assertions.Add("Local and Gemini provider choices stay isolated");
                 var info1 = (ProcessStartInfo)Call(first, "Info", "unused.exe", "", store.Root); var info2 = (ProcessStartInfo)Call(second, "Info", "unused.exe", "", store.Root);
                 Check(info1.EnvironmentVariables["ATLAS_DATA_DIR"] != info2.EnvironmentVariables["ATLAS_DATA_DIR"] && info1.EnvironmentVariables["ATLAS_MAP_PORT"] != info2.EnvironmentVariables["ATLAS_MAP_PORT"], "Runtime environment is shared.");
                 string worker = Path.Combine(store.Root, "worker.py"); File.WriteAllText(worker, "import os,socket,time,json\nfrom pathlib import Path\np=Path(os.environ['ATLAS_DATA_DIR'])\ns=json.loads((p/'desktop-settings.json').read_text(encoding='utf-8'))\nsocks=[]\nfor k,t in [('telemetryPort',socket.SOCK_DGRAM),('radioPort',socket.SOCK_STREAM),('mapPort',socket.SOCK_STREAM)]:\n x=socket.socket(socket.AF_INET,t);x.bind(('127.0.0.1',s[k]));socks.append(x)\n if t==socket.SOCK_STREAM:x.listen()\nprint('INSTANCE_WORKER_READY',flush=True)\nwhile True:time.sleep(.1)\n", new UTF8Encoding(false));
@@ -533,9 +532,9 @@ namespace AtlasDesktop
                 }
                 string outA = File.ReadAllText(Path.Combine(store.Folder("default"), "runtime", "logs", "workspace-fixture.log")), outB = File.ReadAllText(Path.Combine(store.Folder("old-red"), "runtime", "logs", "workspace-fixture.log"));
                 Check(outA.Contains("INSTANCE_WORKER_READY") && outB.Contains("INSTANCE_WORKER_READY"), "Per-instance log capture failed.");
-                failures.Add("two real workers bind six ports; navigation keeps both alive; Stop and logs remain scoped");
+                assertions.Add("two real workers bind six ports; navigation keeps both alive; Stop and logs remain scoped");
                 Set(first, "updateApplying", true); Check(ui.Updating, "Global update flag missing."); var count = store.Ids().Count; ui.AddInstance(); Check(store.Ids().Count == count, "+ ran during an update."); ui.Close(); Check(!ui.IsDisposed, "Window closed during update."); Set(first, "updateApplying", false);
-                failures.Add("global updater blocks creation and close while applying; active instances block updates");
+                assertions.Add("global updater blocks creation and close while applying; active instances block updates");
                 ui.SelectPage("overview"); Pump(100);
                 using (var image = new Bitmap(ui.Width, ui.Height))
                 {
@@ -547,8 +546,8 @@ namespace AtlasDesktop
                 Check(Application.OpenForms.Cast<Form>().Count(f => f.TopLevel && f.Visible) == 1, "View switch leaked a top-level window.");
                 ui.Close(); Pump(100); Check(controller1.HasExited && controller2.HasExited, "Workspace left a worker running.");
             }
-            failures.Add("one visible window and clean workspace shutdown");
-            File.WriteAllText(proof, new JavaScriptSerializer().Serialize(new { state = "PASS", assertions = failures, separateProcess = false, separateWindow = false, instanceCount = store.Ids().Count }), new UTF8Encoding(false));
+            assertions.Add("one visible window and clean workspace shutdown");
+            File.WriteAllText(proof, new JavaScriptSerializer().Serialize(new { state = "PASS", assertions = assertions, separateProcess = false, separateWindow = false, instanceCount = store.Ids().Count }), new UTF8Encoding(false));
         }
         internal static void ServerGroups(string proof)
         {
@@ -572,7 +571,7 @@ namespace AtlasDesktop
                 passwords.First(c=>c.AccessibleName=="Red EAM password").Text="fixture-red";
                 var jtac=(CheckBox)card.Controls.Cast<Control>().SelectMany(Flatten).First(c=>c.Text=="Axeman JTAC"); jtac.Checked=true;
                 var carrier=(CheckBox)card.Controls.Cast<Control>().SelectMany(Flatten).First(c=>c.Text=="Carrier operations"); carrier.Checked=true;
-                ((ProcedureChoice22)card.Controls.Cast<Control>().SelectMany(Flatten).First(c=>c.AccessibleName=="ATC procedures")).SelectedIndex=0;
+                ((ProcedureChoice)card.Controls.Cast<Control>().SelectMany(Flatten).First(c=>c.AccessibleName=="ATC procedures")).SelectedIndex=0;
                 ((ComboBox)card.Controls.Cast<Control>().SelectMany(Flatten).First(c=>c.AccessibleName=="Full Sim radio identity")).SelectedIndex=1;
                 ((Button)card.Controls.Cast<Control>().SelectMany(Flatten).First(c=>c.Text=="Save settings")).PerformClick(); Pump(80);
                 string peer=store.PeerId("default"); Check(store.IsPeer(peer) && store.Ids().SequenceEqual(new[]{"default"}),"Peer appeared as a second instance");
@@ -592,8 +591,8 @@ namespace AtlasDesktop
                 }
                 Check(ports.Distinct().Count()==6,"Overlapping worker ports");
                 Check(File.Exists(Path.Combine(scripts,"jtac-policy-"+peer+".json")),"Missing second JTAC policy");
-                var policy=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(scripts,"telemetry-targets.json")));
-                Check(((Dictionary<string,object>)policy["instances"]).Count==2,"Missing telemetry destination");
+                var targets=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(scripts,"telemetry-targets.json")));
+                Check(((Dictionary<string,object>)targets["instances"]).Count==2,"Missing telemetry destination");
                 string liveServer=Environment.GetEnvironmentVariable("ATLAS_QA_SRS");
                 if(!string.IsNullOrEmpty(liveServer)){
                     // Optional network proof: the SRS address is supplied through the environment.
@@ -603,13 +602,13 @@ namespace AtlasDesktop
                     Check(work.IsCompleted&&work.Result,"Dual start failed: "+((Label)Field(ui,"note")).Text);
                     Check(ui.Get("default").WorkspaceRunning&&ui.Get(peer).WorkspaceRunning,"Both radio stacks must be alive");
                     // Send a controlled snapshot through each side's own DCS UDP listener.
-                    foreach(string sidePeer in new[]{"default",peer}){
-                        var worker=store.Read(sidePeer); string coalition=InstanceStore.Text(worker,"coalition","");
+                    foreach(string workerId in new[]{"default",peer}){
+                        var workerSettings=store.Read(workerId); string coalition=InstanceStore.Text(workerSettings,"coalition","");
                         var aircraft=new{category="aircraft",name="Flight "+coalition,id=coalition=="BLUE"?88881:88882,type="FA-18C_hornet",coalition=coalition=="BLUE"?2:1,lat=41.9,lon=41.9,alt=1000,human=true,pilot="Flight "+coalition};
                         var snapshot=new{type="server_snapshot",theater="Caucasus",mission="test22-mission",version=1,units=new[]{aircraft},players=1};
-                        string service=Path.Combine(store.Folder(sidePeer),"runtime","logs","atc.log"), roster=Path.Combine(store.Folder(sidePeer),"runtime","state","srs_clients.json");
+                        string service=Path.Combine(store.Folder(workerId),"runtime","logs","atc.log"), roster=Path.Combine(store.Folder(workerId),"runtime","state","srs_clients.json");
                         var body=Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(snapshot)); using(var udp=new UdpClient()){
-                            timer.Restart(); while(timer.ElapsedMilliseconds<85000){udp.Send(body,body.Length,"127.0.0.1",InstanceStore.Port(worker,"telemetryPort",0)); Pump(300); if(File.Exists(roster)&&File.Exists(service)&&File.ReadAllText(service).Contains("\"aircraft_tracked\": 1")) break;}
+                            timer.Restart(); while(timer.ElapsedMilliseconds<85000){udp.Send(body,body.Length,"127.0.0.1",InstanceStore.Port(workerSettings,"telemetryPort",0)); Pump(300); if(File.Exists(roster)&&File.Exists(service)&&File.ReadAllText(service).Contains("\"aircraft_tracked\": 1")) break;}
                         }
                         Check(File.Exists(service)&&File.ReadAllText(service).Contains("\"aircraft_tracked\": 1"),"No telemetry for "+coalition); Check(File.Exists(roster),"No SRS roster for "+coalition);
                     }
@@ -627,8 +626,8 @@ namespace AtlasDesktop
                 using(var image=new Bitmap(ui.Width,ui.Height)){ui.DrawToBitmap(image,new Rectangle(Point.Empty,ui.Size));image.Save(proof+".png");}
                 Call(ui,"RemoveGroup","default",false);
                 Check(store.Ids().SequenceEqual(new[]{removing}) && File.Exists(mission),"Deleted a different instance or profile");
-                var policyAfter=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(scripts,"telemetry-targets.json")));
-                Check(((Dictionary<string,object>)policyAfter["instances"]).Count==0,"Removed instance still receives telemetry");
+                var targetsAfter=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(scripts,"telemetry-targets.json")));
+                Check(((Dictionary<string,object>)targetsAfter["instances"]).Count==0,"Removed instance still receives telemetry");
                 Call(ui,"RemoveGroup",removing,false);
                 ui.AddInstance(); Check(store.Ids().Count==1,"Could not add after deleting last instance");
                 File.WriteAllText(proof,new JavaScriptSerializer().Serialize(new{state="PASS",bothCoalitions=true,separatePasswords=true,separatePorts=ports.Count,independentPeerLifecycle=true,profileProtected=true,addsAccessible=true}));

@@ -319,9 +319,9 @@ namespace AtlasDesktop
                     if (!File.Exists(marker) || !File.Exists(settings) || !Plain(marker) || !Plain(settings)) continue;
                     var old = Read(marker);
                     if (Text(old, "key") != key) continue;
-                    var dv = Read(settings);
-                    if (!SamePath(Text(dv, "dcsProfile"), profile) || !SamePath(Text(dv, "boundProfile"), profile) ||
-                        !int.TryParse(Text(dv, "telemetryPort"), out var oldPort) || oldPort != port)
+                    var desktopSettings = Read(settings);
+                    if (!SamePath(Text(desktopSettings, "dcsProfile"), profile) || !SamePath(Text(desktopSettings, "boundProfile"), profile) ||
+                        !int.TryParse(Text(desktopSettings, "telemetryPort"), out var oldPort) || oldPort != port)
                         throw Block("The old session's profile or telemetry port does not match.");
                     matches.Add(candidate);
                 }

@@ -187,24 +187,24 @@ namespace AtlasDesktop {
             Provider = "POCKET_TTS";
             using (Form form = CreateDialog()) {
                 FlowLayoutPanel panel = (FlowLayoutPanel)form.Controls[0];
-                ComboBox s = (ComboBox)panel.Controls[1];
-                FlowLayoutPanel c = (FlowLayoutPanel)panel.Controls[3];
-                if (s.SelectedIndex != 0 || c.Visible) {
+                ComboBox selection = (ComboBox)panel.Controls[1];
+                FlowLayoutPanel cloud = (FlowLayoutPanel)panel.Controls[3];
+                if (selection.SelectedIndex != 0 || cloud.Visible) {
                     throw new Exception("Local default failed.");
                 }
                 int emptyKeys = 0;
-                int consent = 0;
-                foreach (Control control in c.Controls) {
+                int uncheckedConsents = 0;
+                foreach (Control control in cloud.Controls) {
                     TextBox text = control as TextBox;
                     if (text != null && text.UseSystemPasswordChar && text.Text.Length == 0) {
                         emptyKeys++;
                     }
                     CheckBox box = control as CheckBox;
                     if (box != null && !box.Checked) {
-                        consent++;
+                        uncheckedConsents++;
                     }
                 }
-                if (emptyKeys != 1 || consent != 2) {
+                if (emptyKeys != 1 || uncheckedConsents != 2) {
                     throw new Exception("Private key and consent defaults failed.");
                 }
                 form.ShowInTaskbar = false;
@@ -216,16 +216,16 @@ namespace AtlasDesktop {
                     form.DrawToBitmap(picture, new Rectangle(0, 0, form.Width, form.Height));
                     picture.Save(path);
                 }
-                s.SelectedIndex = 1;
+                selection.SelectedIndex = 1;
                 Application.DoEvents();
-                if (!c.Visible) {
+                if (!cloud.Visible) {
                     throw new Exception("Gemini fields not reachable.");
                 }
                 using (Bitmap picture = new Bitmap(form.Width, form.Height)) {
                     form.DrawToBitmap(picture, new Rectangle(0, 0, form.Width, form.Height));
                     picture.Save(path + ".gemini.png");
                 }
-                s.SelectedIndex = 0;
+                selection.SelectedIndex = 0;
                 ((Button)panel.Controls[4]).PerformClick();
                 if (form.DialogResult != DialogResult.OK || Provider != "POCKET_TTS") {
                     throw new Exception("Local save required Gemini consent.");
