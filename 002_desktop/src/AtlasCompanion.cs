@@ -31,7 +31,7 @@ namespace AtlasCompanion
                 control.Dock=DockStyle.Fill; control.AccessibleName=label; control.Margin=new Padding(3,3,3,8);
                 target.Controls.Add(control, 1, r);
             };
-            Action<string,Control> button = (label,control) => add(grid,label,control);
+            Action<string,Control> addRow = (label,control) => add(grid,label,control);
             foreach(Label field in new[]{sheetIdentity,sheetRoute,sheetTiming,sheetMessage})
             {
                 field.AutoSize=true; field.ForeColor=Brand.Ink;
@@ -39,13 +39,13 @@ namespace AtlasCompanion
             grid.SizeChanged += delegate{
                 sheetRoute.MaximumSize=new Size(Math.Max(140,grid.ClientSize.Width-210),0);
             };
-            button("Flight",sheetIdentity);
-            button("Route",sheetRoute); button("Callsign (optional)",planCallsign);
-            button("",new Label{Text="Leave blank to use your ATLAS host's callsign.",AutoSize=true,ForeColor=Brand.Muted});
+            addRow("Flight",sheetIdentity);
+            addRow("Route",sheetRoute); addRow("Callsign (optional)",planCallsign);
+            addRow("",new Label{Text="Leave blank to use your ATLAS host's callsign.",AutoSize=true,ForeColor=Brand.Muted});
             sheetRules.Items.AddRange(new object[]{"IFR","VFR"}); sheetRules.SelectedIndex=0;
-            button("Flight rules",sheetRules);
-            button("Aircraft in flight",sheetCount);
-            button("",new Label{Text="This is a planned route. An IFR clearance still requires your radio request and readback.",
+            addRow("Flight rules",sheetRules);
+            addRow("Aircraft in flight",sheetCount);
+            addRow("",new Label{Text="This is a planned route. An IFR clearance still requires your radio request and readback.",
                 AutoSize=true,MaximumSize=new Size(600,0),ForeColor=Brand.Muted});
             optionalFlightDetails=new Panel{Dock=DockStyle.Top,AutoSize=true,Visible=false};
             var extra=new TableLayoutPanel{Dock=DockStyle.Top,AutoSize=true,ColumnCount=2};
@@ -72,7 +72,7 @@ namespace AtlasCompanion
                     ?"− Hide optional details":"+ Optional flight details";
                 if(!optionalFlightDetails.Visible)scroll.AutoScrollPosition=Point.Empty;
             }));
-            button("",optionalDetailsToggle);
+            addRow("",optionalDetailsToggle);
             int row=grid.RowCount++;
             grid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             grid.Controls.Add(optionalFlightDetails,0,row);
@@ -83,8 +83,8 @@ namespace AtlasCompanion
             actions.Controls.Add(Secondary(Button("Save plan…",delegate{SavePlan();})));
             actions.Controls.Add(Secondary(Button("Open plan…",delegate{OpenPlan();RefreshFlightSheet();})));
             export.Text="Export DTC…"; export.AutoSize=true; export.BackColor=SystemColors.Control; export.Click+=ExportClicked;
-            actions.Controls.Add(export);button("",actions);
-            planSummary.AutoSize=true; button("",planSummary);
+            actions.Controls.Add(export);addRow("",actions);
+            planSummary.AutoSize=true; addRow("",planSummary);
             sheetCount.ValueChanged+=delegate{ClearPlanValidation();};
             sheetAlternate.SelectedIndexChanged+=delegate{ClearPlanValidation();};
             sheetSecondAlternate.SelectedIndexChanged+=delegate{ClearPlanValidation();};

@@ -12,7 +12,6 @@ namespace AtlasCompanion {
       Dictionary<string, object> options = await client.Json("/api/companion/flight-options", new Dictionary<string, object>());
       using (Form dialog = new Form { Text = "Share route with flight", Size = new Size(470, 230), StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, BackColor = Brand.Paper, Font = Brand.BodyFont(11) }) {
         TableLayoutPanel body = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(14), ColumnCount = 2, RowCount = 5 };
-        ComboBox[] fields = new ComboBox[3];
         Label notice = new Label { Text = "", ForeColor = Brand.Warning, AutoSize = false, Height = 46, Dock = DockStyle.Fill };
         Dictionary<string, object> catalogue = Data.Map(options.ContainsKey("catalogue") ? options["catalogue"] : null);
         ComboBox mapChoice = Combo(catalogue.Keys.ToArray(), Data.Str(options, "map_id"));
@@ -24,7 +23,7 @@ namespace AtlasCompanion {
           aircraft.Items.Add(value);
           if (value == Data.Str(options, "default_aircraft", "any")) { aircraft.SelectedIndex = aircraft.Items.Count - 1; }
         }
-        fields[2] = Combo(new [] { "IFR", "VFR" }, "IFR");
+        ComboBox regime = Combo(new [] { "IFR", "VFR" }, "IFR");
         EventHandler refresh = delegate {
           origin.Items.Clear(); destination.Items.Clear();
           foreach (object row in Data.Rows(Data.Get(catalogue, Convert.ToString(mapChoice.SelectedItem)))) {
@@ -43,7 +42,7 @@ namespace AtlasCompanion {
         refresh(mapChoice, EventArgs.Empty); choose();
         int row = 0;
         string[] labels = { "Map", "Start airport", "Destination airport", "Aircraft", "Regime" };
-        ComboBox[] selectors = { mapChoice, origin, destination, aircraft, fields[2] };
+        ComboBox[] selectors = { mapChoice, origin, destination, aircraft, regime };
         for (int index = 0; index < labels.Length; index++) {
           body.Controls.Add(new Label { Text = labels[index], AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(2, 13, 2, 9) }, 0, row);
           selectors[index].Margin = new Padding(2, 7, 2, 3);
@@ -63,27 +62,27 @@ namespace AtlasCompanion {
           { "destination", ((KeyValuePair<string, string>)destination.SelectedItem).Key },
           { "player_name", Data.Str(options, "player_name") },
           { "aircraft", Convert.ToString(aircraft.SelectedItem) },
-          { "regime", Convert.ToString(fields[2].SelectedItem).ToLowerInvariant() }
+          { "regime", Convert.ToString(regime.SelectedItem).ToLowerInvariant() }
         };
       }
     }
 
-    private static async Task<object> Refresh(FormationContext window, object request, bool background) {
-      if (window.busy || window.dialog.IsDisposed) { return null; }
-      window.busy = true; window.enabled();
-      if (!background) { window.notice.Text = "Contacting the ATLAS host…"; }
+    private static async Task<object> Refresh(FormationContext context, object request, bool background) {
+      if (context.busy || context.dialog.IsDisposed) { return null; }
+      context.busy = true; context.enabled();
+      if (!background) { context.notice.Text = "Contacting the ATLAS host…"; }
       try {
-        Dictionary<string, object> rows = await window.client.Json("/api/companion/flights", request);
-        if (window.dialog.IsDisposed) { return null; }
-        window.accountButton.Visible = false;
-        if (Data.Get(rows, "plan") != null) { return Data.Get(rows, "plan"); }
-        string selectedId = Data.Str(window.selected(), "id");
-        window.mine = Data.Get(rows, "mine"); window.online = true;
-        if (!window.seeded && window.name.TextLength == 0) { window.name.Text = Data.Str(rows, "suggested_name"); }
-        window.seeded = true;
-        string callsign = ""; window.leader = false;
-        window.list.BeginUpdate(); window.list.Items.Clear();
-        foreach (object row in Data.Rows(Data.Get(rows, "flights"))) {
+        Dictionary<string, object> response = await context.client.Json("/api/companion/flights", request);
+        if (context.dialog.IsDisposed) { return null; }
+        context.accountButton.Visible = false;
+        if (Data.Get(response, "plan") != null) { return Data.Get(response, "plan"); }
+        string selectedId = Data.Str(context.selected(), "id");
+        context.mine = Data.Get(response, "mine"); context.online = true;
+        if (!context.seeded && context.name.TextLength == 0) { context.name.Text = Data.Str(response, "suggested_name"); }
+        context.seeded = true;
+        string callsign = ""; context.leader = false;
+        context.list.BeginUpdate(); context.list.Items.Clear();
+        foreach (object row in Data.Rows(Data.Get(response, "flights"))) {
           ListViewItem item = new ListViewItem(Data.Str(row, "name")) { Tag = row };
           object slots = Data.Get(row, "slots");
           item.SubItems.Add(Data.Str(row, "route")); item.SubItems.Add(Data.Str(row, "phase"));
@@ -94,26 +93,26 @@ namespace AtlasCompanion {
             string value = Data.Str(Data.Get(slots, slot.ToString()), "callsign");
             item.SubItems.Add(value != "" ? value : (slot > Data.Number(Data.Get(row, "seats")) ? "—" : (Data.Yes(Data.Get(row, "can_join")) ? "Open" : "Closed")));
           }
-          window.list.Items.Add(item);
+          context.list.Items.Add(item);
           if (Data.Str(row, "id") == selectedId) { item.Selected = true; }
         }
-        window.list.EndUpdate();
-        if (window.mine != null) {
-          foreach (KeyValuePair<string, object> slot in Data.Map(Data.Get(window.mine, "slots"))) {
-            if (Data.Yes(Data.Get(slot.Value, "you"))) { callsign = Data.Str(slot.Value, "callsign"); window.leader = Data.Yes(Data.Get(slot.Value, "lead")); break; }
+        context.list.EndUpdate();
+        if (context.mine != null) {
+          foreach (KeyValuePair<string, object> slot in Data.Map(Data.Get(context.mine, "slots"))) {
+            if (Data.Yes(Data.Get(slot.Value, "you"))) { callsign = Data.Str(slot.Value, "callsign"); context.leader = Data.Yes(Data.Get(slot.Value, "lead")); break; }
           }
         }
-        window.leave.Text = window.leader ? "Close flight" : "Leave flight";
-        window.notice.Text = window.mine != null ? (window.leader ? "Flight lead · " : "Joined · ") + callsign + " · " + Data.Str(window.mine, "phase") : (window.list.Items.Count == 0 ? "No flights in your coalition. You can create one." : "Select a flight and an open position.");
-        window.updateSlots();
+        context.leave.Text = context.leader ? "Close flight" : "Leave flight";
+        context.notice.Text = context.mine != null ? (context.leader ? "Flight lead · " : "Joined · ") + callsign + " · " + Data.Str(context.mine, "phase") : (context.list.Items.Count == 0 ? "No flights in your coalition. You can create one." : "Select a flight and an open position.");
+        context.updateSlots();
       } catch (FlightSignInException error) {
-        if (window.dialog.IsDisposed) { return null; }
-        window.online = false; window.mine = null; window.leader = false; window.list.Items.Clear(); window.slots.Items.Clear();
-        window.accountButton.Visible = window.signIn != null; window.notice.Text = error.Message;
+        if (context.dialog.IsDisposed) { return null; }
+        context.online = false; context.mine = null; context.leader = false; context.list.Items.Clear(); context.slots.Items.Clear();
+        context.accountButton.Visible = context.signIn != null; context.notice.Text = error.Message;
       } catch (Exception error) {
-        if (window.dialog.IsDisposed) { return null; }
-        window.online = false; window.notice.Text = error is PlanRequestException || error is AccessException ? error.Message : "Could not reach the multiplayer ATLAS host.";
-      } finally { window.busy = false; if (!window.dialog.IsDisposed) { window.enabled(); } }
+        if (context.dialog.IsDisposed) { return null; }
+        context.online = false; context.notice.Text = error is PlanRequestException || error is AccessException ? error.Message : "Could not reach the multiplayer ATLAS host.";
+      } finally { context.busy = false; if (!context.dialog.IsDisposed) { context.enabled(); } }
       return null;
     }
 

@@ -76,7 +76,7 @@ namespace AtlasCompanion {
    }
   }
 
-  async Task LoadBackgroundAsync(string assets){
+  async Task LoadOfflineGeographyAsync(string assets){
    try{
     object[] rows=await Task.Run(delegate{
      string file=Path.Combine(assets,"offline-geography-data.js");

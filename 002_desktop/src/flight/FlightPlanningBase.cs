@@ -349,7 +349,7 @@ internal sealed partial class Window : Form {
                     if (!client.UsesClientMap && MessageBox.Show(this,
                         "This route is on the map. VFR flight does not need an ATLAS flight sheet. Preview the route as a flight plan card?",
                         "ATLAS Flight Planning", MessageBoxButtons.YesNo, MessageBoxIcon.Question,
-                        MessageBoxDefaultButton.Button2) == DialogResult.Yes) FlightSheet.SheetTab(this, PlanRecord());
+                        MessageBoxDefaultButton.Button2) == DialogResult.Yes) FlightSheet.ShowPlanCard(this, PlanRecord());
                     return;
                 }
                 clearance.Clear(); clearance.Tag = new Dictionary<string,object>{{"kind","PLAN"}}; planSaving = true; UpdatePlanAccess();

@@ -92,7 +92,7 @@ namespace AtlasCompanion {
  private readonly TabPage logbookPage = new TabPage("Captain's log");
  private readonly Label careerStatus = new Label { Dock = DockStyle.Top, Height = 44 };
  private readonly ListBox flightsList = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
- private readonly RichTextBox flightDetail = TextBox(), medalDetail = TextBox();
+ private readonly RichTextBox flightDetail = ReadOnlyRichTextBox(), medalDetail = ReadOnlyRichTextBox();
  private readonly TextBox flightNotes = new TextBox { Dock = DockStyle.Fill, Multiline = true, MaxLength = 4000 };
  private readonly Button saveNotes = new Button { Text = "Save flight notes", Dock = DockStyle.Right, Width = 140 };
  private object[] careerFlights = new object[0];
@@ -104,7 +104,7 @@ namespace AtlasCompanion {
   Text="ATLAS Companion";FormBorderStyle=FormBorderStyle.None;Padding=new Padding(8);DoubleBuffered=true;Width=1220;Height=820;MinimumSize=new Size(800,600);StartPosition=FormStartPosition.CenterParent;
   BackColor=Brand.Paper;ForeColor=Brand.Ink;Font=Brand.BodyFont(10);
   timer=new System.Windows.Forms.Timer{Interval=1500};status=new Label();instruments=new Label();taxiInstruction=new Label();
-  tabs=new WorkspaceTabs();clearance=TextBox();comms=TextBox();briefing=TextBox();
+  tabs=new WorkspaceTabs();clearance=ReadOnlyRichTextBox();comms=ReadOnlyRichTextBox();briefing=ReadOnlyRichTextBox();
   offlineBackground=new OfflineBackground(client,
    ()=>{if(!IsDisposed){map.Invalidate();planningCanvas.Invalidate();}});
   map=new MapCanvas();taxi=new MapCanvas{TaxiMode=true};map.Background=planningCanvas.Background=offlineBackground;
@@ -121,12 +121,12 @@ namespace AtlasCompanion {
   sheetRules=PlanCombo();sheetAlternate=PlanCombo();sheetSecondAlternate=PlanCombo();
   sheetCount=new NumericUpDown{Minimum=1,Maximum=99,Value=1,DecimalPlaces=0};
   sidRunway=PlanCombo();starRunway=PlanCombo();sidChoice=PlanCombo();starChoice=PlanCombo();airwayChoice=PlanCombo();
-  TableLayoutPanel a=new TableLayoutPanel{Dock=DockStyle.Fill,RowCount=4,ColumnCount=1,Padding=new Padding(18,0,18,18)};
-  a.RowStyles.Add(new RowStyle(SizeType.Absolute,80));a.RowStyles.Add(new RowStyle(SizeType.Absolute,32));
-  a.RowStyles.Add(new RowStyle(SizeType.Absolute,42));a.RowStyles.Add(new RowStyle(SizeType.Percent,100));Controls.Add(a);
-  a.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
+  TableLayoutPanel rootLayout=new TableLayoutPanel{Dock=DockStyle.Fill,RowCount=4,ColumnCount=1,Padding=new Padding(18,0,18,18)};
+  rootLayout.RowStyles.Add(new RowStyle(SizeType.Absolute,80));rootLayout.RowStyles.Add(new RowStyle(SizeType.Absolute,32));
+  rootLayout.RowStyles.Add(new RowStyle(SizeType.Absolute,42));rootLayout.RowStyles.Add(new RowStyle(SizeType.Percent,100));Controls.Add(rootLayout);
+  rootLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
   Panel header=new Panel{Dock=DockStyle.Fill,BackColor=Brand.Paper,Margin=new Padding(-18,0,-18,12),Padding=new Padding(10,8,8,8)};header.Paint+=header_Paint;
-  var exactMark=new BrandMark();
+  var brandMark=new BrandMark();
   var title=new Label{Text="Companion",ForeColor=Brand.Muted,Font=Brand.BodyFont(12),Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleLeft};
   var titleBar=new FlowLayoutPanel{Dock=DockStyle.Right,AutoSize=false,Width=347,FlowDirection=FlowDirection.LeftToRight,WrapContents=false,Padding=new Padding(0,7,0,0),BackColor=header.BackColor};
   titleBar.Controls.Add(HeaderButton("Pilot account",106,delegate{if(signIn!=null)signIn();}));
@@ -136,19 +136,19 @@ namespace AtlasCompanion {
   var close=HeaderButton("×",42,delegate{Close();});close.Font=new Font("Segoe UI",16);close.AccessibleName="Close Companion";close.FlatAppearance.MouseOverBackColor=Color.FromArgb(166,48,48);titleBar.Controls.Add(close);
   header.Controls.Add(title);
   header.Controls.Add(titleBar);
-  header.Controls.Add(exactMark);
-  a.Controls.Add(header,0,0);
-  foreach(Control dragArea in new Control[]{header,exactMark,title})dragArea.MouseDown+=delegate(object sender,MouseEventArgs e){
+  header.Controls.Add(brandMark);
+  rootLayout.Controls.Add(header,0,0);
+  foreach(Control dragArea in new Control[]{header,brandMark,title})dragArea.MouseDown+=delegate(object sender,MouseEventArgs e){
    if(e.Button!=MouseButtons.Left)return;
    if(e.Clicks==2){ToggleMaximize();return;}
    MaximizedBounds=Screen.FromControl(this).WorkingArea;ReleaseCapture();SendMessage(Handle,161,(IntPtr)2,IntPtr.Zero);
   };
-  status.Dock=DockStyle.Fill;status.ForeColor=Brand.Muted;status.Text="Connecting to your pilot session…";a.Controls.Add(status,0,1);
-  instruments.Dock=DockStyle.Fill;instruments.Font=new Font(Brand.Mono,10);a.Controls.Add(instruments,0,2);
+  status.Dock=DockStyle.Fill;status.ForeColor=Brand.Muted;status.Text="Connecting to your pilot session…";rootLayout.Controls.Add(status,0,1);
+  instruments.Dock=DockStyle.Fill;instruments.Font=new Font(Brand.Mono,10);rootLayout.Controls.Add(instruments,0,2);
   tabs.Dock=DockStyle.Fill;tabs.DrawMode=TabDrawMode.OwnerDrawFixed;tabs.Padding=new Point(13,9);tabs.DrawItem+=delegate(object sender,DrawItemEventArgs e){
    bool selected=e.Index==tabs.SelectedIndex;using(SolidBrush back=new SolidBrush(selected?Brand.Yellow:BackColor))e.Graphics.FillRectangle(back,e.Bounds);
    TextRenderer.DrawText(e.Graphics,tabs.TabPages[e.Index].Text,Font,e.Bounds,ForeColor,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
-  };a.Controls.Add(tabs,0,3);
+  };rootLayout.Controls.Add(tabs,0,3);
   AddMap("Moving map",map,File.Exists(Path.Combine(assets,"vr.html")));AddText("Clearance",clearance);AddMap("Taxi",taxi,false);AddText("Comms",comms);AddText("Mission briefing",briefing);
   var chartTray=new FlowLayoutPanel{Dock=DockStyle.Top,Height=42};chartTray.Controls.Add(charts);chartTray.Controls.Add(Button("Refresh",async delegate{await LoadChart(true);}));
   chartPage.Controls.Add(chart);chartPage.Controls.Add(chartTray);tabs.TabPages.Add(chartPage);tabs.TabPages.Add(planPage);Planner();InstallLogbook();charts.SelectedIndexChanged+=async delegate{await LoadChart(false);};
@@ -160,7 +160,7 @@ namespace AtlasCompanion {
    if(last!=lastFilingNotice){lastPlanMap="";planValidationMessage="";UpdatePlanAccess();RefreshFlightSheet();}
   };
   Shown+=this_Shown;
-  if(embedded){TopLevel=false;ShowInTaskbar=false;MinimumSize=Size.Empty;Padding=Padding.Empty;header.Visible=false;a.RowStyles[0].Height=0;a.Padding=new Padding(8,0,8,8);}
+  if(embedded){TopLevel=false;ShowInTaskbar=false;MinimumSize=Size.Empty;Padding=Padding.Empty;header.Visible=false;rootLayout.RowStyles[0].Height=0;rootLayout.Padding=new Padding(8,0,8,8);}
   FormClosed+=delegate{DisposeResources();};
  }
  internal void UseShellNavigation(){
@@ -182,7 +182,7 @@ namespace AtlasCompanion {
   if(chart.Image!=null){chart.Image.Dispose();chart.Image=null;}
  }
  protected override void Dispose(bool disposing){if(disposing)DisposeResources();base.Dispose(disposing);}
- private void this_Shown(object sender,EventArgs e){timer.Start();LoadBackgroundAsync(assets);}
+ private void this_Shown(object sender,EventArgs e){timer.Start();LoadOfflineGeographyAsync(assets);}
  private Task RefreshMultiplayerAsync(){return Task.CompletedTask;}
  private void header_Paint(object sender,PaintEventArgs e){Control header=(Control)sender;using(Pen rule=new Pen(Brand.Rule))e.Graphics.DrawLine(rule,0,header.Height-1,header.Width,header.Height-1);}
  private void SetCompact(bool compact,Size expanded,Button button){Size=compact?MinimumSize:expanded;button.Text=compact?"Expand":"Compact";}

@@ -33,8 +33,8 @@ internal sealed partial class Window : Form {
         add(
             RouteSuggestionControls(true),138);
         manualRouteControls = new Panel { Dock = DockStyle.Top, Height = 310, Visible = false };
-        TableLayoutPanel rules = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 10 };
-        rules.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        TableLayoutPanel routeOptions = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 10 };
+        routeOptions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         int rowIndex = 0;
         foreach (Control row in new Control[] {
             procedureOrigin, sidRunway, sidChoice, procedureDestination, starRunway, starChoice,
@@ -42,11 +42,11 @@ internal sealed partial class Window : Form {
             Button("Connect selected airway", async delegate(object s, EventArgs ev) { await ConnectAirwayAsync(); }),
             Secondary(Button("Edit / add waypoints", delegate(object s, EventArgs ev) { planningTabs.SelectedIndex = 0; }))
         }) {
-            rules.RowStyles.Add(new RowStyle(SizeType.Absolute, 31));
+            routeOptions.RowStyles.Add(new RowStyle(SizeType.Absolute, 31));
             row.Dock = DockStyle.Fill;
-            rules.Controls.Add(row, 0, rowIndex++);
+            routeOptions.Controls.Add(row, 0, rowIndex++);
         }
-        manualRouteControls.Controls.Add(rules);
+        manualRouteControls.Controls.Add(routeOptions);
         manualRouteToggle = Secondary(Button("+ Customize route (optional)",
             delegate(object s, EventArgs ev) {
                 manualRouteControls.Visible = !manualRouteControls.Visible;
@@ -70,16 +70,16 @@ internal sealed partial class Window : Form {
             layers.Controls.Add(layer);
         }
         add(layers, 30);
-        FlowLayoutPanel view = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
-        view.Controls.Add(Secondary(Button("Fit route", delegate(object s, EventArgs ev) { FitPlanningMap(); })));
-        view.Controls.Add(Secondary(Button("+", delegate(object s, EventArgs ev) { planningCanvas.Zoom(1.4); })));
-        view.Controls.Add(Secondary(Button("−", delegate(object s, EventArgs ev) { planningCanvas.Zoom(1 / 1.4); })));
-        view.Controls.Add(Secondary(Button("Symbols", delegate(object s, EventArgs ev) { ChartSymbols.Legend(this); })));
-        foreach (Control b in view.Controls) {
+        FlowLayoutPanel viewControls = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
+        viewControls.Controls.Add(Secondary(Button("Fit route", delegate(object s, EventArgs ev) { FitPlanningMap(); })));
+        viewControls.Controls.Add(Secondary(Button("+", delegate(object s, EventArgs ev) { planningCanvas.Zoom(1.4); })));
+        viewControls.Controls.Add(Secondary(Button("−", delegate(object s, EventArgs ev) { planningCanvas.Zoom(1 / 1.4); })));
+        viewControls.Controls.Add(Secondary(Button("Symbols", delegate(object s, EventArgs ev) { ChartSymbols.Legend(this); })));
+        foreach (Control b in viewControls.Controls) {
             b.AutoSize = false;
             b.Width = (b.Text == "Symbols" || b.Text == "Fit route") ? 86 : 44; b.Height = 30;
         }
-        add(view, 38);
+        add(viewControls, 38);
         procedureInfo.Font = Brand.BodyFont(10);
         add(procedureInfo, 100);
         addMapFix = Secondary(Button("Add selected fix", delegate(object s, EventArgs ev) {
@@ -125,8 +125,8 @@ internal sealed partial class Window : Form {
         planningTabs.TabPages.Add(DispatchPage());
         planningTabs.SelectedIndexChanged += delegate(object s, EventArgs ev) {
             if (planningTabs.SelectedIndex == 2) {
-                foreach (Control page in planningTabs.TabPages[2].Controls) {
-                    Panel scroller = page as Panel; if (scroller != null) scroller.AutoScrollPosition = System.Drawing.Point.Empty;
+                foreach (Control child in planningTabs.TabPages[2].Controls) {
+                    Panel scroller = child as Panel; if (scroller != null) scroller.AutoScrollPosition = System.Drawing.Point.Empty;
                 }
             }
             RefreshFlightSheet(); UpdatePlanAccess();
@@ -196,8 +196,8 @@ internal sealed partial class Window : Form {
             Flight flight = new Flight { Origin = from.Ident };
             foreach (object v in Data.Rows(Data.Get(SelectedPlanMap(), "airports")))
                 if (Data.Str(v, "ident") == to.Ident) flight.Destination = to.Ident;
-            foreach (object v in planLegs) {
-                PlanPoint p = (PlanPoint)v; flight.Route.Add(new Geo { Lat = p.Lat, Lon = p.Lon, Name = p.RouteName });
+            foreach (PlanPoint p in planLegs) {
+                flight.Route.Add(new Geo { Lat = p.Lat, Lon = p.Lon, Name = p.RouteName });
             }
             FlightSheet sheet = new FlightSheet(Convert.ToString(selectedPlanMap.Meta["country"]) ?? "");
             sheet.Use(flight);
@@ -210,10 +210,10 @@ internal sealed partial class Window : Form {
                 ShowRouteSuggestion(planningAccessMessage, null); return;
             }
             if (revision != routeSuggestionRevision) return;
-            object play = load.Result, route = Data.Get(play, "route");
-            if (!Data.Bool(play, "authorized") || route == null) {
+            object response = load.Result, route = Data.Get(response, "route");
+            if (!Data.Bool(response, "authorized") || route == null) {
                 planningAccessMessage = dev ? "The published route is unavailable; Atlas is showing its offline planning path." : "Official airac+ required for suggested routes";
-                ShowRouteSuggestion(Data.Str(play, "message", "No suggestion is available for the current data."), null); return;
+                ShowRouteSuggestion(Data.Str(response, "message", "No suggestion is available for the current data."), null); return;
             }
             routeSuggestion = route;
             ShowRouteSuggestion(Data.Str(route, "summary", "Suggested route") + " - " + Data.Str(route, "note", ""), route);
@@ -401,7 +401,7 @@ internal sealed class FlightSheet {
     internal FlightSheet(string country) { this.country = country; }
     internal void Use(Flight flight) { this.flight = flight; }
     internal string Json() { return Data.Json().Serialize(new { country, origin = flight.Origin, destination = flight.Destination, route = flight.Route.ConvertAll(p => new { name = p.Name, latitude = p.Lat, longitude = p.Lon }) }); }
-    internal static void SheetTab(IWin32Window owner, object record) { MessageBox.Show(owner, Data.Json().Serialize(record), "Flight plan"); }
+    internal static void ShowPlanCard(IWin32Window owner, object record) { MessageBox.Show(owner, Data.Json().Serialize(record), "Flight plan"); }
 }
 internal static class Net {
     internal static Task<object> Get(string path) { return Task.FromException<object>(new System.IO.IOException("The route data service is not reachable from Companion.")); }

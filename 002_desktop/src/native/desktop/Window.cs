@@ -52,8 +52,7 @@ namespace AtlasCompanion {
                 object[] waypoints = Data.Rows(Data.Get(result, "waypoints"));
                 List<PlanPoint> connection = new List<PlanPoint>();
                 for (int index = 1; index < waypoints.Length - 1; index++) {
-                    PlanPoint point = PlanPoint.Read(waypoints[index]);
-                    connection.Add(point);
+                    connection.Add(PlanPoint.Read(waypoints[index]));
                 }
                 planLegs.Clear();
                 planLegs.AddRange(connection);

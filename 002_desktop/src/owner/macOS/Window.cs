@@ -48,7 +48,7 @@ namespace AtlasCompanion
             base.WndProc(ref m);
         }
 
-        private static RichTextBox TextBox()
+        private static RichTextBox ReadOnlyRichTextBox()
         {
             return new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = Brand.Paper, ForeColor = Brand.Ink, Font = Brand.BodyFont(12), DetectUrls = false };
         }
@@ -156,8 +156,8 @@ namespace AtlasCompanion
                     string body = await response.Content.ReadAsStringAsync();
                     if (!response.IsSuccessStatusCode) throw new InvalidOperationException(body);
                     UseOfflineBackground(Data.Parse(body));
-                    bool showAgain = await Confirm.Notice(this, action == "delete" ? "Background removed." : action == "select" ? "Offline background active." : "Offline background installed.", "Offline Background", "Open Settings", "Close");
-                    if (showAgain) OpenPath(ConnectionFile.Root() + "\\Settings - ATLAS Companion.html");
+                    bool openSettings = await Confirm.Notice(this, action == "delete" ? "Background removed." : action == "select" ? "Offline background active." : "Offline background installed.", "Offline Background", "Open Settings", "Close");
+                    if (openSettings) OpenPath(ConnectionFile.Root() + "\\Settings - ATLAS Companion.html");
                 }
             }
             catch (Exception exception) { using (MessageForm error = MessageForm.Error("Offline Background", exception.Message)) error.ShowDialog(this); }
@@ -238,13 +238,13 @@ namespace AtlasCompanion
             if (airportButton != null) airportButton.Enabled = airportLayouts.Nearby(view) != null;
             if (findAirport != null) findAirport.Enabled = airportLayouts.Supports(view);
             instruments.Text = view.Live ? Data.Str(view.Aircraft, "unit") + "   ·   " + Data.Str(view.Aircraft, "model") + "   |   " + Data.Measure(Data.Get(view.Aircraft, "altitude_m"), 3.28084, " ft MSL") + "   |   " + Data.Measure(Data.Get(view.Aircraft, "heading_deg"), 1, "° TRUE") + "   |   " + Data.Measure(Data.Get(view.Aircraft, "ground_speed_mps"), 1.94384, " kt GS") : "No current aircraft data";
-            object procedure = view.Procedure, pilot = view.Details, surface = view.Instruction;
+            object procedure = view.Procedure, pilot = view.Details, instruction = view.Instruction;
             object route = Data.Get(procedure, "surface_route");
             List<string> taxiways = new List<string>();
             foreach (object taxiway in Data.Rows(Data.Get(route, "taxiways"))) taxiways.Add(Data.Text(taxiway));
             taxiInstruction.Text = view.Live ? view.Airport + "   ·   Runway " + Data.Str(procedure, "runway") + "   ·   Taxi " + String.Join(" → ", taxiways) + "   ·   Hold: " + Data.Str(route, "holding_point") + "\nRunway entry and crossing require explicit ATC clearance. Caucasus layouts are for DCS simulation." : "Waiting for your taxi assignment.";
-            clearance.Text = !view.Live ? "Waiting for your pilot session." : "ATC CLEARANCE\n\n" + Data.Str(surface, "response_text") + "\n\nRunway: " + Data.Str(procedure, "runway") + "\nAssigned altitude: " + Data.Measure(Data.Get(pilot, "assigned_altitude_ft"), 1, " ft") + "\nSquawk: " + Data.Str(pilot, "assigned_squawk") + "\n\n" + (view.Accepted ? "Readback accepted" : view.Filed ? "PLANNED · NOT CLEARED" : "No accepted IFR route") + "\n" + String.Join(" → ", view.Route.ConvertAll(delegate(Geo point) { return point.Name; })) + "\n\nSUGGESTED REPLY\n" + (Data.Yes(Data.Get(Data.Get(procedure, "pilot_guidance"), "cue_ready")) ? Data.Str(Data.Get(procedure, "pilot_guidance"), "suggestion") : "No reply currently requested.");
-            StringBuilder frequencies = new StringBuilder(!view.Live ? "Waiting for your pilot session." : "CURRENT\n" + Data.Str(procedure, "station") + "   " + Data.Frequency(Data.Get(surface, "frequency_hz")) + "\n\nHANDOFF\n" + Data.Str(surface, "next_facility") + "   " + Data.Frequency(Data.Get(surface, "next_frequency_hz")) + "\n\nAIRFIELD & MISSION SUPPORT\n");
+            clearance.Text = !view.Live ? "Waiting for your pilot session." : "ATC CLEARANCE\n\n" + Data.Str(instruction, "response_text") + "\n\nRunway: " + Data.Str(procedure, "runway") + "\nAssigned altitude: " + Data.Measure(Data.Get(pilot, "assigned_altitude_ft"), 1, " ft") + "\nSquawk: " + Data.Str(pilot, "assigned_squawk") + "\n\n" + (view.Accepted ? "Readback accepted" : view.Filed ? "PLANNED · NOT CLEARED" : "No accepted IFR route") + "\n" + String.Join(" → ", view.Route.ConvertAll(delegate(Geo point) { return point.Name; })) + "\n\nSUGGESTED REPLY\n" + (Data.Yes(Data.Get(Data.Get(procedure, "pilot_guidance"), "cue_ready")) ? Data.Str(Data.Get(procedure, "pilot_guidance"), "suggestion") : "No reply currently requested.");
+            StringBuilder frequencies = new StringBuilder(!view.Live ? "Waiting for your pilot session." : "CURRENT\n" + Data.Str(procedure, "station") + "   " + Data.Frequency(Data.Get(instruction, "frequency_hz")) + "\n\nHANDOFF\n" + Data.Str(instruction, "next_facility") + "   " + Data.Frequency(Data.Get(instruction, "next_frequency_hz")) + "\n\nAIRFIELD & MISSION SUPPORT\n");
             if (view.Live) foreach (object row in Data.Rows(Data.Get(procedure, "comms")))
             {
                 List<string> facilities = new List<string>(); foreach (object facility in Data.Rows(Data.Get(row, "facilities"))) facilities.Add(Data.Text(facility));
@@ -289,7 +289,7 @@ namespace AtlasCompanion
             ChartEntry entry = chartList.SelectedItem as ChartEntry;
             if (entry == null) return; chartDocument = null; chartStatus.Text = "Loading " + entry.Label + "..."; Control removable = chartArea.Controls.OfType<Control>().FirstOrDefault(delegate(Control control) { return control != chartList && control != chartStatus; }); if (removable != null) chartArea.Controls.Remove(removable);
             try { await chartView.EnsureCoreWebView2Async(); chartView.CoreWebView2.Settings.AreHostObjectsAllowed = false; chartView.CoreWebView2.Settings.IsWebMessageEnabled = false; chartView.Source = new Uri(entry.StaticUrl); chartView.Dock = DockStyle.Fill; chartArea.Controls.Add(chartView); chartView.BringToFront(); chartDocument = chartView; chartStatus.Text = entry.Label; }
-            catch (Exception exception) { chartDocument = null; RichTextBox fallback = TextBox(); fallback.DetectUrls = true; fallback.SelectionColor = Brand.Muted; fallback.AppendText("The standard Windows web control is not available.\r\n\r\nThis chart still works in the desktop browser:\r\n"); fallback.SelectionStart = fallback.TextLength; fallback.SelectionLength = 0; fallback.SelectionColor = Brand.Yellow; fallback.SelectionFont = new Font("Consolas", 10.5f, FontStyle.Bold); fallback.AppendText(entry.StaticUrl + "\r\n\r\n" + exception.Message); fallback.SelectAll(); fallback.SelectionAlignment = HorizontalAlignment.Center; fallback.SelectionStart = 0; fallback.SelectionLength = 0; chartArea.Controls.Add(fallback); }
+            catch (Exception exception) { chartDocument = null; RichTextBox fallback = ReadOnlyRichTextBox(); fallback.DetectUrls = true; fallback.SelectionColor = Brand.Muted; fallback.AppendText("The standard Windows web control is not available.\r\n\r\nThis chart still works in the desktop browser:\r\n"); fallback.SelectionStart = fallback.TextLength; fallback.SelectionLength = 0; fallback.SelectionColor = Brand.Yellow; fallback.SelectionFont = new Font("Consolas", 10.5f, FontStyle.Bold); fallback.AppendText(entry.StaticUrl + "\r\n\r\n" + exception.Message); fallback.SelectAll(); fallback.SelectionAlignment = HorizontalAlignment.Center; fallback.SelectionStart = 0; fallback.SelectionLength = 0; chartArea.Controls.Add(fallback); }
         }
 
         private readonly ListBox chartList = new ListBox { Dock = DockStyle.Top };
