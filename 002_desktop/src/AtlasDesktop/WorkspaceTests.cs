@@ -547,7 +547,7 @@ namespace AtlasDesktop
                 ui.Close(); Pump(100); Check(controller1.HasExited && controller2.HasExited, "Workspace left a worker running.");
             }
             assertions.Add("one visible window and clean workspace shutdown");
-            File.WriteAllText(proof, new JavaScriptSerializer().Serialize(new { state = "PASS", assertions = assertions, separateProcess = false, separateWindow = false, instanceCount = store.Ids().Count }), new UTF8Encoding(false));
+            File.WriteAllText(proof, new JavaScriptSerializer().Serialize(new { state = "PASS", assertions, separateProcess = false, separateWindow = false, instanceCount = store.Ids().Count }), new UTF8Encoding(false));
         }
         internal static void ServerGroups(string proof)
         {
